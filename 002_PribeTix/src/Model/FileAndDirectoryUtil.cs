@@ -1,0 +1,42 @@
+/*
+ * Helper that makes sure a directory exists before it is used.
+ */
+using System;
+using System.IO;
+using System.Reflection;
+
+namespace PribeTix.Model
+{
+    public class FileAndDirectoryUtil
+    {
+        /// <summary>
+        /// Returns true if the directory already existed or was created. It returns false when
+        /// creation throws, for example for a null, empty or invalid path, after logging the
+        /// exception.
+        /// </summary>
+        public static bool CreateDirectoryIfNotExists(string directoryPath)
+        {
+            bool exists = false;
+            Logger.Details.Debug($"{nameof(FileAndDirectoryUtil)}.{MethodBase.GetCurrentMethod()?.Name} event=METHOD_ENTRY");
+            try
+            {
+                if (Directory.Exists(directoryPath))
+                {
+                    exists = true;
+                }
+                else
+                {
+                    Directory.CreateDirectory(directoryPath);
+                    exists = true;
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Details.Error(ex, "Ignored Exception");
+            }
+
+            Logger.Details.Debug($"{nameof(FileAndDirectoryUtil)}.{MethodBase.GetCurrentMethod()?.Name} event=METHOD_EXIT exists={exists}");
+            return exists;
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace PribeTix.Model
+{
+    /// <summary>
+    /// Severity shown with an information message.
+    /// </summary>
+    public enum Symbol
+    {
+        Information,
+        Warning,
+        Error
+    }
+}
