@@ -49,28 +49,28 @@ namespace PribeTix.View
             Logger.Details.Debug(GetType().Name + "." + System.Reflection.MethodBase.GetCurrentMethod()?.Name + " event=METHOD_ENTRY");
             if (selectedSubItems.Length == 1)
             {
-                DeleteDirectoriesHeader.Text = PribeTix.Resources.DeleteWindowHeaderSingleFolder;
-                DeleteDirectoriesTitle.Text = PribeTix.Resources.DeleteWindowHeaderSingleFolder;
+                DeleteDirectoriesHeader.Text = PribeTix.Resources.Resources.DeleteWindowHeaderSingleFolder;
+                DeleteDirectoriesTitle.Text = PribeTix.Resources.Resources.DeleteWindowHeaderSingleFolder;
                 string documentTypeName = selectedSubItems[0].DocumentTypeSubfolder.DocumentType.Name;
                 string messageName = ShortenName(clientName) + " - " + ShortenName(documentTypeName);
-                textBlockQuestion.Text = PribeTix.Resources.DeleteWindowText_1 + messageName + PribeTix.Resources.DeleteWindowText_2;
+                textBlockQuestion.Text = PribeTix.Resources.Resources.DeleteWindowText_1 + messageName + PribeTix.Resources.Resources.DeleteWindowText_2;
                 // A missing folder counts as empty. Only a folder that exists and holds at least
                 // one file or subdirectory triggers the warning.
                 if (Directory.Exists(selectedSubItems[0].DocumentTypeSubfolder.FullPath) && Directory.GetFileSystemEntries(selectedSubItems[0].DocumentTypeSubfolder.FullPath).Length > 0)
                 {
                     textBlockWarning.Visibility = Visibility.Visible;
-                    DeleteButton.Content = PribeTix.Resources.DeleteWindowDeleteAnywayButton;
+                    DeleteButton.Content = PribeTix.Resources.Resources.DeleteWindowDeleteAnywayButton;
                     DeleteButton.Width = _deleteButtonWidth;
-                    TextExistingFiles.Text = PribeTix.Resources.DeleteWindowExistingFilesSingle;
+                    TextExistingFiles.Text = PribeTix.Resources.Resources.DeleteWindowExistingFilesSingle;
                 }
             }
             else
             {
-                DeleteDirectoriesHeader.Text = PribeTix.Resources.DeleteWindowHeader;
-                DeleteDirectoriesTitle.Text = PribeTix.Resources.DeleteWindowHeader;
-                textBlockQuestion.Text = PribeTix.Resources.DeleteWindowQuestionText_1 + " " +
-                    selectedSubItems.Length + " " + PribeTix.Resources.DeleteWindowQuestionText_2 + " " +
-                    "\"" + clientName + "\"" + PribeTix.Resources.DeleteWindowQuestionText_3;
+                DeleteDirectoriesHeader.Text = PribeTix.Resources.Resources.DeleteWindowHeader;
+                DeleteDirectoriesTitle.Text = PribeTix.Resources.Resources.DeleteWindowHeader;
+                textBlockQuestion.Text = PribeTix.Resources.Resources.DeleteWindowQuestionText_1 + " " +
+                    selectedSubItems.Length + " " + PribeTix.Resources.Resources.DeleteWindowQuestionText_2 + " " +
+                    "\"" + clientName + "\"" + PribeTix.Resources.Resources.DeleteWindowQuestionText_3;
                 List<string> existingDirectories = new();
                 foreach (DirectorySubItem selectedFile in selectedSubItems)
                 {
@@ -86,11 +86,11 @@ namespace PribeTix.View
                         if (existingDirectories.Count > 0)
                         {
                             textBlockWarning.Visibility = Visibility.Visible;
-                            DeleteButton.Content = PribeTix.Resources.DeleteWindowDeleteAnywayButton;
+                            DeleteButton.Content = PribeTix.Resources.Resources.DeleteWindowDeleteAnywayButton;
                             DeleteButton.Width = _deleteButtonWidth;
                             if (existingDirectories.Count == 1)
                             {
-                                TextExistingFiles.Text = PribeTix.Resources.DeleteWindowExistingFilesSingular + " " + ShortenName(existingDirectories[0]);
+                                TextExistingFiles.Text = PribeTix.Resources.Resources.DeleteWindowExistingFilesSingular + " " + ShortenName(existingDirectories[0]);
                             }
                             else
                             {
@@ -98,7 +98,7 @@ namespace PribeTix.View
                                 // ShowListShortened below sets ItemsSource again, capped at eleven
                                 // entries.
                                 DeleteDirectoriesGrid.ItemsSource = existingDirectories;
-                                TextExistingFiles.Text = PribeTix.Resources.DeleteWindowExistingFilesPlural;
+                                TextExistingFiles.Text = PribeTix.Resources.Resources.DeleteWindowExistingFilesPlural;
                                 ShowListShortened(existingDirectories);
                             }
                         }
@@ -118,8 +118,8 @@ namespace PribeTix.View
             if (selectedDirectoryItems.Length == 1)
             {
                 string directoryName = selectedDirectoryItems[0].ClientName;
-                textBlockQuestion.Text = PribeTix.Resources.DeleteDirectoriesWindowText_1 + " " +
-                    "\"" + ShortenName(directoryName) + "\"" + PribeTix.Resources.DeleteDirectoriesWindowText_2;
+                textBlockQuestion.Text = PribeTix.Resources.Resources.DeleteDirectoriesWindowText_1 + " " +
+                    "\"" + ShortenName(directoryName) + "\"" + PribeTix.Resources.Resources.DeleteDirectoriesWindowText_2;
                 List<string> existingDirectories = new();
                 foreach (DirectoryItem selectedFile in selectedDirectoryItems)
                 {
@@ -137,18 +137,18 @@ namespace PribeTix.View
                 if (existingDirectories.Count > 0)
                 {
                     textBlockWarning.Visibility = Visibility.Visible;
-                    DeleteButton.Content = PribeTix.Resources.DeleteWindowDeleteAnywayButton;
+                    DeleteButton.Content = PribeTix.Resources.Resources.DeleteWindowDeleteAnywayButton;
                     DeleteButton.Width = _deleteButtonWidth;
                     if (existingDirectories.Count == 1)
                     {
-                        TextExistingFiles.Text = PribeTix.Resources.DeleteDirectoriesWindowExistingFilesSingular + " " + "\"" + ShortenName(existingDirectories[0]) + "\"";
+                        TextExistingFiles.Text = PribeTix.Resources.Resources.DeleteDirectoriesWindowExistingFilesSingular + " " + "\"" + ShortenName(existingDirectories[0]) + "\"";
                     }
                     else
                     {
                         // The grid's ItemsSource is set only inside ShowListShortened on this
                         // path.
                         DeleteDirectoriesGrid.Visibility = Visibility.Visible;
-                        TextExistingFiles.Text = PribeTix.Resources.DeleteDirectoriesWindowExistingFilesPlural;
+                        TextExistingFiles.Text = PribeTix.Resources.Resources.DeleteDirectoriesWindowExistingFilesPlural;
                         ShowListShortened(existingDirectories);
                     }
                 }
@@ -186,24 +186,24 @@ namespace PribeTix.View
                         if (existingDirectories.Count > 0)
                         {
                             textBlockWarning.Visibility = Visibility.Visible;
-                            DeleteButton.Content = PribeTix.Resources.DeleteWindowDeleteAnywayButton;
+                            DeleteButton.Content = PribeTix.Resources.Resources.DeleteWindowDeleteAnywayButton;
                             DeleteButton.Width = _deleteButtonWidth;
                             if (existingDirectories.Count == 1)
                             {
-                                TextExistingFiles.Text = PribeTix.Resources.DeleteDirectoriesWindowExistingFiles2Singular + " " + ShortenName(existingDirectories[0]);
+                                TextExistingFiles.Text = PribeTix.Resources.Resources.DeleteDirectoriesWindowExistingFiles2Singular + " " + ShortenName(existingDirectories[0]);
                             }
                             else
                             {
                                 DeleteDirectoriesGrid.Visibility = Visibility.Visible;
                                 DeleteDirectoriesGrid.ItemsSource = existingDirectories;
-                                TextExistingFiles.Text = PribeTix.Resources.DeleteDirectoriesWindowExistingFiles2Plural;
+                                TextExistingFiles.Text = PribeTix.Resources.Resources.DeleteDirectoriesWindowExistingFiles2Plural;
                                 ShowListShortened(existingDirectories);
                             }
                         }
                     }
                     // The count covers all selected clients, not only those holding files.
-                    textBlockQuestion.Text = PribeTix.Resources.DeleteDirectoriesWindowText_1 + " " +
-                                     selectedDirectoryItems.Length + " " + PribeTix.Resources.DeleteDirectoriesWindowText_Unternehmen + PribeTix.Resources.DeleteDirectoriesWindowText_2;
+                    textBlockQuestion.Text = PribeTix.Resources.Resources.DeleteDirectoriesWindowText_1 + " " +
+                                     selectedDirectoryItems.Length + " " + PribeTix.Resources.Resources.DeleteDirectoriesWindowText_Unternehmen + PribeTix.Resources.Resources.DeleteDirectoriesWindowText_2;
                 }
                 finally
                 {
@@ -241,7 +241,7 @@ namespace PribeTix.View
 
             DeleteDirectoriesGrid.ItemsSource = listFiles.GetRange(0, listCount);
             int numOfMoreFiles = listFiles.Count - listCount;
-            TextBlockTooManyDirectories.Text = numOfMoreFiles + " " + ((numOfMoreFiles == 1) ? PribeTix.Resources.DeleteDirectoriesWindowFileListTextSingular : PribeTix.Resources.DeleteDirectoriesWindowFileListTextPlural);
+            TextBlockTooManyDirectories.Text = numOfMoreFiles + " " + ((numOfMoreFiles == 1) ? PribeTix.Resources.Resources.DeleteDirectoriesWindowFileListTextSingular : PribeTix.Resources.Resources.DeleteDirectoriesWindowFileListTextPlural);
             TextBlockTooManyDirectories.Visibility = Visibility.Visible;
         }
 

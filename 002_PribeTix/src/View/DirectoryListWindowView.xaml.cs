@@ -467,7 +467,7 @@ namespace PribeTix.View
                 {
                     _directoryListWindowViewModel.ContainerIsShaded = true;
                     DirectoryMonitoringWindowView directoryMonitoringWindowView = new DirectoryMonitoringWindowView();
-                    directoryMonitoringWindowView.DirectoryMonitoringWindowText.Text = Resources.DirectoryMonitoringWindowTextBlockStart;
+                    directoryMonitoringWindowView.DirectoryMonitoringWindowText.Text = Properties.Resources.DirectoryMonitoringWindowTextBlockStart;
                     directoryMonitoringWindowView.Owner = this;
                     // ShowDialog returns a nullable bool. The hint is switched off only if the
                     // dialog was accepted and the checkbox is ticked, so closing the dialog any
