@@ -9,7 +9,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using PribeTix.Model.DCO;
-using PribeTix.Model.FwColCopyService;
 using PribeTix.Model.UpdateService;
 using PribeTix.ViewModel;
 using Microsoft.Extensions.Options;
@@ -140,6 +139,8 @@ namespace PribeTix.Model
             _softwareUpdateService = softwareUpdateService;
             _appDataService = appDataService;
             // needed here, because InitializeAndStartUp is called first after reading user settings
+            // code pages such as 858 exist on .NET only once this provider is registered
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
             DocumentInProgress.DecompressCodePage = _appSettings.DecompressCodePage;
             Logger.Details.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=CTOR_EXIT");
         }

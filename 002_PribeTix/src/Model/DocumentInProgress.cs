@@ -418,6 +418,10 @@ namespace PribeTix.Model
             UploadNotPossible,                  // caused by increasing user space limitations
             UploadFailedPartially,              // Upload of chunks/zipContents failed despite retry, but rest of chunks/zipContents can be uploaded including job finalization result
             FileRenamed,                        // file has been renamed to avoid conflicts (with same filename, but different content) in dxso job at recipient side
+            UploadFailedRecoverable,            // Upload failed, will be tried again from the retry queue
+            RetryUploading,                     // Upload from the retry queue in progress
+            UploadFailedFatalPartially,         // Upload of a part failed for good, the rest of the job/zip goes on
+            RetryUploadingPartially,            // Upload of a job/zip from the retry queue in progress
             // @formatter:on
         }
 

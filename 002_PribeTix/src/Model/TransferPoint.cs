@@ -48,7 +48,7 @@ namespace PribeTix.Model
 				// Packaging applies only when the client's package mode is not None, the subfolder
 				// holds no job and a control block was given. If any of these fails, all files go
 				// down the plain path.
-				if (documentTypeSubfolder.Parent.RealPackageMode == Client.PackageModeEnum.None || documentTypeSubfolder.ContainsJob || packagedUploadControlBlock == null)
+				if (documentTypeSubfolder.Parent.RealPackageMode == ClientFolder.PackageModeEnum.None || documentTypeSubfolder.ContainsJob || packagedUploadControlBlock == null)
 				{
 					TransferImmediatePackageModeNone(documentTypeSubfolder, fileNamesToUpload);
 				}

@@ -15,5 +15,8 @@ namespace PribeTix.Model.DCO
 
         [JsonPropertyName("name")]
         public string Name { get; set; }
+
+        [JsonPropertyName("endpoint_to_use")]
+        public EndpointToUse EndpointToUse { get; set; }
     }
 }

@@ -396,5 +396,18 @@ namespace PribeTix.Model.DCO
             AllowedStapleFileExtensions = new[] { "pdf", "jpg", "txt", "xml", "tif" },
             StapleLogic = "logically",
         };
+
+        /// <summary>
+        /// The clients as the personnel file endpoint lists them: the same clients, marked for
+        /// that endpoint.
+        /// </summary>
+        public static Client[] ClientNpa { get; } = Clients.Select(c => new Client
+        {
+            ClientNumber = c.ClientNumber,
+            ConsultantNumber = c.ConsultantNumber,
+            Id = c.Id,
+            Name = c.Name,
+            EndpointToUse = EndpointToUse.Personalakte,
+        }).ToArray();
     }
 }
