@@ -1,0 +1,37 @@
+using System;
+using System.Threading;
+using Microsoft.Extensions.Options;
+using PribeTix.Model;
+using Xunit;
+
+namespace PribeTix.Tests
+{
+    public class UploadFlowControllerTests
+    {
+        [Fact]
+        public void Dynamic_controller_adds_threads_for_a_backlog_and_takes_them_back_when_it_is_gone()
+        {
+            var controller = new DynamicUploadFlowControllerService(Options.Create(new AppSettings
+            {
+                ParallelUploadLimit = 1,
+                ParallelMaxUploadLimit = 3,
+                MinimumNumberOfWaitingUploadsForAdditionalThread = 2,
+                IntendedRequestCountPerMinute = 100,
+                DeleteRequestsTimeSpanSecs = 60,
+                UpdateRequestsTimeSpanMilliSecs = 10,
+            }));
+            var semaphore = new SemaphoreSlim(1, 3);
+            var firstUploadQueue = new BlockingQueue<DocumentInProgress>();
+            var retryUploadQueue = new BlockingQueue<Tuple<DateTime, DocumentInProgress>>();
+            for (var i = 0; i < 3; i++)
+                firstUploadQueue.Enqueue(new DocumentInProgress($"f{i}.pdf", false));
+
+            controller.Initialize(semaphore, firstUploadQueue, retryUploadQueue);
+
+            Assert.True(SpinWait.SpinUntil(() => semaphore.CurrentCount == 3, 5000), "raised to the maximum");
+            while (!firstUploadQueue.IsEmpty)
+                firstUploadQueue.Dequeue();
+            Assert.True(SpinWait.SpinUntil(() => semaphore.CurrentCount == 1, 5000), "lowered to the base limit");
+        }
+    }
+}
