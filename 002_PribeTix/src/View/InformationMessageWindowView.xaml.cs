@@ -89,8 +89,10 @@ namespace PribeTix.View
         }
     }
 
+#if INFO_REPEAT // repeat of Info in LegalWindowView.cs (the built one); kept out of the build
     public class Info
     {
         public string? LegalVersionText { get; set; }
     }
+#endif
 }
