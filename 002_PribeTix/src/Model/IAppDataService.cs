@@ -14,11 +14,16 @@ namespace PribeTix.Model
 
         DocumentRepository DocumentRepository { get; }
         bool? DcoUserIsCurrentlyLoggedIn { get; }
+        /// <summary>
+        /// The repository file was unreadable and its last readable copy was read instead.
+        /// </summary>
+        bool LastReadableJsonUsed { get; }
 
         void Initialize();
         void WriteDocumentRepositoryCarefully(IDirectoryListWindowViewModel directoryListWindowViewModel, bool calledByClosingRoutine = false);
         void TryCancelAllUploadingDocumentsBySilentUpdate();
         bool ReadAndValidateCredential();
         void StartDcoUserLogoutTask(string reason);
+        void WriteProtocolForNotFinishedDocuments();
     }
 }
