@@ -30,12 +30,13 @@ namespace PribeTix.Tests
         public void Plain_files_of_a_package_are_uploaded_in_order_and_then_deleted()
         {
             var p = new Pipeline();
-            var docs = p.Transfer(new PackagedUploadControlBlock(), "a.pdf", "b.pdf");
+            // three uploads with two upload slots: each upload gives its slot back
+            var docs = p.Transfer(new PackagedUploadControlBlock(), "a.pdf", "b.pdf", "c.pdf");
 
             Assert.All(docs, d => Assert.True(p.Wait(d, DocumentStateEnum.FileDeletedOrMoved), d.FurtherDetails));
-            Assert.False(File.Exists(docs[0].FullPath) || File.Exists(docs[1].FullPath));
-            // b waited for a, and got a's server id as its sequence id
-            Assert.Equal("dc-id", docs[1].PackagedUploadControlBlock.DcoGuidOfPackageOrNull);
+            Assert.All(docs, d => Assert.False(File.Exists(d.FullPath)));
+            // b and c waited for a, and got a's server id as their sequence id
+            Assert.Equal(new[] { null, "dc-id", "dc-id" }, docs.Select(d => d.PackagedUploadControlBlock.DcoGuidOfPackageOrNull));
         }
 
         [Fact]
