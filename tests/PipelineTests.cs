@@ -20,12 +20,6 @@ namespace PribeTix.Tests
     /// </summary>
     public class PipelineTests
     {
-        static PipelineTests()
-        {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "pribetix-" + Guid.NewGuid()));
-            ThreadPool.SetMinThreads(64, 64);
-        }
-
         [Fact]
         public void Plain_files_of_a_package_are_uploaded_in_order_and_then_deleted()
         {

@@ -28,8 +28,8 @@ namespace PribeTix
         /// The setup registers the product for one user under HKCU, for all users under HKLM
         /// (the same keys the setup chooser reads).
         /// </summary>
-        public bool UserInstallationFound { get; }
-        public bool MachineInstallationFound { get; }
+        public bool UserInstallationFound { get; set; }
+        public bool MachineInstallationFound { get; set; }
 
         /// <summary>
         /// Runs elevated.
@@ -39,7 +39,7 @@ namespace PribeTix
         /// <summary>
         /// Member of the Administrators group, even if this process runs without elevation.
         /// </summary>
-        public bool CanBeAdministrator { get; }
+        public bool CanBeAdministrator { get; set; }
 
         private CommonVars()
         {
