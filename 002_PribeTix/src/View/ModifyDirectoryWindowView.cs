@@ -317,30 +317,15 @@ namespace PribeTix.View
             // The checks below use the text box content read after the view-model path has been
             // normalized.
             var newPath = ModifyDirFullPathTextBox.Text;
-            // An empty path or one that does not exist on disk fails here, so a missing folder can
-            // never be saved.
-            if (string.IsNullOrEmpty(newPath) || !Directory.Exists(newPath))
+            // The rules live in the view model, which names the reason of the first one that
+            // fails.
+            var validationText = ((ModifyDirectoryWindowViewModel)_modifyDirectoryWindowViewModel).ValidateFullPath(
+                newPath, _initialFullPath, _selectedDirItem != null, _appDataService.DocumentRepository.ClientFolders);
+            if (validationText != null)
             {
                 valid = false;
                 ModifyDirFullPathTextBox.Style = (Style)FindResource("TextBoxDefaultInvalidState");
-                ModifyDirFullPathToolTip.ToolTip = Properties.Resources.ValidationChoosePath;
-                ModifyDirFullPathToolTip.Visibility = Visibility.Visible;
-            }
-            else if (newPath.EndsWith("-Archiv"))
-            {
-                // A path whose last part ends in "-Archiv" is rejected, even if the folder exists.
-                valid = false;
-                ModifyDirFullPathTextBox.Style = (Style)FindResource("TextBoxDefaultInvalidState");
-                ModifyDirFullPathToolTip.ToolTip = Properties.Resources.ValidationChoosePathNotArchivPart;
-                ModifyDirFullPathToolTip.Visibility = Visibility.Visible;
-            }
-            else if (IsPathAlreadyUsedAsUploadFolder(newPath))
-            {
-                // Rejects a path that already belongs to another client folder or document-type
-                // subfolder in the repository.
-                valid = false;
-                ModifyDirFullPathTextBox.Style = (Style)FindResource("TextBoxDefaultInvalidState");
-                ModifyDirFullPathToolTip.ToolTip = Properties.Resources.ValidationChoosePathAlreadyAssigned;
+                ModifyDirFullPathToolTip.ToolTip = validationText;
                 ModifyDirFullPathToolTip.Visibility = Visibility.Visible;
             }
             else
@@ -355,85 +340,12 @@ namespace PribeTix.View
         }
 
         /// <summary>
-        /// Checks whether the path is already used as an upload folder, ignoring case differences.
-        /// </summary>
-        private bool IsPathAlreadyUsedAsUploadFolder(string newFullPath)
-        {
-            try
-            {
-                Logger.Details.Debug(GetType().Name + "." + MethodBase.GetCurrentMethod()?.Name + " event=METHOD_ENTRY");
-
-                // If no starting path was recorded, no duplicate check is made and any path
-                // passes.
-                if (string.IsNullOrEmpty(_initialFullPath))
-                {
-                    Logger.Details.Debug(GetType().Name + "." + MethodBase.GetCurrentMethod()?.Name + $" event=METHOD_EXIT --> _initialFullPath ={_initialFullPath}");
-                    return false;
-                }
-
-                // Compare the initial full path with the new full path provided, ignoring case differences.
-                // If they are equal, the path has not been changed.
-                if (_initialFullPath.Equals(newFullPath, StringComparison.CurrentCultureIgnoreCase))
-                {
-                    Logger.Details.Debug(GetType().Name + "." + MethodBase.GetCurrentMethod()?.Name + $" event=METHOD_EXIT --> directories are equal, _initialFullPath ={_initialFullPath}");
-                    return false;
-                }
-
-                // Every comparison ignores case under the current culture, so "c:\kunden\a"
-                // matches a stored "C:\Kunden\A".
-                foreach (var folder in _appDataService.DocumentRepository.ClientFolders)
-                {
-                    // Client-folder paths are compared only when a client folder is being edited.
-                    // Subfolder paths below are compared in both cases.
-                    if (_selectedDirItem != null)
-                    {
-                        // we check if we have to change the path of a dirItem (not a dirSubItem)
-                        if (newFullPath.Equals(folder.FullPath, StringComparison.CurrentCultureIgnoreCase))
-                        {
-                            Logger.Details.Debug(GetType().Name + "." + MethodBase.GetCurrentMethod()?.Name + " event=METHOD_EXIT --> directory already exists");
-                            return true;
-                        }
-                    }
-
-                    foreach (var subFolder in folder.DocumentTypeSubfolders)
-                    {
-                        if (newFullPath.Equals(subFolder.FullPath, StringComparison.CurrentCultureIgnoreCase))
-                        {
-                            Logger.Details.Debug(GetType().Name + "." + MethodBase.GetCurrentMethod()?.Name + " event=METHOD_EXIT --> directory already exists");
-                            return true;
-                        }
-                    }
-                }
-
-                Logger.Details.Debug(GetType().Name + "." + MethodBase.GetCurrentMethod()?.Name + " event=METHOD_EXIT");
-                return false;
-            }
-            catch (Exception ex)
-            {
-                // Rethrown to the caller. ButtonSave_OnClick and the focus handler both catch and
-                // log it, so the window stays open.
-                Logger.Details.Debug(GetType().Name + "." + MethodBase.GetCurrentMethod()?.Name + " event=METHOD_ABORT behaviour=RETHROW");
-                Logger.Details.Error(ex, "Rethrown Exception");
-                throw;
-            }
-        }
-
-        /// <summary>
         /// Saves the changes made to the directory item in the modifyDirectoryWindow.
         /// The property FullPath is saved if it has been changed else nothing is saved.
         /// </summary>
         private void SaveDirItem()
         {
-            // Case-sensitive comparison, so a change only in letter case still counts as a new
-            // path and is stored.
-            if (_modifyDirectoryWindowViewModel.FullPath != _selectedDirItem.ClientFolder.FullPath)
-            {
-                // the new path is stored as absolute path outside the repository.
-                _selectedDirItem.ClientFolder.RelativePathInsideRepository = null;
-                // Clearing the relative path and setting the absolute one together leaves only one
-                // of the two representations holding a value.
-                _selectedDirItem.ClientFolder.AbsolutePathOutsideRepository = _modifyDirectoryWindowViewModel.FullPath;
-            }
+            ((ModifyDirectoryWindowViewModel)_modifyDirectoryWindowViewModel).SaveDirItem(_selectedDirItem);
         }
 
         /// <summary>
@@ -443,38 +355,7 @@ namespace PribeTix.View
         /// </summary>
         private void SaveDirSubItem()
         {
-            // Both changes are detected first, so either one alone makes the whole block run.
-            var changeContainsJob = _modifyDirectoryWindowViewModel.FolderContainsJob != _selectedSubItem.FolderContainsJob;
-            var changeFullPath = _modifyDirectoryWindowViewModel.FullPath != _selectedSubItem.DocumentTypeSubfolder.FullPath;
-            if (changeContainsJob || changeFullPath)
-            {
-                // Keeps the display item and its underlying subfolder agreeing on whether the
-                // folder contains a job.
-                _selectedSubItem.FolderContainsJob = _modifyDirectoryWindowViewModel.FolderContainsJob;
-                _selectedSubItem.DocumentTypeSubfolder.ContainsJob = _modifyDirectoryWindowViewModel.FolderContainsJob;
-                // Full path of the parent client folder. It decides whether the new path can be
-                // stored relative to it.
-                var fsClientFolder = _selectedSubItem.DocumentTypeSubfolder.Parent.FullPath;
-                // Example with the parent at "C:\K\A": "C:\K\A\Rechnungen" starts with "C:\K\A\",
-                // so Substring(6) gives "\Rechnungen", which becomes the relative path
-                // "Rechnungen". "C:\K\A" itself, "C:\K\A\" or "D:\X" fall through to an absolute
-                // path.
-                if (fsClientFolder != null && _modifyDirectoryWindowViewModel.FullPath.StartsWith(fsClientFolder + "\\")
-                                           && _modifyDirectoryWindowViewModel.FullPath != fsClientFolder + "\\")
-                {
-                    // the new state is: the user wants to select a 'sub' folder inside the fsClientFolder
-                    _selectedSubItem.DocumentTypeSubfolder.RelativePathInsideClientFolder = _modifyDirectoryWindowViewModel.FullPath.Substring(fsClientFolder.Length).TrimStart('\\');
-                    // Only one of the two path forms is kept, so the relative path is the one
-                    // used.
-                    _selectedSubItem.DocumentTypeSubfolder.AbsolutePathOutsideClientFolder = null;
-                }
-                else
-                {
-                    // the new state is: the new path is absolute and outside the directory of the client folder.
-                    _selectedSubItem.DocumentTypeSubfolder.RelativePathInsideClientFolder = null;
-                    _selectedSubItem.DocumentTypeSubfolder.AbsolutePathOutsideClientFolder = _modifyDirectoryWindowViewModel.FullPath;
-                }
-            }
+            ((ModifyDirectoryWindowViewModel)_modifyDirectoryWindowViewModel).SaveDirSubItem(_selectedSubItem);
         }
 
         /// <summary>
