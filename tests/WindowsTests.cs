@@ -1,0 +1,99 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using PribeTix.Logging;
+using PribeTix.Model;
+using PribeTix.ViewModel;
+using Xunit;
+
+namespace PribeTix.Tests
+{
+    /// <summary>
+    /// ApplicationData (the log folder, the settings) lies in a temp folder for the whole test run.
+    /// </summary>
+    internal static class TempApplicationData
+    {
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Set() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("appdata-").FullName);
+    }
+
+    /// <summary>
+    /// The jobs of the smaller windows, through their view models with the real models beneath.
+    /// </summary>
+    public class WindowsTests : IDisposable
+    {
+        private readonly string _dir = Directory.CreateTempSubdirectory("windows").FullName;
+
+        public void Dispose() => Directory.Delete(_dir, true);
+
+        [Fact]
+        public void A_repointed_path_that_is_empty_an_archive_or_already_assigned_is_refused_a_good_one_is_saved()
+        {
+            var repository = new DocumentRepository(null, _dir, _dir, null, null);
+            ClientFolder Folder(string name)
+            {
+                var folder = new ClientFolder { Parent = repository, AbsolutePathOutsideRepository = Directory.CreateDirectory(Path.Combine(_dir, name)).FullName, DocumentTypeSubfolders = new List<DocumentTypeSubfolder>() };
+                repository.ClientFolders.Add(folder);
+                return folder;
+            }
+            var moved = Folder("old");
+            var other = Folder("other");
+            var archive = Directory.CreateDirectory(Path.Combine(_dir, "1-2-Archiv")).FullName;
+            var good = Directory.CreateDirectory(Path.Combine(_dir, "new")).FullName;
+            var viewModel = new ModifyDirectoryWindowViewModel();
+
+            string Validate(string path) => viewModel.ValidateFullPath(path, moved.FullPath, true, repository.ClientFolders);
+
+            Assert.Equal(Properties.Resources.ValidationChoosePath, Validate(""));
+            Assert.Equal(Properties.Resources.ValidationChoosePath, Validate(Path.Combine(_dir, "missing")));
+            Assert.Equal(Properties.Resources.ValidationChoosePathNotArchivPart, Validate(archive));
+            Assert.Equal(Properties.Resources.ValidationChoosePathAlreadyAssigned, Validate(other.FullPath));
+            Assert.Null(Validate(good));
+
+            viewModel.FullPath = good;
+            viewModel.SaveDirItem(new DirectoryItem(moved));
+            Assert.Equal(good, moved.FullPath);
+        }
+
+        [Fact]
+        public void Final_log_lines_are_read_back_by_day_for_the_right_client_and_folder()
+        {
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            Directory.CreateDirectory(Logger.LogDirectory);
+            var finalFile = Path.Combine(Logger.LogDirectory, $"final{Guid.NewGuid():N}.log");
+            File.WriteAllLines(finalFile, new[]
+            {
+                "05.03.24 10:11:12.123 INF mandant=77701-88801 category=invoices_received documentName=Rechnungseingang file=a.pdf state=FileDeletedOrMoved",
+                "06.03.24 09:00:00.000 INF mandant=77701-88801 category=other_documents documentName=Kasse file=b.pdf state=UploadFailed details=kaputt",
+                "06.03.24 09:30:00.000 INF mandant=77701-88802 category=invoices_received documentName=Rechnungseingang file=c.pdf state=FileDeletedOrMoved",
+            });
+            try
+            {
+                GroupedLoggingWindowViewModel Load(bool isSubItem, string documentType)
+                {
+                    var viewModel = new GroupedLoggingWindowViewModel(new GroupedLoggingWindowModel())
+                    {
+                        ConsultantNr = 77701, ClientNr = 88801, DocumentType = documentType, IsDirectorySubItem = isSubItem
+                    };
+                    viewModel.LoadFromDocumentStateHistory(new List<Tuple<List<DocumentStateTransition>, string>>());
+                    return viewModel;
+                }
+
+                var client = Load(false, "");
+                Assert.Equal(new[] { "06.03.2024", "05.03.2024" }, client.GroupableLoggingLines.Select(l => l.Day));
+                Assert.Contains("b.pdf (Kasse)", client.GroupableLoggingLines[0].Line);
+                Assert.Equal(Resources.Resources.GroupedLoggingValueError, client.GroupableLoggingLines[0].State);
+
+                var folder = Load(true, "Rechnungseingang");
+                Assert.Equal("05.03.2024", Assert.Single(folder.GroupableLoggingLines).Day);
+                Assert.Contains("a.pdf", folder.GroupableLoggingLines[0].Line);
+            }
+            finally
+            {
+                File.Delete(finalFile);
+            }
+        }
+    }
+}
