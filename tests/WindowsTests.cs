@@ -82,13 +82,13 @@ namespace PribeTix.Tests
                 }
 
                 var client = Load(false, "");
-                Assert.Equal(new[] { "06.03.2024", "05.03.2024" }, client.GroupableLoggingLines.Select(l => l.Day));
-                Assert.Contains("b.pdf (Kasse)", client.GroupableLoggingLines[0].Line);
-                Assert.Equal(Resources.Resources.GroupedLoggingValueError, client.GroupableLoggingLines[0].State);
+                Assert.Equal(new[] { "06.03.2024", "05.03.2024" }, client.LoggingLines.Select(l => l.Day));
+                Assert.Contains("b.pdf (Kasse)", client.LoggingLines[0].Line);
+                Assert.Equal(Resources.Resources.GroupedLoggingValueError, client.LoggingLines[0].State);
 
                 var folder = Load(true, "Rechnungseingang");
-                Assert.Equal("05.03.2024", Assert.Single(folder.GroupableLoggingLines).Day);
-                Assert.Contains("a.pdf", folder.GroupableLoggingLines[0].Line);
+                Assert.Equal("05.03.2024", Assert.Single(folder.LoggingLines).Day);
+                Assert.Contains("a.pdf", folder.LoggingLines[0].Line);
             }
             finally
             {

@@ -191,6 +191,12 @@ namespace PribeTix.ViewModel
         {
             IsStaticJobDetection = isStaticJobDetection;
             Model = new Model.CreateDirectoryModel("ThirdStepModel by c'tor", isStaticJobDetection);
+            // A client's check box toggles all its document types; every check box recounts.
+            CheckBoxCommand = new CommunityToolkit.Mvvm.Input.RelayCommand<object>(parameter =>
+            {
+                if (parameter is CompanyItem companyItem) companyItem.IsSelectedInternal = companyItem.IsSelected != true;
+                Model.RefreshSinceCompanyItemSelectionChanged();
+            });
         }
     }
 }

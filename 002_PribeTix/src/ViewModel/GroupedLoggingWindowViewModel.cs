@@ -41,7 +41,7 @@ namespace PribeTix.ViewModel
         /// <summary>
         /// The protocol lines of both grids; the grouped grid groups them by Day.
         /// </summary>
-        public ObservableCollection<GroupableLoggingLine> GroupableLoggingLines { get; } = new ObservableCollection<GroupableLoggingLine>();
+        public ObservableCollection<GroupableLoggingLine> LoggingLines { get; } = new ObservableCollection<GroupableLoggingLine>();
 
         /// <summary>
         /// Reads the client fields set before, so the owner sets them first (ShowLogWindow does).
@@ -51,21 +51,21 @@ namespace PribeTix.ViewModel
             try
             {
                 Logger.Details.Debug(GetType().Name + "." + MethodBase.GetCurrentMethod()?.Name + " event=METHOD_ENTRY");
-                GroupableLoggingLines.Clear();
+                LoggingLines.Clear();
                 // The newest entry held in memory; DateTime.MinValue when nothing is held.
                 var latestInMemoryDate = documentStateHistory
                     .SelectMany(h => h.Item1)
                     .Select(t => t.DateTimeStamp)
                     .DefaultIfEmpty(DateTime.MinValue)
                     .Max();
-                _groupedLoggingWindowModel.AddDocumentStateHistory(GroupableLoggingLines, documentStateHistory, latestInMemoryDate);
+                _groupedLoggingWindowModel.AddDocumentStateHistory(LoggingLines, documentStateHistory, latestInMemoryDate);
                 // The Final log rolls daily (final20240131.log ...), all files are read.
                 var finalLogFiles = Directory.Exists(Logger.LogDirectory)
                     ? Directory.GetFiles(Logger.LogDirectory, "final*.log")
                     : Array.Empty<string>();
-                _groupedLoggingWindowModel.AddFinalLoggingFiles(GroupableLoggingLines, latestInMemoryDate, ConsultantNr, ClientNr,
+                _groupedLoggingWindowModel.AddFinalLoggingFiles(LoggingLines, latestInMemoryDate, ConsultantNr, ClientNr,
                     DocumentType, finalLogFiles, IsDirectorySubItem);
-                Logger.Details.Debug(GetType().Name + "." + MethodBase.GetCurrentMethod()?.Name + $" event=METHOD_EXIT count={GroupableLoggingLines.Count}");
+                Logger.Details.Debug(GetType().Name + "." + MethodBase.GetCurrentMethod()?.Name + $" event=METHOD_EXIT count={LoggingLines.Count}");
             }
             catch (Exception exception)
             {

@@ -67,27 +67,29 @@ namespace PribeTix.ViewModel
         /// </summary>
         public bool SetDefaultBrowserRadioButtonIsChecked { get => _setDefaultBrowserRadioButtonIsChecked; set => Set(ref _setDefaultBrowserRadioButtonIsChecked, value); }
         public bool CustomBrowserRadioButtonIsChecked { get => _customBrowserRadioButtonIsChecked; set => Set(ref _customBrowserRadioButtonIsChecked, value); }
-        public string CustomDefaultBrowserName { get => _customDefaultBrowserName; set => Set(ref _customDefaultBrowserName, value); }
+        /// <summary>
+        /// The combo box chooses a browser by its name; the executable of that browser goes with
+        /// it.
+        /// </summary>
+        public string CustomDefaultBrowserName
+        {
+            get => _customDefaultBrowserName;
+            set
+            {
+                Set(ref _customDefaultBrowserName, value);
+                var browser = DefaultBrowsers.FirstOrDefault(b => b.Name == value);
+                if (browser != null)
+                {
+                    CustomDefaultBrowserPath = browser.Exe;
+                }
+            }
+        }
         public string CustomDefaultBrowserPath { get => _customDefaultBrowserPath; set => Set(ref _customDefaultBrowserPath, value); }
 
         /// <summary>
         /// The browsers offered in the combo box, filled by LoadDefaultBrowser.
         /// </summary>
         public ObservableCollection<DefaultBrowser> DefaultBrowsers { get; } = new ObservableCollection<DefaultBrowser>();
-
-        /// <summary>
-        /// The combo box's selection; choosing a browser stores its name and executable.
-        /// </summary>
-        public DefaultBrowser SelectedDefaultBrowser
-        {
-            get => DefaultBrowsers.FirstOrDefault(b => string.Equals(b.Exe, CustomDefaultBrowserPath, StringComparison.CurrentCultureIgnoreCase));
-            set
-            {
-                CustomDefaultBrowserName = value?.Name;
-                CustomDefaultBrowserPath = value?.Exe;
-                OnPropertyChanged(nameof(SelectedDefaultBrowser));
-            }
-        }
 
         public void LoadFromSettings()
         {
@@ -114,7 +116,6 @@ namespace PribeTix.ViewModel
                 CustomBrowserRadioButtonIsChecked = settings.CustomBrowserRadioButtonIsChecked;
                 CustomDefaultBrowserName = settings.CustomDefaultBrowserName;
                 CustomDefaultBrowserPath = settings.CustomDefaultBrowserPath;
-                OnPropertyChanged(nameof(SelectedDefaultBrowser));
                 // The autostart state is not part of the stored settings: it is the shortcut in
                 // the Startup folder.
                 AutostartEnabled = AutoStartUtil.IsBTTNInAutoStart();
@@ -213,7 +214,6 @@ namespace PribeTix.ViewModel
                         DefaultBrowsers.Add(new DefaultBrowser { Name = browserKey.GetValue(null) as string ?? keyName, Exe = exe });
                     }
                 }
-                OnPropertyChanged(nameof(SelectedDefaultBrowser));
                 Logger.Details.Debug(GetType().Name + "." + MethodBase.GetCurrentMethod()?.Name + $" event=METHOD_EXIT count={DefaultBrowsers.Count}");
             }
             catch (Exception exception)
