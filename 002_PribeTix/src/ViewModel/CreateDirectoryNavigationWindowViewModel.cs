@@ -26,7 +26,7 @@ namespace PribeTix.ViewModel
         {
             _dcoUploadService = dcoUploadService;
             _appDataService = appDataService;
-            CurrentStep = new CreateDirectoryThirdStepViewModel(appDataService.DocumentRepository.ViewModel?.IsStaticJobDetection ?? false);
+            CurrentViewModel = new CreateDirectoryThirdStepViewModel(appDataService.DocumentRepository.ViewModel?.IsStaticJobDetection ?? false);
             CreateDirectoriesCommand = new RelayCommand<object>(window =>
             {
                 CreateDirectories();
@@ -38,7 +38,7 @@ namespace PribeTix.ViewModel
         /// <summary>
         /// The step shown in the frame; its Is...ButtonVisible answers drive the frame's buttons.
         /// </summary>
-        public ICreateDirectoryViewModel CurrentStep { get; }
+        public ICreateDirectoryViewModel CurrentViewModel { get; }
 
         /// <summary>
         /// Creates the chosen folders; with the window as parameter it closes it afterwards.
@@ -93,7 +93,7 @@ namespace PribeTix.ViewModel
                     });
                 }
 
-                var model = CurrentStep.Model;
+                var model = CurrentViewModel.Model;
                 model.InitialCompanyItemsThirdStep = companyItems;
                 model.CompanyItems = companyItems;
                 model.RefreshSinceCompanyItemSelectionChanged();
@@ -120,7 +120,7 @@ namespace PribeTix.ViewModel
                 var repository = _appDataService.DocumentRepository;
                 var failedPathArr = new List<string>();
                 var adjusted = false;
-                foreach (var companyItem in CurrentStep.Model.InitialCompanyItemsThirdStep ?? new ObservableCollection<CompanyItem>())
+                foreach (var companyItem in CurrentViewModel.Model.InitialCompanyItemsThirdStep ?? new ObservableCollection<CompanyItem>())
                 {
                     var selectedSubItems = companyItem.CompanySubItems
                         .Where(s => s.IsSelected && s.WasNotAlreadyCreated).ToList();
