@@ -18,6 +18,7 @@ namespace PribeTix.Tests
     /// TransferPoint, the upload consumers, DcoUploadServiceInsistent over DcoUploadServiceMock, the
     /// delete consumers. ApplicationData (settings, repository) points into a temp folder.
     /// </summary>
+    [Collection("ApplicationData")]
     public class PipelineTests
     {
         static PipelineTests()

@@ -3,8 +3,11 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using Microsoft.Extensions.Options;
 using PribeTix.Logging;
 using PribeTix.Model;
+using PribeTix.Model.DCO;
 using PribeTix.ViewModel;
 using Xunit;
 
@@ -21,12 +24,70 @@ namespace PribeTix.Tests
 
     /// <summary>
     /// The jobs of the smaller windows, through their view models with the real models beneath.
+    /// The settings and the repository file under ApplicationData are shared with PipelineTests,
+    /// hence the common collection.
     /// </summary>
+    [Collection("ApplicationData")]
     public class WindowsTests : IDisposable
     {
         private readonly string _dir = Directory.CreateTempSubdirectory("windows").FullName;
 
         public void Dispose() => Directory.Delete(_dir, true);
+
+        [Fact]
+        public void Creating_the_folders_of_two_chosen_clients_adds_them_to_the_repository_and_to_disk()
+        {
+            var settings = new SettingsService();
+            settings.GetSettings().BaseDirectory = _dir;
+            var appData = new AppDataService(new DcoUploadServiceMock(null), settings, null);
+            appData.Initialize();
+            var wizard = new CreateDirectoryNavigationWindowViewModel(new DcoUploadServiceMock(null), appData);
+            var chosen = wizard.CurrentViewModel.Model.CompanyItems.Where(c => c.ClientName is "Musterholz GmbH" or "Test SD").ToList();
+            chosen.ForEach(c => c.IsSelectedInternal = true);
+
+            wizard.CreateDirectories();
+
+            foreach (var company in chosen)
+            {
+                var folder = appData.DocumentRepository.ClientFolders.Single(f => f.Client == company.AssociatedClient);
+                Assert.Equal(company.CompanySubItems.Select(s => s.AssociatedDocumentType.Name), folder.DocumentTypeSubfolders.Select(s => s.DocumentType.Name));
+                Assert.All(folder.DocumentTypeSubfolders, s => Assert.True(Directory.Exists(s.FullPath)));
+                Assert.StartsWith(Path.Combine(_dir, $"{company.ConsultantNr}-{company.ClientNr} {company.ClientName}"), folder.DocumentTypeSubfolders[0].FullPath);
+            }
+            Assert.False(wizard.DisplayAdjustedFoldernameMessageWindow);
+        }
+
+        [Fact]
+        public void Settings_saved_through_the_settings_view_model_reach_the_delete_consumers()
+        {
+            var settings = new SettingsService();
+            settings.SetSettings(new EditableSettings { BaseDirectory = _dir, FinalDeleteAfterDays = 14 });
+            var options = Options.Create(new AppSettings
+            {
+                ParallelUploadLimit = 1, ParallelMaxUploadLimit = 1, ParallelUploadLimitOfFilesInZipOrJob = 1, DeleteRetryLimit = 1,
+                DeleteRetryTimeSpanSecs = 1, JobDetection = "Fast", ExcludedFileNamesStartWithOneOf = "~", DecompressCodePage = 858
+            });
+            var directoryService = new DirectoryService(new DcoUploadServiceMock(options), new DriveMappingCacheService(options), options, settings,
+                new StaticUploadFlowControllerService(options), null, null);
+            directoryService.InitializeAndStartUp(null);
+            var viewModel = new SettingsWindowViewModel(new SettingsServiceInternal(settings, directoryService));
+            viewModel.LoadFromSettings();
+            string archive = Path.Combine(_dir, "archive");
+
+            viewModel.MoveAfterUpload = true;
+            viewModel.MoveAfterUploadDirectory = archive;
+            viewModel.FinalDelete = true;
+            viewModel.FinalDeleteAfterDays = "30";
+            viewModel.SaveToSettings();
+
+            var saved = new SettingsService().GetSettings();
+            Assert.Equal((true, archive, true, 30), (saved.MoveFinal, saved.FinalMoveDirectory, saved.FinalDelete, saved.FinalDeleteAfterDays));
+            foreach (var consumer in new[] { "_firstDeleteConsumer", "_retryDeleteConsumer" })
+            {
+                object deleteConsumer = typeof(DirectoryService).GetField(consumer, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(directoryService);
+                Assert.Equal(archive, typeof(DeleteConsumerBase).GetField("_finalMoveDirectory", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(deleteConsumer));
+            }
+        }
 
         [Fact]
         public void A_repointed_path_that_is_empty_an_archive_or_already_assigned_is_refused_a_good_one_is_saved()
