@@ -18,7 +18,6 @@ namespace PribeTix.Tests
     /// TransferPoint, the upload consumers, DcoUploadServiceInsistent over DcoUploadServiceMock, the
     /// delete consumers. ApplicationData (settings, repository) points into a temp folder.
     /// </summary>
-    [Collection("ApplicationData")]
     public class PipelineTests
     {
         [Fact]

@@ -14,20 +14,8 @@ using Xunit;
 namespace PribeTix.Tests
 {
     /// <summary>
-    /// ApplicationData (the log folder, the settings) lies in a temp folder for the whole test run.
-    /// </summary>
-    internal static class TempApplicationData
-    {
-        [System.Runtime.CompilerServices.ModuleInitializer]
-        internal static void Set() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("appdata-").FullName);
-    }
-
-    /// <summary>
     /// The jobs of the smaller windows, through their view models with the real models beneath.
-    /// The settings and the repository file under ApplicationData are shared with PipelineTests,
-    /// hence the common collection.
     /// </summary>
-    [Collection("ApplicationData")]
     public class WindowsTests : IDisposable
     {
         private readonly string _dir = Directory.CreateTempSubdirectory("windows").FullName;
@@ -121,6 +109,7 @@ namespace PribeTix.Tests
         [Fact]
         public void Final_log_lines_are_read_back_by_day_for_the_right_client_and_folder()
         {
+            var culture = CultureInfo.CurrentCulture;
             CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             Directory.CreateDirectory(Logger.LogDirectory);
             var finalFile = Path.Combine(Logger.LogDirectory, $"final{Guid.NewGuid():N}.log");
@@ -154,6 +143,7 @@ namespace PribeTix.Tests
             finally
             {
                 File.Delete(finalFile);
+                CultureInfo.CurrentCulture = culture;
             }
         }
     }
