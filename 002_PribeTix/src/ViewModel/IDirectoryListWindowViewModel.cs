@@ -22,7 +22,7 @@ namespace PribeTix.ViewModel
         /// The token is nullable, so callers may pass null when the send does not need to be
         /// cancellable, and implementations must accept that case.
         /// </summary>
-        void TrySendAllDocuments(CancellationToken? cancellationToken);
+        void TrySendAllDocuments(CancellationToken? cancellationToken = null);
         /// <summary>
         /// Takes an array, so a caller can send only a chosen subset of the directory items instead
         /// of all of them.
