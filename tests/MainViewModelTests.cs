@@ -1,0 +1,154 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Microsoft.Extensions.Options;
+using PribeTix.Model;
+using PribeTix.Model.DCO;
+using PribeTix.Model.UpdateService;
+using PribeTix.ViewModel;
+using Xunit;
+
+namespace PribeTix.Tests
+{
+    /// <summary>
+    /// The main window's view model with the real services, joined as the window joins them;
+    /// ApplicationData and the client folders lie in a temp folder.
+    /// </summary>
+    public class MainViewModelTests
+    {
+        private readonly string _root = Directory.CreateTempSubdirectory("mainvm").FullName;
+        private readonly SoftwareUpdateServiceMock _softwareUpdateService = new SoftwareUpdateServiceMock();
+        private AppDataService _appDataService;
+        private DirectoryListWindowViewModel _viewModel;
+
+        public MainViewModelTests()
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_root, "config"));
+        }
+
+        /// <summary>
+        /// The window's constructor order: the pipeline starts with the view model, then the
+        /// repository is read.
+        /// </summary>
+        private DirectoryListWindowViewModel Start()
+        {
+            var appSettings = Options.Create(new AppSettings
+            {
+                DecompressCodePage = 858, ParallelUploadLimit = 2, ParallelMaxUploadLimit = 2, ParallelUploadLimitOfFilesInZipOrJob = 2,
+                DeleteRetryTimeSpanSecs = 1, DeleteRetryLimit = 2, JobDetection = "Static", ExcludedFileNamesStartWithOneOf = "",
+                RepoLoadRetryDelayLimit = 1, RepoLoadRetryDelaySecs = 1,
+            });
+            var settingsService = new SettingsService();
+            settingsService.GetSettings().BaseDirectory = Path.Combine(_root, "base");
+            var driveMappingCacheService = new DriveMappingCacheService(appSettings);
+            var flowController = new StaticUploadFlowControllerService(appSettings);
+            var dcoUploadService = new DcoUploadServiceInsistent(new DcoUploadServiceMock(appSettings), appSettings.Value, flowController, new DocumentTypeCacheService(appSettings));
+            _appDataService = new AppDataService(dcoUploadService, settingsService, driveMappingCacheService);
+            var directoryService = new DirectoryService(dcoUploadService, driveMappingCacheService, appSettings, settingsService, flowController, _softwareUpdateService, _appDataService);
+            _viewModel = new DirectoryListWindowViewModel(directoryService, _appDataService, dcoUploadService, settingsService, driveMappingCacheService, _softwareUpdateService, appSettings);
+            directoryService.InitializeAndStartUp(_viewModel);
+            _appDataService.Initialize();
+            _viewModel.StartTaskLoadingExistingDocumentRepository();
+            return _viewModel;
+        }
+
+        /// <summary>
+        /// Saves a repository with the given client folders (index into the mock's clients), each
+        /// with one subfolder of its first document type.
+        /// </summary>
+        private void SaveRepository(params int[] clients)
+        {
+            Start();
+            Wait(() => _appDataService.DocumentRepository.ViewModel != null);
+            foreach (int i in clients)
+            {
+                Client client = DcoMockData.Clients[i];
+                string clientPath = Directory.CreateDirectory(Path.Combine(_root, "base", client.Id)).FullName;
+                ClientFolder clientFolder = _appDataService.DocumentRepository.FindOrAddClientFolder(DcoMockData.Clients, client.ConsultantNumber.ToString(), client.ClientNumber.ToString(), clientPath);
+                DocumentType documentType = DcoMockData.DocumentTypes[i][0];
+                string subfolderPath = Directory.CreateDirectory(Path.Combine(clientPath, "sub")).FullName;
+                clientFolder.FindOrAddDocumentTypeSubfolder(DcoMockData.DocumentTypes[i], documentType.Name, subfolderPath, false, false, new List<string>());
+            }
+            _appDataService.WriteDocumentRepositoryCarefully(_viewModel);
+        }
+
+        private static void Wait(Func<bool> condition) => Assert.True(SpinWait.SpinUntil(condition, 10000), "timed out");
+
+        private string SubfolderPath(int i) => Path.Combine(_root, "base", DcoMockData.Clients[i].Id, "sub");
+
+        [Fact]
+        public void Loading_a_saved_repository_fills_the_directory_items_and_alerts_a_folder_missing_on_disk()
+        {
+            SaveRepository(0, 1);
+            Directory.Delete(Path.Combine(_root, "base", DcoMockData.Clients[1].Id), true);
+
+            var viewModel = Start();
+
+            Wait(() => viewModel.DirectoryItems.Count == 2 && viewModel.DirectoryMissingPopupIsOpen);
+            Assert.Equal(DcoMockData.Clients[1].Name, Assert.Single(viewModel.DirItemsToChange).ClientName);
+            Assert.Single(viewModel.DirectoryItems[0].Details);
+        }
+
+        [Fact]
+        public void With_observation_on_a_new_file_in_a_client_folder_is_uploaded()
+        {
+            SaveRepository(0);
+            var viewModel = Start();
+            Wait(() => viewModel.DirectoryItems.Count == 1);
+
+            viewModel.StartObservation();
+            string file = Path.Combine(SubfolderPath(0), "beleg.pdf");
+            File.WriteAllText(file, "beleg");
+
+            Wait(() => viewModel.DirectoryItems[0].UploadCountWithSuccess == 1 && !File.Exists(file));
+            viewModel.StopObservation();
+        }
+
+        [Fact]
+        public void Sending_one_subfolder_uploads_only_its_files()
+        {
+            SaveRepository(0, 1);
+            var viewModel = Start();
+            Wait(() => viewModel.DirectoryItems.Count == 2);
+            File.WriteAllText(Path.Combine(SubfolderPath(0), "a.pdf"), "a");
+            File.WriteAllText(Path.Combine(SubfolderPath(1), "b.pdf"), "b");
+
+            DirectorySubItem subItem = viewModel.DirectoryItems[0].Details[0];
+            viewModel.TrySendOneDocumentTypeSubfolder(subItem.DocumentTypeSubfolder, new PackagedUploadControlBlock());
+
+            Wait(() => subItem.UploadCountWithSuccess == 1);
+            Assert.Equal(0u, viewModel.DirectoryItems[1].Details[0].UploadCountWithSuccess);
+            Assert.True(File.Exists(Path.Combine(SubfolderPath(1), "b.pdf")));
+        }
+
+        [Theory]
+        [InlineData("01.01.2020 00:00:00", true)]
+        [InlineData("01.01.2099 00:00:00", false)]
+        public void A_passed_must_update_date_locks_the_program_and_a_later_one_only_opens_the_notice(string mustUpdateDate, bool exceeded)
+        {
+            _softwareUpdateService.LatestVersionInfo.MustUpdateDate = mustUpdateDate;
+            var viewModel = Start();
+            viewModel.NormalizedInstalledVersion = "01-00-00-00";
+
+            viewModel.StartInitialExpiryDateEvaluation();
+
+            Wait(() => viewModel.ContainerIsShaded);
+            Assert.Equal(exceeded, viewModel.ExpiryDateExceeded);
+            Assert.Equal(exceeded, viewModel.ExpiryDateExceededUpdatePotentiallyAvailablePopupIsOpen);
+            Assert.Equal(!exceeded, viewModel.ExpiryDateExistsUpdatePotentiallyAvailablePopupIsOpen);
+        }
+
+        [Fact]
+        public void Login_and_logout_change_UserIsLoggedIn()
+        {
+            var viewModel = Start();
+
+            viewModel.StartTaskUserLogin();
+            Wait(() => viewModel.UserIsLoggedIn);
+            _appDataService.StartDcoUserLogoutTask("user-logged-out");
+            Wait(() => !viewModel.UserIsLoggedIn);
+        }
+    }
+}
