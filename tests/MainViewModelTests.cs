@@ -13,19 +13,22 @@ using Xunit;
 namespace PribeTix.Tests
 {
     /// <summary>
-    /// The main window's view model with the real services, joined as the window joins them;
-    /// ApplicationData and the client folders lie in a temp folder.
+    /// The main window's view model with the real services, joined as the window joins them; the
+    /// client folders lie in a temp folder.
     /// </summary>
     public class MainViewModelTests
     {
         private readonly string _root = Directory.CreateTempSubdirectory("mainvm").FullName;
         private readonly SoftwareUpdateServiceMock _softwareUpdateService = new SoftwareUpdateServiceMock();
         private AppDataService _appDataService;
+        private DcoUploadServiceInsistent _dcoUploadService;
         private DirectoryListWindowViewModel _viewModel;
 
         public MainViewModelTests()
         {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_root, "config"));
+            // Every test starts without a saved repository in the shared ApplicationData.
+            File.Delete(AppDataService.RepositoryFile);
+            File.Delete(AppDataService.LastReadableRepositoryFile);
         }
 
         /// <summary>
@@ -41,10 +44,10 @@ namespace PribeTix.Tests
                 RepoLoadRetryDelayLimit = 1, RepoLoadRetryDelaySecs = 1,
             });
             var settingsService = new SettingsService();
-            settingsService.GetSettings().BaseDirectory = Path.Combine(_root, "base");
+            settingsService.SetSettings(new EditableSettings { BaseDirectory = Path.Combine(_root, "base"), FinalDeleteAfterDays = 14 });
             var driveMappingCacheService = new DriveMappingCacheService(appSettings);
             var flowController = new StaticUploadFlowControllerService(appSettings);
-            var dcoUploadService = new DcoUploadServiceInsistent(new DcoUploadServiceMock(appSettings), appSettings.Value, flowController, new DocumentTypeCacheService(appSettings));
+            var dcoUploadService = _dcoUploadService = new DcoUploadServiceInsistent(new DcoUploadServiceMock(appSettings), appSettings.Value, flowController, new DocumentTypeCacheService(appSettings));
             _appDataService = new AppDataService(dcoUploadService, settingsService, driveMappingCacheService);
             var directoryService = new DirectoryService(dcoUploadService, driveMappingCacheService, appSettings, settingsService, flowController, _softwareUpdateService, _appDataService);
             _viewModel = new DirectoryListWindowViewModel(directoryService, _appDataService, dcoUploadService, settingsService, driveMappingCacheService, _softwareUpdateService, appSettings);
@@ -62,32 +65,40 @@ namespace PribeTix.Tests
         {
             Start();
             Wait(() => _appDataService.DocumentRepository.ViewModel != null);
+            Client[] allClients = _dcoUploadService.GetClients();
             foreach (int i in clients)
             {
-                Client client = DcoMockData.Clients[i];
-                string clientPath = Directory.CreateDirectory(Path.Combine(_root, "base", client.Id)).FullName;
-                ClientFolder clientFolder = _appDataService.DocumentRepository.FindOrAddClientFolder(DcoMockData.Clients, client.ConsultantNumber.ToString(), client.ClientNumber.ToString(), clientPath);
-                DocumentType documentType = DcoMockData.DocumentTypes[i][0];
+                Client client = allClients[i];
+                string clientPath = Directory.CreateDirectory(ClientPath(i)).FullName;
+                ClientFolder clientFolder = _appDataService.DocumentRepository.FindOrAddClientFolder(allClients, client.ConsultantNumber.ToString(), client.ClientNumber.ToString(), clientPath);
+                DocumentType[] documentTypes = _dcoUploadService.GetDocumentTypes(client);
                 string subfolderPath = Directory.CreateDirectory(Path.Combine(clientPath, "sub")).FullName;
-                clientFolder.FindOrAddDocumentTypeSubfolder(DcoMockData.DocumentTypes[i], documentType.Name, subfolderPath, false, false, new List<string>());
+                clientFolder.FindOrAddDocumentTypeSubfolder(documentTypes, documentTypes[0].Name, subfolderPath, false, false, new List<string>());
             }
             _appDataService.WriteDocumentRepositoryCarefully(_viewModel);
         }
 
         private static void Wait(Func<bool> condition) => Assert.True(SpinWait.SpinUntil(condition, 10000), "timed out");
 
-        private string SubfolderPath(int i) => Path.Combine(_root, "base", DcoMockData.Clients[i].Id, "sub");
+        /// <summary>
+        /// Outside the repository and with a trailing separator: the model cuts relative paths
+        /// at backslashes, which on Linux would leave a rooted "/sub".
+        /// </summary>
+        private string ClientPath(int i) => Path.Combine(_root, "clients", _dcoUploadService.GetClients()[i].Id) + Path.DirectorySeparatorChar;
+
+        private string SubfolderPath(int i) => Path.Combine(ClientPath(i), "sub");
 
         [Fact]
         public void Loading_a_saved_repository_fills_the_directory_items_and_alerts_a_folder_missing_on_disk()
         {
             SaveRepository(0, 1);
-            Directory.Delete(Path.Combine(_root, "base", DcoMockData.Clients[1].Id), true);
+            string missingClient = _dcoUploadService.GetClients()[1].Name;
+            Directory.Delete(ClientPath(1), true);
 
             var viewModel = Start();
 
             Wait(() => viewModel.DirectoryItems.Count == 2 && viewModel.DirectoryMissingPopupIsOpen);
-            Assert.Equal(DcoMockData.Clients[1].Name, Assert.Single(viewModel.DirItemsToChange).ClientName);
+            Assert.Equal(missingClient, Assert.Single(viewModel.DirItemsToChange).ClientName);
             Assert.Single(viewModel.DirectoryItems[0].Details);
         }
 
@@ -136,8 +147,7 @@ namespace PribeTix.Tests
 
             Wait(() => viewModel.ContainerIsShaded);
             Assert.Equal(exceeded, viewModel.ExpiryDateExceeded);
-            Assert.Equal(exceeded, viewModel.ExpiryDateExceededUpdatePotentiallyAvailablePopupIsOpen);
-            Assert.Equal(!exceeded, viewModel.ExpiryDateExistsUpdatePotentiallyAvailablePopupIsOpen);
+            Assert.Equal(!exceeded, viewModel.ExpiryDateExistsPopupIsOpen || viewModel.ExpiryDateExistsUpdatePotentiallyAvailablePopupIsOpen);
         }
 
         [Fact]

@@ -94,6 +94,11 @@ namespace PribeTix.ViewModel
                     Logger.Details.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=METHOD_EXIT repository=null");
                     return;
                 }
+                if (_appDataService.LastReadableJsonUsed)
+                {
+                    LastReadableJsonUsedPopupIsOpen = true;
+                    ContainerIsShaded = true;
+                }
                 // Links the repository to this view model, so its counters reach the window.
                 documentRepository.PostDeserialisationSetup(_settingsService, documentRepository.FullPathOfRepository,
                     documentRepository.TempPathOfRepository, this, _driveMappingCacheService);
