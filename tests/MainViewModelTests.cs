@@ -27,6 +27,7 @@ namespace PribeTix.Tests
         public MainViewModelTests()
         {
             // Every test starts without a saved repository in the shared ApplicationData.
+            Directory.CreateDirectory(Path.GetDirectoryName(AppDataService.RepositoryFile));
             File.Delete(AppDataService.RepositoryFile);
             File.Delete(AppDataService.LastReadableRepositoryFile);
         }
