@@ -29,7 +29,9 @@ namespace PribeTix.Tests
             settings.GetSettings().BaseDirectory = _dir;
             var appData = new AppDataService(new DcoUploadServiceMock(null), settings, null);
             appData.Initialize();
-            var wizard = new CreateDirectoryNavigationWindowViewModel(new DcoUploadServiceMock(null), appData);
+            var options = Options.Create(new AppSettings { DocTypesCacheValidityTimeSpanSeconds = 60 });
+            var dco = new DcoUploadServiceInsistent(new DcoUploadServiceMock(options), options.Value, new StaticUploadFlowControllerService(options), new DocumentTypeCacheService(options));
+            var wizard = new CreateDirectoryNavigationWindowViewModel(dco, appData);
             var chosen = wizard.CurrentViewModel.Model.CompanyItems.Where(c => c.ClientName is "Musterholz GmbH" or "Test SD").ToList();
             chosen.ForEach(c => c.IsSelectedInternal = true);
 
