@@ -36,16 +36,16 @@ namespace PribeTix.Tests
         /// The window's constructor order: the pipeline starts with the view model, then the
         /// repository is read.
         /// </summary>
-        private DirectoryListWindowViewModel Start()
+        private DirectoryListWindowViewModel Start(bool orderFilesByDate = false)
         {
             var appSettings = Options.Create(new AppSettings
             {
                 DecompressCodePage = 858, ParallelUploadLimit = 2, ParallelMaxUploadLimit = 2, ParallelUploadLimitOfFilesInZipOrJob = 2,
-                DeleteRetryTimeSpanSecs = 1, DeleteRetryLimit = 2, JobDetection = "Static", ExcludedFileNamesStartWithOneOf = "",
+                DeleteRetryTimeSpanSecs = 1, DeleteRetryLimit = 2, JobDetection = "Static", ExcludedFileNamesStartWithOneOf = "~.",
                 RepoLoadRetryDelayLimit = 1, RepoLoadRetryDelaySecs = 1,
             });
             var settingsService = new SettingsService();
-            settingsService.SetSettings(new EditableSettings { BaseDirectory = Path.Combine(_root, "base"), FinalDeleteAfterDays = 14 });
+            settingsService.SetSettings(new EditableSettings { BaseDirectory = Path.Combine(_root, "base"), FinalDeleteAfterDays = 14, OrderFilesByDate = orderFilesByDate });
             var driveMappingCacheService = new DriveMappingCacheService(appSettings);
             var flowController = new StaticUploadFlowControllerService(appSettings);
             var dcoUploadService = _dcoUploadService = new DcoUploadServiceInsistent(new DcoUploadServiceMock(appSettings), appSettings.Value, flowController, new DocumentTypeCacheService(appSettings));
@@ -133,6 +133,26 @@ namespace PribeTix.Tests
             Wait(() => subItem.UploadCountWithSuccess == 1);
             Assert.Equal(0u, viewModel.DirectoryItems[1].Details[0].UploadCountWithSuccess);
             Assert.True(File.Exists(Path.Combine(SubfolderPath(1), "b.pdf")));
+        }
+
+        [Fact]
+        public void System_and_excluded_files_stay_in_the_folder_and_the_documents_go_in_the_order_of_the_settings()
+        {
+            SaveRepository(0);
+            // by date: the natural name order of the settings' other choice is Windows' own (shlwapi)
+            var viewModel = Start(orderFilesByDate: true);
+            Wait(() => viewModel.DirectoryItems.Count == 1);
+            string[] stay = { "Thumbs.db", "desktop.ini", "~$brief.docx" };
+            foreach (string name in stay.Append("a.pdf").Append("b.pdf"))
+                File.WriteAllText(Path.Combine(SubfolderPath(0), name), name);
+            File.SetLastWriteTime(Path.Combine(SubfolderPath(0), "b.pdf"), DateTime.Now.AddHours(-1));
+
+            DirectorySubItem subItem = viewModel.DirectoryItems[0].Details[0];
+            viewModel.TrySendOneDocumentTypeSubfolder(subItem.DocumentTypeSubfolder, new PackagedUploadControlBlock());
+
+            Wait(() => subItem.UploadCountWithSuccess == 2);
+            Assert.Equal(new[] { "b.pdf", "a.pdf" }, subItem.DocumentTypeSubfolder.DocumentsInProgress.OrderBy(d => d.PackagedUploadControlBlock.SequenceNumberInPackage).Select(d => d.FileName));
+            Assert.All(stay, name => Assert.True(File.Exists(Path.Combine(SubfolderPath(0), name))));
         }
 
         [Theory]

@@ -8,6 +8,7 @@ using System.Threading;
 using Microsoft.Extensions.Options;
 using PribeTix.Model;
 using PribeTix.Model.DCO;
+using PribeTix.ViewModel;
 using Xunit;
 using static PribeTix.Model.DocumentInProgress;
 
@@ -21,27 +22,34 @@ namespace PribeTix.Tests
     public class PipelineTests
     {
         [Fact]
-        public void Plain_files_of_a_package_are_uploaded_in_order_and_then_deleted()
+        public void All_plain_files_of_a_large_package_are_uploaded_in_order_and_then_deleted()
         {
             var p = new Pipeline();
-            // three uploads with two upload slots: each upload gives its slot back
-            var docs = p.Transfer(new PackagedUploadControlBlock(), "a.pdf", "b.pdf", "c.pdf");
+            var block = new PackagedUploadControlBlock();
+            // Several hundred (the mock admits 500 calls a minute): the first upload ends while later
+            // files are still being parked.
+            var docs = p.Transfer(block, Enumerable.Range(0, 400).Select(i => $"{i:D3}.pdf").ToArray());
+            Assert.All(docs, d => Assert.True(p.Wait(d, DocumentStateEnum.FileDeletedOrMoved), $"{d.FileName} {d.DocumentState}"));
+            // A later send with the same control block joins the package that was released.
+            docs = docs.Concat(p.Transfer(block, "late.pdf")).ToArray();
 
-            Assert.All(docs, d => Assert.True(p.Wait(d, DocumentStateEnum.FileDeletedOrMoved), d.FurtherDetails));
+            Assert.True(p.Wait(docs[^1], DocumentStateEnum.FileDeletedOrMoved), docs[^1].DocumentState.ToString());
+            Assert.Equal(Enumerable.Range(0, 401), docs.Select(d => d.PackagedUploadControlBlock.SequenceNumberInPackage));
+            // all with the first one's server id as their sequence id
+            Assert.All(docs, d => Assert.Equal("dc-id", d.PackagedUploadControlBlock.DcoGuidOfPackageOrNull));
             Assert.All(docs, d => Assert.False(File.Exists(d.FullPath)));
-            // b and c waited for a, and got a's server id as their sequence id
-            Assert.Equal(new[] { null, "dc-id", "dc-id" }, docs.Select(d => d.PackagedUploadControlBlock.DcoGuidOfPackageOrNull));
         }
 
         [Fact]
-        public void Move_after_upload_saved_by_the_settings_lands_in_the_archive_under_its_dated_name()
+        public void Move_after_upload_saved_in_the_settings_window_lands_in_the_archive_under_its_dated_name()
         {
             var p = new Pipeline();
             string archive = Path.Combine(p.Root, "archive");
-            new SettingsServiceInternal(p.Settings, p.DirectoryService).SaveToSettings(new SettingsModel
-            {
-                MoveAfterUpload = true, FinalMoveDirectory = archive, BaseDirectory = p.Root, FinalDeleteAfterDays = "30"
-            });
+            var settingsWindow = new SettingsWindowViewModel(new SettingsServiceInternal(p.Settings, p.DirectoryService));
+            settingsWindow.LoadFromSettings();
+            settingsWindow.MoveAfterUpload = true;
+            settingsWindow.MoveAfterUploadDirectory = archive;
+            settingsWindow.SaveToSettings();
             EditableSettings readBack = new SettingsService().GetSettings();
             Assert.True(readBack.MoveFinal);
             Assert.Equal(archive, readBack.FinalMoveDirectory);
@@ -82,6 +90,21 @@ namespace PribeTix.Tests
             Assert.Equal(3, doc.ChunksInProgress.Count(c => c.ChunkState == ChunkInProgress.ChunkStateEnum.FileAttached));
             Assert.Contains("ERROR1", doc.FurtherDetails);
             Assert.False(File.Exists(doc.FullPath));
+        }
+
+        [Fact]
+        public void A_cancel_by_the_user_stops_a_job_between_its_chunks()
+        {
+            var p = new Pipeline();
+            p.Zip("job.zip", Enumerable.Range(0, 50).Select(i => $"{i}.pdf").Prepend("document.xml").ToArray());
+            var doc = p.Transfer(null, "job.zip")[0];
+            Assert.True(SpinWait.SpinUntil(() => doc.ChunksInProgress.Any(c => c.ChunkState == ChunkInProgress.ChunkStateEnum.FileAttached), 20000));
+
+            p.Repository.TryCancelAllUploadingDocumentsByUser();
+
+            Assert.True(p.Wait(doc, DocumentStateEnum.UploadCanceledByUser), doc.DocumentState.ToString());
+            Assert.Contains(doc.ChunksInProgress, c => c.ChunkState == ChunkInProgress.ChunkStateEnum.ReadyForUpload);
+            Assert.True(File.Exists(doc.FullPath));
         }
 
         [Fact]

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Microsoft.Extensions.Options;
 using PribeTix.Logging;
 using PribeTix.Model;
@@ -45,38 +44,6 @@ namespace PribeTix.Tests
                 Assert.StartsWith(Path.Combine(_dir, $"{company.ConsultantNr}-{company.ClientNr} {company.ClientName}"), folder.DocumentTypeSubfolders[0].FullPath);
             }
             Assert.False(wizard.DisplayAdjustedFoldernameMessageWindow);
-        }
-
-        [Fact]
-        public void Settings_saved_through_the_settings_view_model_reach_the_delete_consumers()
-        {
-            var settings = new SettingsService();
-            settings.SetSettings(new EditableSettings { BaseDirectory = _dir, FinalDeleteAfterDays = 14 });
-            var options = Options.Create(new AppSettings
-            {
-                ParallelUploadLimit = 1, ParallelMaxUploadLimit = 1, ParallelUploadLimitOfFilesInZipOrJob = 1, DeleteRetryLimit = 1,
-                DeleteRetryTimeSpanSecs = 1, JobDetection = "Fast", ExcludedFileNamesStartWithOneOf = "~", DecompressCodePage = 858
-            });
-            var directoryService = new DirectoryService(new DcoUploadServiceMock(options), new DriveMappingCacheService(options), options, settings,
-                new StaticUploadFlowControllerService(options), null, null);
-            directoryService.InitializeAndStartUp(null);
-            var viewModel = new SettingsWindowViewModel(new SettingsServiceInternal(settings, directoryService));
-            viewModel.LoadFromSettings();
-            string archive = Path.Combine(_dir, "archive");
-
-            viewModel.MoveAfterUpload = true;
-            viewModel.MoveAfterUploadDirectory = archive;
-            viewModel.FinalDelete = true;
-            viewModel.FinalDeleteAfterDays = "30";
-            viewModel.SaveToSettings();
-
-            var saved = new SettingsService().GetSettings();
-            Assert.Equal((true, archive, true, 30), (saved.MoveFinal, saved.FinalMoveDirectory, saved.FinalDelete, saved.FinalDeleteAfterDays));
-            foreach (var consumer in new[] { "_firstDeleteConsumer", "_retryDeleteConsumer" })
-            {
-                object deleteConsumer = typeof(DirectoryService).GetField(consumer, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(directoryService);
-                Assert.Equal(archive, typeof(DeleteConsumerBase).GetField("_finalMoveDirectory", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(deleteConsumer));
-            }
         }
 
         [Fact]

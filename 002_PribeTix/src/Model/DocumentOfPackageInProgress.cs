@@ -2,7 +2,8 @@
  * Keeps a per-package count of documents in progress, keyed by package Guid. IncreaseCount and
  * DecreaseCount move one package's count by one and return the new value. GetCount reads a single
  * package and GetTotalCount adds up all packages. Every call logs its entry and exit values at
- * debug level, including the count before and after the change.
+ * debug level, including the count before and after the change. TransferPoint and the upload
+ * consumers call it from their own threads, so every access takes the dictionary's lock.
  */
 using System.Reflection;
 
@@ -23,18 +24,21 @@ namespace PribeTix.Model
                 $"packageGuid={packageGuid}");
             int countOnEntry = 0;
             int count = 0;
-            // Example: the first call for a package adds it with 1, logs countOnEntry=0 and
-            // returns 1; a second call logs countOnEntry=1 and returns 2.
-            if (_documentOfPackageInProgressCount.ContainsKey(packageGuid))
+            lock (_documentOfPackageInProgressCount)
             {
-                countOnEntry = _documentOfPackageInProgressCount[packageGuid];
-                _documentOfPackageInProgressCount[packageGuid] += 1;
+                // Example: the first call for a package adds it with 1, logs countOnEntry=0 and
+                // returns 1; a second call logs countOnEntry=1 and returns 2.
+                if (_documentOfPackageInProgressCount.ContainsKey(packageGuid))
+                {
+                    countOnEntry = _documentOfPackageInProgressCount[packageGuid];
+                    _documentOfPackageInProgressCount[packageGuid] += 1;
+                }
+                else
+                {
+                    _documentOfPackageInProgressCount.Add(packageGuid, 1);
+                }
+                count = _documentOfPackageInProgressCount[packageGuid];
             }
-            else
-            {
-                _documentOfPackageInProgressCount.Add(packageGuid, 1);
-            }
-            count = _documentOfPackageInProgressCount[packageGuid];
             Logger.Details.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} " +
                 $"event=METHOD_EXIT " +
                 $"packageGuid={packageGuid} " +
@@ -50,18 +54,21 @@ namespace PribeTix.Model
                 $"packageGuid={packageGuid}");
             int countOnEntry = 0;
             int count = 0;
-            // An unknown package is left alone and 0 is returned, so decreasing never creates a
-            // key, and a stored count never goes below zero.
-            if (_documentOfPackageInProgressCount.ContainsKey(packageGuid))
+            lock (_documentOfPackageInProgressCount)
             {
-                countOnEntry = _documentOfPackageInProgressCount[packageGuid];
-                _documentOfPackageInProgressCount[packageGuid] -= 1;
-                count = _documentOfPackageInProgressCount[packageGuid];
-                // Removing the key at zero keeps the dictionary free of empty entries, so
-                // GetTotalCount only adds packages that still have documents in progress.
-                if (count == 0)
+                // An unknown package is left alone and 0 is returned, so decreasing never creates a
+                // key, and a stored count never goes below zero.
+                if (_documentOfPackageInProgressCount.ContainsKey(packageGuid))
                 {
-                    _documentOfPackageInProgressCount.Remove(packageGuid);
+                    countOnEntry = _documentOfPackageInProgressCount[packageGuid];
+                    _documentOfPackageInProgressCount[packageGuid] -= 1;
+                    count = _documentOfPackageInProgressCount[packageGuid];
+                    // Removing the key at zero keeps the dictionary free of empty entries, so
+                    // GetTotalCount only adds packages that still have documents in progress.
+                    if (count == 0)
+                    {
+                        _documentOfPackageInProgressCount.Remove(packageGuid);
+                    }
                 }
             }
             Logger.Details.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} " +
@@ -77,7 +84,11 @@ namespace PribeTix.Model
             Logger.Details.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name}" +
                 $" event=METHOD_ENTRY");
             // Adds the stored counts; an empty dictionary gives 0.
-            int totalCount = _documentOfPackageInProgressCount.Values.Sum();
+            int totalCount;
+            lock (_documentOfPackageInProgressCount)
+            {
+                totalCount = _documentOfPackageInProgressCount.Values.Sum();
+            }
             Logger.Details.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} " +
                 $"event=METHOD_EXIT " +
                 $"totalCount={totalCount}");
@@ -90,9 +101,12 @@ namespace PribeTix.Model
                 $"event=METHOD_ENTRY " +
                 $"packageGuid={packageGuid}");
             int count = 0;
-            if (_documentOfPackageInProgressCount.ContainsKey(packageGuid))
+            lock (_documentOfPackageInProgressCount)
             {
-                count = _documentOfPackageInProgressCount[packageGuid];
+                if (_documentOfPackageInProgressCount.ContainsKey(packageGuid))
+                {
+                    count = _documentOfPackageInProgressCount[packageGuid];
+                }
             }
             Logger.Details.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} " +
                 $"event=METHOD_EXIT " +

@@ -215,24 +215,43 @@ namespace PribeTix.Model
 					{
 						List<DocumentInProgress> packageList;
 
-						// The list for a Guid is created with its first parked document. Later
-						// documents are appended, so list order follows the order in which
-						// documents were processed.
-						if (!_packageStorageDictionary.ContainsKey(packagedUploadControlBlock.BtGuidOfPackage))
+						// Parking and UploadConsumerBase.ReleasePackage take turns on the
+						// dictionary, so no document is added to a list while it is released.
+						lock (_packageStorageDictionary)
 						{
-							packageList = new List<DocumentInProgress>();
-							_packageStorageDictionary.Add(packagedUploadControlBlock.BtGuidOfPackage, packageList);
-						}
-						else
-						{
-							packageList = _packageStorageDictionary[packagedUploadControlBlock.BtGuidOfPackage];
-						}
+							// The list for a Guid is created with its first parked document. Later
+							// documents are appended, so list order follows the order in which
+							// documents were processed.
+							if (!_packageStorageDictionary.ContainsKey(packagedUploadControlBlock.BtGuidOfPackage))
+							{
+								packageList = new List<DocumentInProgress>();
+								_packageStorageDictionary.Add(packagedUploadControlBlock.BtGuidOfPackage, packageList);
+							}
+							else
+							{
+								packageList = _packageStorageDictionary[packagedUploadControlBlock.BtGuidOfPackage];
+							}
 
-						// Parked documents get the same queue and document states as queued ones,
-						// although they are held only in the package list.
-						document.QueueState = DocumentInProgress.QueueStateEnum.FirstUploadEnqueued;
-						document.DocumentState = DocumentInProgress.DocumentStateEnum.WaitForUpload;
-						packageList.Add(document);
+							// Parked documents get the same queue and document states as queued ones,
+							// although they are held only in the package list.
+							document.QueueState = DocumentInProgress.QueueStateEnum.FirstUploadEnqueued;
+							document.DocumentState = DocumentInProgress.DocumentStateEnum.WaitForUpload;
+
+							// Once released, a package's list holds only its first document: a later
+							// document of it is queued at once, with the server id of that one.
+							DocumentInProgress releasedFirst = packageList.FirstOrDefault(d => d.PackagedUploadControlBlock.IsFirstInPackage);
+							if (releasedFirst != null)
+							{
+								string dcoGuidOfPackageOrNull = releasedFirst.PackagedUploadControlBlock.DcoGuidOfPackageOrNull;
+								document.PackagedUploadControlBlock.DcoGuidOfPackageOrNull = dcoGuidOfPackageOrNull;
+								document.ZipContentInProgress.ForEach(z => z.PackagedUploadControlBlock.DcoGuidOfPackageOrNull = dcoGuidOfPackageOrNull);
+								_firstUploadQueue.Enqueue(document);
+							}
+							else
+							{
+								packageList.Add(document);
+							}
+						}
 
 						Logger.Details.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} " +
 											$"event=CHECKPOINT_DOCUMENT_IN_PROGRESS_ADDED " +

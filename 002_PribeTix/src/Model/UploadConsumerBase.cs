@@ -25,7 +25,7 @@ namespace PribeTix.Model
         private readonly BlockingQueue<DocumentInProgress> _firstUploadQueue;
         private readonly BlockingQueue<Tuple<DateTime, DocumentInProgress>> _retryUploadQueue;
         /// <summary>
-        /// Written unlocked by TransferPoint while it parks documents; taken out here under lock.
+        /// Locked by TransferPoint while it parks documents and here while a package is released.
         /// </summary>
         private readonly Dictionary<Guid, List<DocumentInProgress>> _packageStorageDictionary;
         private readonly BlockingQueue<DocumentInProgress> _uploadedDocumentsQueue;
@@ -121,19 +121,21 @@ namespace PribeTix.Model
                     _driveMappingCacheService.TryBuildToughPath(documentInProgress.FullPath),
                     documentInProgress.Parent.Parent.Client, documentInProgress.Parent.DocumentType, "",
                     block?.DcoGuidOfPackageOrNull, block?.DcoGuidOfPackageOrNull == null ? 0 : block.SequenceNumberInPackage);
-                documentInProgress.DocumentState = DocumentStateEnum.UploadSucceeded;
-                ReleasePackage(documentInProgress, documentInProgress.Document?.Id);
-                EnqueueUploaded(documentInProgress);
             }
             catch (Exception ex)
             {
-                Logger.Details.Error(ex, "Handled Exception");
+                Logger.Details.Error(ex, "Ignored Exception");
                 if (!RetryLater(documentInProgress, ex))
                 {
                     ReleasePackage(documentInProgress, null);
                     SetFailed(documentInProgress, ex, DocumentStateEnum.UploadFailed);
                 }
+                return;
             }
+            // Taken by the server: what follows does not turn it into a failure.
+            documentInProgress.DocumentState = DocumentStateEnum.UploadSucceeded;
+            EnqueueUploaded(documentInProgress);
+            ReleasePackage(documentInProgress, documentInProgress.Document?.Id);
         }
 
         /// <summary>
@@ -247,7 +249,7 @@ namespace PribeTix.Model
             }
             catch (Exception ex)
             {
-                Logger.Details.Error(ex, "Handled Exception");
+                Logger.Details.Error(ex, "Ignored Exception");
                 zipContent.FurtherDetails = DetailsOf(ex);
                 zipContent.FurtherDetailsForNotifyIcon = $"{Resources.DefaultErrorPrefix} {zipContent.FileName}";
                 zipContent.ZipContentState = IsRecoverable(ex)
@@ -265,7 +267,6 @@ namespace PribeTix.Model
         {
             Client client = documentInProgress.Parent.Parent.Client;
             DocumentType documentType = documentInProgress.Parent.DocumentType;
-            documentInProgress.DocumentState = documentInProgress.UploadRetryCount == 0 ? DocumentStateEnum.Uploading : DocumentStateEnum.RetryUploading;
             if (documentInProgress.DxsoJob == null)
             {
                 documentInProgress.DocumentState = DocumentStateEnum.JobCreating;
@@ -276,7 +277,7 @@ namespace PribeTix.Model
                 }
                 catch (Exception ex)
                 {
-                    Logger.Details.Error(ex, "Handled Exception");
+                    Logger.Details.Error(ex, "Ignored Exception");
                     if (!RetryLater(documentInProgress, ex))
                     {
                         SetFailed(documentInProgress, ex, DocumentStateEnum.JobCreationFailed);
@@ -285,6 +286,8 @@ namespace PribeTix.Model
                 }
             }
 
+            // Uploading while the chunks are attached, so a cancel reaches the job between them.
+            documentInProgress.DocumentState = documentInProgress.UploadRetryCount == 0 ? DocumentStateEnum.Uploading : DocumentStateEnum.RetryUploading;
             documentInProgress.OneChunkInTaskFailed = false;
             foreach (ChunkInProgress chunk in documentInProgress.ChunksInProgress.Where(c =>
                          c.ChunkState == ChunkInProgress.ChunkStateEnum.ReadyForUpload ||
@@ -295,6 +298,12 @@ namespace PribeTix.Model
                     chunk.ChunkState = ChunkInProgress.ChunkStateEnum.FileAttachmentCanceledByLogout;
                     continue;
                 }
+                // A cancel by the user or for a silent update stops the job here as well; its
+                // remaining chunks stay ready.
+                if (documentInProgress.IsCanceledByUser || documentInProgress.IsCanceledBySilentUpdate)
+                {
+                    break;
+                }
                 chunk.ChunkState = ChunkInProgress.ChunkStateEnum.FileAttaching;
                 try
                 {
@@ -303,7 +312,7 @@ namespace PribeTix.Model
                 }
                 catch (Exception ex)
                 {
-                    Logger.Details.Error(ex, "Handled Exception");
+                    Logger.Details.Error(ex, "Ignored Exception");
                     chunk.FurtherDetails = DetailsOf(ex);
                     bool recoverable = IsRecoverable(ex) && documentInProgress.UploadRetryCount < _retryLimit;
                     documentInProgress.OneChunkInTaskFailed |= recoverable;
@@ -337,7 +346,7 @@ namespace PribeTix.Model
             }
             catch (Exception ex)
             {
-                Logger.Details.Error(ex, "Handled Exception");
+                Logger.Details.Error(ex, "Ignored Exception");
                 if (!RetryLater(documentInProgress, ex, DocumentStateEnum.JobFinalizingFailedRecoverable))
                 {
                     SetFailed(documentInProgress, ex, DocumentStateEnum.JobFinalizingFailedFatal);
@@ -397,7 +406,7 @@ namespace PribeTix.Model
             }
             catch (Exception ex)
             {
-                Logger.Details.Error(ex, "Handled Exception");
+                Logger.Details.Error(ex, "Ignored Exception");
                 documentInProgress.FurtherDetails = DetailsOf(ex);
                 finalState = DocumentStateEnum.JobGetStatusFailed;
             }
@@ -500,19 +509,19 @@ namespace PribeTix.Model
             {
                 return;
             }
-            List<DocumentInProgress> parked;
             lock (_packageStorageDictionary)
             {
-                if (!_packageStorageDictionary.Remove(block.BtGuidOfPackage, out parked))
+                // From now on the package's list holds only this document, which tells
+                // TransferPoint to queue the package's later documents at once.
+                block.DcoGuidOfPackageOrNull = dcoGuidOfPackageOrNull;
+                _packageStorageDictionary.Remove(block.BtGuidOfPackage, out List<DocumentInProgress> parked);
+                _packageStorageDictionary.Add(block.BtGuidOfPackage, new List<DocumentInProgress> { documentInProgress });
+                foreach (DocumentInProgress document in parked ?? new List<DocumentInProgress>())
                 {
-                    return;
+                    document.PackagedUploadControlBlock.DcoGuidOfPackageOrNull = dcoGuidOfPackageOrNull;
+                    document.ZipContentInProgress.ForEach(z => z.PackagedUploadControlBlock.DcoGuidOfPackageOrNull = dcoGuidOfPackageOrNull);
+                    _firstUploadQueue.Enqueue(document);
                 }
-            }
-            foreach (DocumentInProgress document in parked)
-            {
-                document.PackagedUploadControlBlock.DcoGuidOfPackageOrNull = dcoGuidOfPackageOrNull;
-                document.ZipContentInProgress.ForEach(z => z.PackagedUploadControlBlock.DcoGuidOfPackageOrNull = dcoGuidOfPackageOrNull);
-                _firstUploadQueue.Enqueue(document);
             }
         }
     }

@@ -366,7 +366,12 @@ namespace PribeTix.ViewModel
             {
                 Logger.Details.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=METHOD_ENTRY fullPath={documentTypeSubfolder.FullPath}");
                 string[] files = _driveMappingCacheService.DirectoryGetFiles(documentTypeSubfolder.FullPath) ?? Array.Empty<string>();
-                string[] fileNames = files.Select(Path.GetFileName).ToArray();
+                // The steps a zip's entries take (DocumentInProgress): system and excluded files
+                // stay in the folder, a package keeps the order of the settings, and names with
+                // invalid characters are renamed.
+                string[] fileNames = FilterUtils.FilterAcceptedFileNames(files, _appSettings.ExcludedFileNamesStartWithOneOf);
+                fileNames = FilterUtils.SortFileNames(fileNames, documentTypeSubfolder.Parent.RealPackageMode, documentTypeSubfolder.FullPath);
+                fileNames = FilterUtils.RenameFilenameWithInvalidCharacters(files.ToList(), fileNames.ToList(), documentTypeSubfolder);
                 _directoryService.TransferImmediate(documentTypeSubfolder, fileNames, packagedUploadControlBlock);
                 Logger.Details.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=METHOD_EXIT count={fileNames.Length}");
             }
