@@ -2,17 +2,19 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
+using System.Threading;
 using Microsoft.Extensions.Options;
 using PribeTix.Model;
 using PribeTix.Model.DCO;
 using PribeTix.Model.UpdateService;
+using PribeTix.ViewModel;
 using Xunit;
 
 namespace PribeTix.Tests
 {
     /// <summary>
     /// The update check of a user installation against stubs/update-server on loopback, with its data file
-    /// (bttn6: latest 5-0-0-1, restricted 5-1-0-1 for consultant number 29999 only).
+    /// (bttn6: latest 5-0-0-12, restricted 5-1-0-1 for consultant number 29999 only).
     /// </summary>
     public class UpdateTests : IDisposable
     {
@@ -52,7 +54,7 @@ namespace PribeTix.Tests
         {
             _directoryService.CheckIfNewVersionExistsAndDownload(RepositoryOfConsultant(1001), "04-09-01-29");
 
-            Assert.Equal("05-00-00-01", DownloadedVersion());
+            Assert.Equal("05-00-00-12", DownloadedVersion());
             using (var archive = ZipFile.OpenRead(Path.Combine(_install, "Belegtransfer5.exe")))
                 Assert.Equal(@"belegtransfer\GALDAVIKSetup.exe", Assert.Single(archive.Entries).FullName);
 
@@ -65,8 +67,27 @@ namespace PribeTix.Tests
             Assert.False(File.Exists(Path.Combine(_install, "Belegtransfer5.exe")));
         }
 
+        [Fact]
+        public void After_a_failed_setup_result_the_next_check_downloads_the_version_again()
+        {
+            _directoryService.CheckIfNewVersionExistsAndDownload(RepositoryOfConsultant(1001), "04-09-01-29");
+            // What the launcher leaves after a setup that failed.
+            File.WriteAllText(Path.Combine(_install, "GALDAVIKSetupResult.txt"), "1603");
+            File.Move(Path.Combine(_install, "Belegtransfer5.exe"), Path.Combine(_install, "Belegtransfer5.bak"));
+            var dcoUploadService = new DcoUploadServiceInsistent(new DcoUploadServiceMock(null), null, null, null);
+            var viewModel = new DirectoryListWindowViewModel(_directoryService, new AppDataService(dcoUploadService, null, null), dcoUploadService,
+                null, null, null, Options.Create(new AppSettings())) { NormalizedInstalledVersion = "04-09-01-29" };
+
+            viewModel.StartTaskCheckingOnSoftwareUpdates();
+            Assert.True(SpinWait.SpinUntil(() => viewModel.UpdateFailedPopupIsOpen, 10000));
+            viewModel.StartTaskCheckingOnSoftwareUpdates();
+
+            Assert.True(SpinWait.SpinUntil(() => viewModel.UpdateAvailablePopupIsOpen, 10000));
+            Assert.Equal("05-00-00-12", DownloadedVersion());
+        }
+
         [Theory]
-        [InlineData("05-00-00-01")]
+        [InlineData("05-00-00-12")]
         [InlineData("05-00-01-00")]
         public void An_equal_or_older_version_downloads_nothing(string installedVersion)
         {
@@ -84,7 +105,7 @@ namespace PribeTix.Tests
 
             Directory.Delete(_install, true);
             _directoryService.CheckIfNewVersionExistsAndDownload(RepositoryOfConsultant(1001), "04-09-01-29");
-            Assert.Equal("05-00-00-01", DownloadedVersion());
+            Assert.Equal("05-00-00-12", DownloadedVersion());
         }
     }
 }

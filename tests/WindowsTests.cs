@@ -109,7 +109,7 @@ namespace PribeTix.Tests
         }
 
         [Fact]
-        public void Final_log_lines_are_read_back_by_day_for_the_right_client_and_folder()
+        public void Final_log_lines_are_read_back_by_day_for_the_right_client_and_folder_and_an_upload_of_the_running_session_once()
         {
             var culture = CultureInfo.CurrentCulture;
             CultureInfo.CurrentCulture = new CultureInfo("de-DE");
@@ -120,7 +120,14 @@ namespace PribeTix.Tests
                 "05.03.24 10:11:12.123 INF mandant=77701-88801 category=invoices_received documentName=Rechnungseingang file=a.pdf state=FileDeletedOrMoved",
                 "06.03.24 09:00:00.000 INF mandant=77701-88801 category=other_documents documentName=Kasse file=b.pdf state=UploadFailed details=kaputt",
                 "06.03.24 09:30:00.000 INF mandant=77701-88802 category=invoices_received documentName=Rechnungseingang file=c.pdf state=FileDeletedOrMoved",
+                "07.03.24 10:00:01.000 INF mandant=77701-88801 category=invoices_received documentName=Rechnungseingang file=d.pdf state=FileDeletedOrMoved",
             });
+            // d.pdf in the running session: queued, its Final line written, then its success recorded.
+            var upload = new List<DocumentStateTransition>
+            {
+                new("d.pdf", DocumentStateTransition.DocumentStateEnum.WaitForUpload) { DateTimeStamp = new DateTime(2024, 3, 7, 10, 0, 0) },
+                new("d.pdf", DocumentStateTransition.DocumentStateEnum.UploadSucceeded) { DateTimeStamp = new DateTime(2024, 3, 7, 10, 0, 2) },
+            };
             try
             {
                 GroupedLoggingWindowViewModel Load(bool isSubItem, string documentType)
@@ -129,18 +136,19 @@ namespace PribeTix.Tests
                     {
                         ConsultantNr = 77701, ClientNr = 88801, DocumentType = documentType, IsDirectorySubItem = isSubItem
                     };
-                    viewModel.LoadFromDocumentStateHistory(new List<Tuple<List<DocumentStateTransition>, string>>());
+                    viewModel.LoadFromDocumentStateHistory(new List<Tuple<List<DocumentStateTransition>, string>> { new(upload, "") });
                     return viewModel;
                 }
 
                 var client = Load(false, "");
-                Assert.Equal(new[] { "06.03.2024", "05.03.2024" }, client.LoggingLines.Select(l => l.Day));
-                Assert.Contains("b.pdf (Kasse)", client.LoggingLines[0].Line);
-                Assert.Equal(Resources.Resources.GroupedLoggingValueError, client.LoggingLines[0].State);
+                Assert.Equal(new[] { "07.03.2024", "06.03.2024", "05.03.2024" }, client.LoggingLines.Select(l => l.Day));
+                Assert.Single(client.LoggingLines, l => l.Line.Contains("d.pdf"));
+                Assert.Contains("b.pdf (Kasse)", client.LoggingLines[1].Line);
+                Assert.Equal(Resources.Resources.GroupedLoggingValueError, client.LoggingLines[1].State);
 
                 var folder = Load(true, "Rechnungseingang");
-                Assert.Equal("05.03.2024", Assert.Single(folder.LoggingLines).Day);
-                Assert.Contains("a.pdf", folder.LoggingLines[0].Line);
+                Assert.Equal(new[] { "07.03.2024", "05.03.2024" }, folder.LoggingLines.Select(l => l.Day));
+                Assert.Contains("a.pdf", folder.LoggingLines[1].Line);
             }
             finally
             {

@@ -22,7 +22,6 @@ namespace PribeTix
 
         // update service and main window
         public string UpdateServiceBaseAddress { get; set; }
-        public string Stage { get; set; }
         public int RemindMeTimeSpanMinutes { get; set; }
         public bool UseMutexForSingleInstanceApp { get; set; }
 

@@ -10,7 +10,6 @@
 using System.Reflection;
 using PribeTix.Model.DCO;
 using PribeTix.ViewModel;
-using static PribeTix.Model.DocumentInProgress;
 
 namespace PribeTix.Model
 {
@@ -183,36 +182,6 @@ namespace PribeTix.Model
                     Logger.Details.Error(ex, "Ignored Exception");
                 }
             });
-        }
-
-        /// <summary>
-        /// At closing: every document still waiting or uploading goes into the protocol (the
-        /// Final log) as cancelled.
-        /// </summary>
-        public void WriteProtocolForNotFinishedDocuments()
-        {
-            try
-            {
-                Logger.Details.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=METHOD_ENTRY");
-                DocumentStateEnum[] notFinished =
-                {
-                    DocumentStateEnum.WaitForUpload, DocumentStateEnum.Uploading, DocumentStateEnum.UploadFailedRecoverable,
-                    DocumentStateEnum.RetryUploading, DocumentStateEnum.UploadFailedFatalPartially, DocumentStateEnum.RetryUploadingPartially
-                };
-                foreach (DocumentTypeSubfolder subfolder in DocumentRepository?.ClientFolders.SelectMany(c => c.DocumentTypeSubfolders) ?? Enumerable.Empty<DocumentTypeSubfolder>())
-                {
-                    foreach (DocumentInProgress d in subfolder.DocumentsInProgress.Where(d => notFinished.Contains(d.DocumentState)).ToList())
-                    {
-                        Logger.Final.Information($"mandant={subfolder.Parent?.Client?.Id} category={subfolder.DocumentType?.Category} documentName={subfolder.DocumentType?.Name} file={d.FileName} state={DocumentStateEnum.UploadCanceledByUser}");
-                    }
-                }
-                Logger.Details.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=METHOD_EXIT");
-            }
-            catch (Exception ex)
-            {
-                Logger.Details.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=METHOD_ABORT behaviour=IGNORE");
-                Logger.Details.Error(ex, "Ignored Exception");
-            }
         }
     }
 }

@@ -590,7 +590,9 @@ namespace PribeTix.Model
                                 line +=" "+PribeTix.Resources.Resources.GroupedLoggingValueJobDeletedOrMovedFailed;
                             }
 
-                            if (!string.IsNullOrEmpty(day) && !string.IsNullOrEmpty(line))
+                            // From latestInMemoryDate on, entries are held in memory and shown from the
+                            // state history already.
+                            if (!string.IsNullOrEmpty(day) && !string.IsNullOrEmpty(line) && dateTime < latestInMemoryDate)
                             {
                                 // Both numbers must match exactly; lines without a usable mandant
                                 // field carry 0 and 0.

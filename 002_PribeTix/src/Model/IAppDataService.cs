@@ -24,6 +24,5 @@ namespace PribeTix.Model
         void TryCancelAllUploadingDocumentsBySilentUpdate();
         bool ReadAndValidateCredential();
         void StartDcoUserLogoutTask(string reason);
-        void WriteProtocolForNotFinishedDocuments();
     }
 }

@@ -269,7 +269,9 @@ namespace PribeTix.View
                 {
                     _directoryListWindowViewModel.AdjustedFoldernamePopupIsOpen = true;
                 }
-                else
+                // The popup of folders whose document type was not found, opened by the wizard, keeps
+                // the shade too.
+                else if (!_directoryListWindowViewModel.InvalidBelegtypDuringCreationPopupIsOpen)
                 {
                     _directoryListWindowViewModel.ContainerIsShaded = false;
                 }

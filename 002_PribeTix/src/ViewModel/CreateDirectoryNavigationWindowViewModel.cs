@@ -155,7 +155,9 @@ namespace PribeTix.ViewModel
                 DisplayAdjustedFoldernameMessageWindow = adjusted;
                 if (failedPathArr.Count > 0 && repository.ViewModel != null)
                 {
+                    repository.ViewModel.FailedCreationPathArr = new ObservableCollection<string>(failedPathArr);
                     repository.ViewModel.InvalidBelegtypDuringCreationPopupIsOpen = true;
+                    repository.ViewModel.ContainerIsShaded = true;
                 }
                 _appDataService.WriteDocumentRepositoryCarefully(repository.ViewModel);
                 Logger.Details.Debug(GetType().Name + "." + MethodBase.GetCurrentMethod()?.Name + $" event=METHOD_EXIT adjusted={adjusted} failed={failedPathArr.Count}");

@@ -14,7 +14,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -639,6 +638,13 @@ namespace PribeTix.ViewModel
             string setupResultFile = Path.Combine(InstallFolder, "GALDAVIKSetupResult.txt");
             if (File.Exists(setupResultFile))
             {
+                // When the result is first taken in (its popup not yet open) the setup is over and
+                // GALDAVIKNdv.txt no longer names a waiting setup: without it the next check downloads
+                // again whatever is newer than the installed version, e.g. after a failed setup.
+                if (!UpdateSucceededPopupIsOpen && !UpdateFailedPopupIsOpen)
+                {
+                    UpdateUtil.ClearInstallFolder();
+                }
                 bool succeeded = File.ReadAllText(setupResultFile).Trim() == "0";
                 UpdateSucceededPopupIsOpen = succeeded;
                 UpdateFailedPopupIsOpen = !succeeded;
@@ -884,17 +890,6 @@ namespace PribeTix.ViewModel
         private string _fileID; public string FileID { get => _fileID; set => Set(ref _fileID, value); }
         private AppProps _appProps; public AppProps AppProps { get => _appProps; set => Set(ref _appProps, value); }
         private bool _multipleDirectoryItemsSelected; public bool MultipleDirectoryItemsSelected { get => _multipleDirectoryItemsSelected; set => Set(ref _multipleDirectoryItemsSelected, value); }
-
-        private bool Set<T>(ref T field, T value, [CallerMemberName] string propertyName = null)
-        {
-            if (EqualityComparer<T>.Default.Equals(field, value))
-            {
-                return false;
-            }
-            field = value;
-            OnPropertyChanged(propertyName);
-            return true;
-        }
 
         #endregion
     }

@@ -64,15 +64,6 @@ namespace PribeTix.ViewModel
         public string FolderName { get => _folderName; set => Set(ref _folderName, value); }
         public bool FolderContainsJob { get => _folderContainsJob; set => Set(ref _folderContainsJob, value); }
 
-        private void Set<T>(ref T field, T value, [CallerMemberName] string propertyName = null)
-        {
-            if (!EqualityComparer<T>.Default.Equals(field, value))
-            {
-                field = value;
-                OnPropertyChanged(propertyName);
-            }
-        }
-
         private void SetFlag(ref bool field, bool value, [CallerMemberName] string propertyName = null)
         {
             Set(ref field, value, propertyName);

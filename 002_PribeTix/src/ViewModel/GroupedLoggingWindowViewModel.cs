@@ -6,7 +6,6 @@
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using PribeTix.Model;
 
 namespace PribeTix.ViewModel
@@ -52,12 +51,14 @@ namespace PribeTix.ViewModel
             {
                 Logger.Details.Debug(GetType().Name + "." + MethodBase.GetCurrentMethod()?.Name + " event=METHOD_ENTRY");
                 LoggingLines.Clear();
-                // The newest entry held in memory; DateTime.MinValue when nothing is held.
+                // The earliest entry held in memory (a document's first entry, WaitForUpload, comes
+                // before its Final log line): Final lines from then on are shown from memory and left
+                // out. DateTime.MaxValue when nothing is held, so every Final line is shown.
                 var latestInMemoryDate = documentStateHistory
                     .SelectMany(h => h.Item1)
                     .Select(t => t.DateTimeStamp)
-                    .DefaultIfEmpty(DateTime.MinValue)
-                    .Max();
+                    .DefaultIfEmpty(DateTime.MaxValue)
+                    .Min();
                 _groupedLoggingWindowModel.AddDocumentStateHistory(LoggingLines, documentStateHistory, latestInMemoryDate);
                 // The Final log rolls daily (final20240131.log ...), all files are read.
                 var finalLogFiles = Directory.Exists(Logger.LogDirectory)
@@ -72,15 +73,6 @@ namespace PribeTix.ViewModel
                 Logger.Details.Debug(GetType().Name + "." + MethodBase.GetCurrentMethod()?.Name + " event=METHOD_ABORT behaviour=RETHROW");
                 Logger.Details.Error(exception, "Rethrown Exception");
                 throw;
-            }
-        }
-
-        private void Set<T>(ref T field, T value, [CallerMemberName] string propertyName = null)
-        {
-            if (!EqualityComparer<T>.Default.Equals(field, value))
-            {
-                field = value;
-                OnPropertyChanged(propertyName);
             }
         }
     }

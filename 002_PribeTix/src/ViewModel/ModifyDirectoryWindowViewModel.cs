@@ -6,7 +6,6 @@
  */
 using System.IO;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using PribeTix.Model;
 
 namespace PribeTix.ViewModel
@@ -196,15 +195,6 @@ namespace PribeTix.ViewModel
                     selectedSubItem.DocumentTypeSubfolder.RelativePathInsideClientFolder = null;
                     selectedSubItem.DocumentTypeSubfolder.AbsolutePathOutsideClientFolder = FullPath;
                 }
-            }
-        }
-
-        private void Set<T>(ref T field, T value, [CallerMemberName] string propertyName = null)
-        {
-            if (!EqualityComparer<T>.Default.Equals(field, value))
-            {
-                field = value;
-                OnPropertyChanged(propertyName);
             }
         }
     }

@@ -8,7 +8,6 @@
  */
 using System.Collections.ObjectModel;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using Microsoft.Win32;
 using PribeTix.Model;
 
@@ -220,15 +219,6 @@ namespace PribeTix.ViewModel
             {
                 Logger.Details.Debug(GetType().Name + "." + MethodBase.GetCurrentMethod()?.Name + " event=METHOD_ABORT behaviour=IGNORE");
                 Logger.Details.Error(exception, "Ignored Exception");
-            }
-        }
-
-        private void Set<T>(ref T field, T value, [CallerMemberName] string propertyName = null)
-        {
-            if (!EqualityComparer<T>.Default.Equals(field, value))
-            {
-                field = value;
-                OnPropertyChanged(propertyName);
             }
         }
     }

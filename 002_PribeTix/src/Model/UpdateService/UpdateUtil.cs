@@ -206,6 +206,8 @@ namespace PribeTix.Model.UpdateService
             else
             {
                 Logger.Details.Error($"UpdateUtil.{MethodBase.GetCurrentMethod()?.Name} event=NO_SUCCESS result.StatusCode= {(int)response.StatusCode} {response.StatusCode}");
+                // Thrown so that GALDAVIKNdv.txt is not written and the next check downloads again.
+                response.EnsureSuccessStatusCode();
             }
         }
 
