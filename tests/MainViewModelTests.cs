@@ -9,6 +9,7 @@ using PribeTix.Model.DCO;
 using PribeTix.Model.UpdateService;
 using PribeTix.ViewModel;
 using Xunit;
+using static PribeTix.Model.DocumentInProgress;
 
 namespace PribeTix.Tests
 {
@@ -119,6 +120,31 @@ namespace PribeTix.Tests
         }
 
         [Fact]
+        public void With_observation_on_files_cancelled_by_the_user_stay_in_their_folder_and_a_file_that_then_appears_is_sent()
+        {
+            SaveRepository(0);
+            var viewModel = Start();
+            Wait(() => viewModel.DirectoryItems.Count == 1 && viewModel.DirectoryItems[0].Details.Count == 1);
+            DocumentTypeSubfolder subfolder = viewModel.DirectoryItems[0].Details[0].DocumentTypeSubfolder;
+            viewModel.StartObservation();
+            string cancelled = Path.Combine(SubfolderPath(0), "cancelled.pdf");
+            // Held open, the file's upload fails and waits for its retry, where the cancel meets it.
+            using (new FileStream(cancelled, FileMode.Create, FileAccess.Write, FileShare.None))
+            {
+                Wait(() => subfolder.DocumentsInProgress.FirstOrDefault()?.DocumentState == DocumentStateEnum.UploadFailedRecoverable);
+                viewModel.TryCancelAllUploadingDocumentsByUser();
+            }
+            Wait(() => subfolder.DocumentsInProgress[0].DocumentState == DocumentStateEnum.UploadCanceledByUser);
+
+            Thread.Sleep(3000);
+            Assert.True(File.Exists(cancelled));
+            string file = Path.Combine(SubfolderPath(0), "beleg.pdf");
+            File.WriteAllText(file, "beleg");
+            Wait(() => !File.Exists(file));
+            viewModel.StopObservation();
+        }
+
+        [Fact]
         public void Sending_one_subfolder_uploads_only_its_files()
         {
             SaveRepository(0, 1);
@@ -140,15 +166,23 @@ namespace PribeTix.Tests
         [InlineData("01.01.2099 00:00:00", false)]
         public void A_passed_must_update_date_locks_the_program_and_a_later_one_only_opens_the_notice(string mustUpdateDate, bool exceeded)
         {
+            SaveRepository(0);
             _softwareUpdateService.LatestVersionInfo.MustUpdateDate = mustUpdateDate;
             var viewModel = Start();
             viewModel.NormalizedInstalledVersion = "01-00-00-00";
+            Wait(() => viewModel.DirectoryItems.Count == 1);
 
             viewModel.StartInitialExpiryDateEvaluation();
 
             Wait(() => viewModel.ContainerIsShaded);
             Assert.Equal(exceeded, viewModel.ExpiryDateExceeded);
             Assert.Equal(!exceeded, viewModel.ExpiryDateExistsPopupIsOpen || viewModel.ExpiryDateExistsUpdatePotentiallyAvailablePopupIsOpen);
+            // An observed folder: with the date passed, a file put into it stays there.
+            viewModel.StartObservation();
+            string file = Path.Combine(SubfolderPath(0), "beleg.pdf");
+            File.WriteAllText(file, "beleg");
+            Assert.Equal(!exceeded, SpinWait.SpinUntil(() => !File.Exists(file), 5000));
+            viewModel.StopObservation();
         }
 
         [Fact]

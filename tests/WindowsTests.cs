@@ -27,6 +27,10 @@ namespace PribeTix.Tests
         {
             var settings = new SettingsService();
             settings.GetSettings().BaseDirectory = _dir;
+            // A saved repository is set up by the main window's view model; without it the wizard starts from a new one.
+            Directory.CreateDirectory(AppDataService.DataDirectory);
+            File.Delete(AppDataService.RepositoryFile);
+            File.Delete(AppDataService.LastReadableRepositoryFile);
             var appData = new AppDataService(new DcoUploadServiceMock(null), settings, null);
             appData.Initialize();
             var options = Options.Create(new AppSettings { DocTypesCacheValidityTimeSpanSeconds = 60 });

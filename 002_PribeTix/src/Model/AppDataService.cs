@@ -85,9 +85,8 @@ namespace PribeTix.Model
                         repository = ReadOrNull(LastReadableRepositoryFile);
                         LastReadableJsonUsed = repository != null;
                     }
-                    // The paths are not read from JSON; the window's view model sets up the
-                    // repository again with itself.
-                    repository?.PostDeserialisationSetup(_settingsService, settings.BaseDirectory, TempDirectory, null, _driveMappingCacheService);
+                    // The paths are not read from JSON; the window's view model sets the
+                    // repository up with them and itself (LoadExistingDocumentRepository).
                     DocumentRepository = repository;
                 }
                 Logger.Details.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=METHOD_EXIT " +
@@ -124,6 +123,8 @@ namespace PribeTix.Model
             try
             {
                 Logger.Details.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=METHOD_ENTRY calledByClosingRoutine={calledByClosingRoutine}");
+                // Written after every change of its folders: observation follows them.
+                directoryListWindowViewModel?.FollowObservedFolders();
                 if (DocumentRepository == null)
                 {
                     // Nothing was read, so the unreadable files stay as they are.

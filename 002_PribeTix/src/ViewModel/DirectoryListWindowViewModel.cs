@@ -1,7 +1,7 @@
 /*
  * View model of the main window. It shows the client folders of the document repository that
  * IAppDataService loads, sends the files found in their document-type subfolders into the upload
- * pipeline (by hand, or every few seconds while observation is on), keeps the counters the
+ * pipeline (by hand, or when a file appears while observation is on), keeps the counters the
  * repository pushes, logs the user in through the upload service, and opens the popups for
  * missing folders, updates, the must-update date and the migration of a legacy repository.
  * Methods that name a WPF or Windows Forms type are kept apart (NotifyIcon), so the rest also runs
@@ -28,8 +28,6 @@ namespace PribeTix.ViewModel
 {
     public class DirectoryListWindowViewModel : ViewModelBase, IDirectoryListWindowViewModel
     {
-        // Observation has no file system events: it looks into all client folders at this interval.
-        private static readonly TimeSpan ObservationInterval = TimeSpan.FromSeconds(2);
         private static readonly TimeSpan MonitoringInterval = TimeSpan.FromHours(1);
         // A folder of the legacy repository is named "<consultant number>-<client number>…".
         private static readonly Regex LegacyClientDirectoryName = new Regex(@"^(\d+)-(\d+)");
@@ -44,7 +42,10 @@ namespace PribeTix.ViewModel
         private readonly AppSettings _appSettings;
         // Collection changes must happen on the thread that created the window.
         private readonly SynchronizationContext _uiContext = SynchronizationContext.Current;
-        private CancellationTokenSource _observationCancellationTokenSource;
+        // While observation is on: a watcher per document-type subfolder (FollowObservedFolders).
+        private readonly Dictionary<DocumentTypeSubfolder, FileSystemWatcher> _observedFolders = new();
+        // Set once LoadExistingDocumentRepository has set the repository up; nothing is sent before.
+        private volatile bool _repositoryIsLoaded;
         private Task _newVersionMonitoringTask;
         private Task _expiryDateMonitoringTask;
 
@@ -99,10 +100,13 @@ namespace PribeTix.ViewModel
                     LastReadableJsonUsedPopupIsOpen = true;
                     ContainerIsShaded = true;
                 }
-                // Links the repository to this view model, so its counters reach the window.
-                documentRepository.PostDeserialisationSetup(_settingsService, documentRepository.FullPathOfRepository,
-                    documentRepository.TempPathOfRepository, this, _driveMappingCacheService);
+                // The only setup of the repository: its paths, and the link to this view model, so
+                // its counters reach the window.
+                documentRepository.PostDeserialisationSetup(_settingsService, _settingsService.GetSettings().BaseDirectory,
+                    AppDataService.TempDirectory, this, _driveMappingCacheService);
+                _repositoryIsLoaded = true;
                 OnUiThread(SyncDirectoryItems);
+                FollowObservedFolders();
 
                 var missingDirectoryItems = DirectoryItems.Where(d => d.ClientFolder.RealityDeviationDirectoryNotAvailable).ToList();
                 var missingDirectorySubItems = DirectoryItems.Where(d => !d.ClientFolder.RealityDeviationDirectoryNotAvailable)
@@ -189,8 +193,8 @@ namespace PribeTix.ViewModel
         }
 
         /// <summary>
-        /// Called when the directory dialog closes: folders it added are shown, and observation
-        /// covers them from its next look into the folders.
+        /// Called when the directory dialog closes: folders it added are shown (observation has
+        /// followed them since the dialog saved the repository).
         /// </summary>
         public void UpdateAutomaticUpload()
         {
@@ -316,8 +320,8 @@ namespace PribeTix.ViewModel
         #region sending, observation, cancelling
 
         /// <summary>
-        /// Sends the files of every document-type subfolder; observation passes its token, so
-        /// stopping it ends a run between two subfolders.
+        /// Sends the files of every document-type subfolder; a caller's token ends a run between
+        /// two subfolders.
         /// </summary>
         public void TrySendAllDocuments(CancellationToken? cancellationToken = null)
         {
@@ -362,6 +366,13 @@ namespace PribeTix.ViewModel
         /// </summary>
         public void TrySendOneDocumentTypeSubfolder(DocumentTypeSubfolder documentTypeSubfolder, PackagedUploadControlBlock packagedUploadControlBlock)
         {
+            // Every send comes here: nothing goes before the repository is loaded, nor while the
+            // must-update date has passed.
+            if (!_repositoryIsLoaded || ExpiryDateExceeded)
+            {
+                Logger.Details.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=METHOD_SKIPPED repositoryIsLoaded={_repositoryIsLoaded} expiryDateExceeded={ExpiryDateExceeded}");
+                return;
+            }
             try
             {
                 Logger.Details.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=METHOD_ENTRY fullPath={documentTypeSubfolder.FullPath}");
@@ -378,35 +389,58 @@ namespace PribeTix.ViewModel
         }
 
         /// <summary>
-        /// While observation is on, every file that appears in a client folder is sent: the folders
-        /// are looked into at a fixed interval until ObservationStarted turns false.
+        /// While observation is on, every file that appears in a document-type subfolder sends that
+        /// subfolder; what lies in the folders is sent when observation starts. A cancelled file
+        /// stays until the user sends again or another file appears beside it.
         /// </summary>
         public void StartObservation()
         {
             Logger.Details.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=METHOD_ENTRY");
-            if (_observationCancellationTokenSource == null || _observationCancellationTokenSource.IsCancellationRequested)
-            {
-                var cancellationTokenSource = new CancellationTokenSource();
-                _observationCancellationTokenSource = cancellationTokenSource;
-                Task.Run(() => ObserveClientFolders(cancellationTokenSource.Token));
-            }
             ObservationStarted = true;
+            FollowObservedFolders();
             Logger.Details.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=METHOD_EXIT");
         }
 
-        private async Task ObserveClientFolders(CancellationToken cancellationToken)
+        /// <summary>
+        /// While observation is on, every document-type subfolder of the loaded repository has a
+        /// watcher at the path the upload uses; a folder watched anew (observation started, the
+        /// repository loaded, a folder added or repointed) is sent once. Watchers of removed or
+        /// repointed folders, and all of them once observation is off, are disposed. Called again
+        /// whenever the repository is written, as it is after every change of its folders.
+        /// </summary>
+        public void FollowObservedFolders()
         {
-            while (!cancellationToken.IsCancellationRequested)
+            try
             {
-                TrySendAllDocuments(cancellationToken);
-                try
+                Logger.Details.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=METHOD_ENTRY observationStarted={ObservationStarted}");
+                lock (_observedFolders)
                 {
-                    await Task.Delay(ObservationInterval, cancellationToken);
+                    Dictionary<DocumentTypeSubfolder, string> paths = (ObservationStarted && _repositoryIsLoaded
+                            ? _appDataService.DocumentRepository.ClientFolders.SelectMany(c => c.DocumentTypeSubfolders)
+                            : Enumerable.Empty<DocumentTypeSubfolder>())
+                        .ToDictionary(s => s, s => _driveMappingCacheService.TryBuildToughPath(s.FullPath));
+                    foreach (var (subfolder, watcher) in _observedFolders.Where(o => paths.GetValueOrDefault(o.Key) != o.Value.Path).ToList())
+                    {
+                        watcher.Dispose();
+                        _observedFolders.Remove(subfolder);
+                    }
+                    foreach (var (subfolder, path) in paths.Where(p => !_observedFolders.ContainsKey(p.Key) && Directory.Exists(p.Value)))
+                    {
+                        void Send(object sender, EventArgs e) => TrySendOneDocumentTypeSubfolder(subfolder, new PackagedUploadControlBlock());
+                        var watcher = new FileSystemWatcher(path) { NotifyFilter = NotifyFilters.FileName };
+                        watcher.Created += Send;
+                        watcher.Renamed += Send;
+                        watcher.EnableRaisingEvents = true;
+                        _observedFolders[subfolder] = watcher;
+                        Task.Run(() => Send(null, null));
+                    }
+                    Logger.Details.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=METHOD_EXIT count={_observedFolders.Count}");
                 }
-                catch (OperationCanceledException)
-                {
-                    // observation stopped
-                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Details.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=METHOD_ABORT behaviour=IGNORE");
+                Logger.Details.Error(ex, "Ignored Exception");
             }
         }
 
@@ -429,7 +463,7 @@ namespace PribeTix.ViewModel
             {
                 if (Set(ref _observationStarted, value) && !value)
                 {
-                    _observationCancellationTokenSource?.Cancel();
+                    FollowObservedFolders();
                 }
             }
         }

@@ -173,6 +173,11 @@ namespace PribeTix.ViewModel
         bool UserIsLoggedIn             { get; set; }
         bool TurnOnAutomaticUploadOnLogin { get; set; }
         void UpdateAutomaticUpload();
+        /// <summary>
+        /// Lets observation follow the repository's document-type subfolders as they are added,
+        /// repointed and removed.
+        /// </summary>
+        void FollowObservedFolders();
         bool IsInTray                   { get; set; }
         /// <summary>
         /// NotifyIcon is the Windows Forms tray icon type, so this WPF view model holds a Windows
