@@ -365,25 +365,30 @@ namespace PribeTix.ViewModel
         /// </summary>
         public void TrySendOneDocumentTypeSubfolder(DocumentTypeSubfolder documentTypeSubfolder, PackagedUploadControlBlock packagedUploadControlBlock)
         {
-            // Every send comes here: nothing goes before the repository is loaded, nor while the
-            // must-update date has passed.
-            if (!_repositoryIsLoaded || ExpiryDateExceeded)
-            {
-                Logger.Details.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=METHOD_SKIPPED repositoryIsLoaded={_repositoryIsLoaded} expiryDateExceeded={ExpiryDateExceeded}");
-                return;
-            }
             try
             {
                 Logger.Details.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=METHOD_ENTRY fullPath={documentTypeSubfolder.FullPath}");
-                string[] files = _driveMappingCacheService.DirectoryGetFiles(documentTypeSubfolder.FullPath) ?? Array.Empty<string>();
-                // The steps a zip's entries take (DocumentInProgress): system and excluded files
-                // stay in the folder, a package keeps the order of the settings, and names with
-                // invalid characters are renamed.
-                string[] fileNames = FilterUtils.FilterAcceptedFileNames(files, _appSettings.ExcludedFileNamesStartWithOneOf);
-                fileNames = FilterUtils.SortFileNames(fileNames, documentTypeSubfolder.Parent.RealPackageMode, documentTypeSubfolder.FullPath);
-                fileNames = FilterUtils.RenameFilenameWithInvalidCharacters(files.ToList(), fileNames.ToList(), documentTypeSubfolder);
-                _directoryService.TransferImmediate(documentTypeSubfolder, fileNames, packagedUploadControlBlock);
-                Logger.Details.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=METHOD_EXIT count={fileNames.Length}");
+                // Every send comes here: nothing goes before the repository is loaded, nor while
+                // the must-update date has passed.
+                if (!_repositoryIsLoaded || ExpiryDateExceeded)
+                {
+                    Logger.Details.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=METHOD_EXIT repositoryIsLoaded={_repositoryIsLoaded} expiryDateExceeded={ExpiryDateExceeded}");
+                    return;
+                }
+                // One send of a subfolder at a time (observation's events, the user's sends), so a
+                // file is taken into progress once.
+                lock (documentTypeSubfolder)
+                {
+                    string[] files = _driveMappingCacheService.DirectoryGetFiles(documentTypeSubfolder.FullPath) ?? Array.Empty<string>();
+                    // The steps a zip's entries take (DocumentInProgress): system and excluded files
+                    // stay in the folder, a package keeps the order of the settings, and names with
+                    // invalid characters are renamed.
+                    string[] fileNames = FilterUtils.FilterAcceptedFileNames(files, _appSettings.ExcludedFileNamesStartWithOneOf);
+                    fileNames = FilterUtils.SortFileNames(fileNames, documentTypeSubfolder.Parent.RealPackageMode, documentTypeSubfolder.FullPath);
+                    fileNames = FilterUtils.RenameFilenameWithInvalidCharacters(files.ToList(), fileNames.ToList(), documentTypeSubfolder);
+                    _directoryService.TransferImmediate(documentTypeSubfolder, fileNames, packagedUploadControlBlock);
+                    Logger.Details.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=METHOD_EXIT count={fileNames.Length}");
+                }
             }
             catch (Exception ex)
             {
