@@ -115,6 +115,16 @@ namespace PribeTix.Model
 
         public PackagedUploadControlBlock? PackagedUploadControlBlock { get; set; }
 
+        /// <summary>
+        /// Gives the document and its zip entries the server id of their package's first document
+        /// as sequence id (null when that one failed).
+        /// </summary>
+        public void SetDcoGuidOfPackage(string dcoGuidOfPackageOrNull)
+        {
+            PackagedUploadControlBlock.DcoGuidOfPackageOrNull = dcoGuidOfPackageOrNull;
+            ZipContentInProgress.ForEach(z => z.PackagedUploadControlBlock.DcoGuidOfPackageOrNull = dcoGuidOfPackageOrNull);
+        }
+
         public bool OneChunkInTaskFailed { get; set; }
         public bool OneZipContentInTaskFailedRecoverable { get; set; }
 

@@ -237,14 +237,12 @@ namespace PribeTix.Model
 							document.QueueState = DocumentInProgress.QueueStateEnum.FirstUploadEnqueued;
 							document.DocumentState = DocumentInProgress.DocumentStateEnum.WaitForUpload;
 
-							// Once released, a package's list holds only its first document: a later
-							// document of it is queued at once, with the server id of that one.
-							DocumentInProgress releasedFirst = packageList.FirstOrDefault(d => d.PackagedUploadControlBlock.IsFirstInPackage);
-							if (releasedFirst != null)
+							// Once released, a package's list holds only its first document (parked ones
+							// never are): a later document of it is queued at once, with the server id
+							// of that one.
+							if (packageList.Count > 0 && packageList[0].PackagedUploadControlBlock.IsFirstInPackage)
 							{
-								string dcoGuidOfPackageOrNull = releasedFirst.PackagedUploadControlBlock.DcoGuidOfPackageOrNull;
-								document.PackagedUploadControlBlock.DcoGuidOfPackageOrNull = dcoGuidOfPackageOrNull;
-								document.ZipContentInProgress.ForEach(z => z.PackagedUploadControlBlock.DcoGuidOfPackageOrNull = dcoGuidOfPackageOrNull);
+								document.SetDcoGuidOfPackage(packageList[0].PackagedUploadControlBlock.DcoGuidOfPackageOrNull);
 								_firstUploadQueue.Enqueue(document);
 							}
 							else

@@ -518,8 +518,7 @@ namespace PribeTix.Model
                 _packageStorageDictionary.Add(block.BtGuidOfPackage, new List<DocumentInProgress> { documentInProgress });
                 foreach (DocumentInProgress document in parked ?? new List<DocumentInProgress>())
                 {
-                    document.PackagedUploadControlBlock.DcoGuidOfPackageOrNull = dcoGuidOfPackageOrNull;
-                    document.ZipContentInProgress.ForEach(z => z.PackagedUploadControlBlock.DcoGuidOfPackageOrNull = dcoGuidOfPackageOrNull);
+                    document.SetDcoGuidOfPackage(dcoGuidOfPackageOrNull);
                     _firstUploadQueue.Enqueue(document);
                 }
             }
