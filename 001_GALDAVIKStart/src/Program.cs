@@ -75,7 +75,7 @@ namespace GALDAVIKStart
             {
                 startLogger.Information($"location=Program.{MethodBase.GetCurrentMethod()?.Name} event=METHOD_ENTRY");
                 var belegtransfer5run = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "bin", "PribeTix.exe");
-                var processBelegtransfer5Exe = Process.Start(new ProcessStartInfo()
+                using var processBelegtransfer5Exe = Process.Start(new ProcessStartInfo()
                 {
                     FileName = belegtransfer5run,
                     UseShellExecute = false,
@@ -110,7 +110,7 @@ namespace GALDAVIKStart
                 ZipFile.ExtractToDirectory(fullQualifiedInstalledGALDAVIKNextFilesBelegtransfer5Exe, fqZipExtractionPath);
                 var fullQualifiedInstalledGALDAVIKNextFilesBelegtransfer5DirInstaller = Path.Combine(fqZipExtractionPath, @"belegtransfer\GALDAVIKSetup.exe");
                 var fullQualifiedInstalledGALDAVIKNextFilesBelegtransfer5DirInstallerLogfile = Path.Combine(folderAppDataBTTnext, @"TORDEREL\DATEN\BTTnext\LOG\GALDAVIKSetup.log");
-                var processExtractedBelegtransfer5Exe = Process.Start(new ProcessStartInfo()
+                using var processExtractedBelegtransfer5Exe = Process.Start(new ProcessStartInfo()
                 {
                     FileName = fullQualifiedInstalledGALDAVIKNextFilesBelegtransfer5DirInstaller,
                     UseShellExecute = false,
