@@ -526,7 +526,8 @@ namespace PribeTix.Model
                 // C:\Clients\A\Invoices give Invoices.
                 if (FullPath != null &&
                     fullPathOfSubfolder.StartsWith(FullPath, true, null) &&
-                    fullPathOfSubfolder.Length > FullPath.Length+1)
+                    fullPathOfSubfolder.Length > FullPath.Length+1 &&
+                    (FullPath.EndsWith("\\") || fullPathOfSubfolder[FullPath.Length] == '\\'))
                 {
                     // Cutting off FullPath leaves a leading separator, which TrimStart removes.
                     relativePathInsideClientFolder = fullPathOfSubfolder.Substring(FullPath.Length).TrimStart('\\');
@@ -614,7 +615,8 @@ namespace PribeTix.Model
                 // strictly inside FullPath, ignoring case.
                 if (FullPath != null &&
                     fullPathOfSubfolder.StartsWith(FullPath, true, null) &&
-                    fullPathOfSubfolder.Length > FullPath.Length+1)
+                    fullPathOfSubfolder.Length > FullPath.Length+1 &&
+                    (FullPath.EndsWith("\\") || fullPathOfSubfolder[FullPath.Length] == '\\'))
                 {
                     relativePathInsideClientFolder = fullPathOfSubfolder.Substring(FullPath.Length).TrimStart('\\');
                 }
