@@ -310,12 +310,13 @@ public class CreateDirectoryModel : INotifyPropertyChanged
                 {
                     // A normal folder counts only when the sub item is selected, is not a job, and
                     // has WasNotAlreadyCreated true. Example: sub items (selected, normal, new),
-                    // (selected, normal, existing) and (unselected, job) give 1 normal and 1 job.
+                    // (selected, normal, existing), (selected, job) and (unselected, job) give
+                    // 1 normal and 1 job.
                     int countNormalSelectedSubDirs = comp.CompanySubItems
                         .Where(subComp => subComp.IsSelected && subComp.IsJob is false &&
                                           subComp.WasNotAlreadyCreated is true).ToList().Count();
                     int countJobSelectedSubDirs = comp.CompanySubItems
-                        .Where(subComp => subComp.IsJob).ToList().Count();
+                        .Where(subComp => subComp.IsSelected && subComp.IsJob).ToList().Count();
                     NormalDirectoriesCount += countNormalSelectedSubDirs;
                     JobContainingDirectoriesCount += countJobSelectedSubDirs;
                 }
