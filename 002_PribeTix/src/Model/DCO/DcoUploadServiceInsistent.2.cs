@@ -275,10 +275,13 @@ public class DcoUploadServiceInsistent : IDcoUploadService
         var documentTypes = _documentTypeCacheService.GetCachedDocumentTypes(client);
         if (documentTypes == null)
         {
-            // GetNativeDocumentTypes starts from an empty array, so when every attempt fails, an
-            // empty array may be cached for this client rather than null.
+            // GetNativeDocumentTypes starts from an empty array, so when every attempt fails it
+            // returns an empty array; only a non-empty result is cached, so the next call reloads.
             documentTypes = GetNativeDocumentTypes(client);
-            _documentTypeCacheService.SetCachedDocumentTypes(client, documentTypes);
+            if (documentTypes != null && documentTypes.Length > 0)
+            {
+                _documentTypeCacheService.SetCachedDocumentTypes(client, documentTypes);
+            }
         }
         
         Logger.Details.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=METHOD_EXIT count={documentTypes?.Length}");
