@@ -584,25 +584,29 @@ namespace PribeTix.Model
             try
             {
                 Logger.Details.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=METHOD_ENTRY");
-                if (_longRunningFinalDeleteTask != null)
+                if (_longRunningLogDeleteTask != null)
                 {
                     Logger.Details.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=SCOPE_ENTRY location=STOP_TASK");
-                    _finalDeleteCancellationTokenSource.Cancel();
+                    _logDeleteCancellationTokenSource.Cancel();
                     try
                     {
                         // The finally below disposes the source and clears the field whatever Wait
-                        // throws, so TryStartOrStopLongRunningFinalDeleteTask can create the task
+                        // throws, so TryStartLongRunningLogDeleteTask can create the task
                         // again.
-                        _longRunningFinalDeleteTask.Wait();
+                        _longRunningLogDeleteTask.Wait();
                     }
                     catch (OperationCanceledException)
                     {
                         Logger.Details.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=CHECKPOINT location=OPERATION_CANCELED");
                     }
+                    catch (AggregateException ae) when (ae.InnerExceptions.All(e => e is OperationCanceledException))
+                    {
+                        Logger.Details.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=CHECKPOINT location=OPERATION_CANCELED");
+                    }
                     finally
                     {
-                        _finalDeleteCancellationTokenSource.Dispose();
-                        _longRunningFinalDeleteTask = null;
+                        _logDeleteCancellationTokenSource.Dispose();
+                        _longRunningLogDeleteTask = null;
                     }
                     Logger.Details.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=SCOPE_EXIT location=STOP_TASK");
                 }
@@ -819,7 +823,7 @@ namespace PribeTix.Model
 
                 // The key is opened read-only. A null result means the key does not exist, and
                 // that leads to a null answer.
-                var regKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
+                using var regKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
                 if (regKey != null)
                 {
                     string productName = regKey.GetValue("ProductName")?.ToString();
@@ -879,7 +883,8 @@ namespace PribeTix.Model
                         // do not return before end of check for hotfixes
                         try
                         {
-                            var p = new Process();
+                            _hotfixesList.Clear();
+                            using var p = new Process();
                             p.StartInfo.Arguments = string.Join(" ", command);
                             p.StartInfo.FileName = "wmic.exe";
                             p.StartInfo.CreateNoWindow = true;
