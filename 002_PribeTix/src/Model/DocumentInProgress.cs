@@ -632,21 +632,31 @@ namespace PribeTix.Model
                     }
 
                     Logger.Details.Debug($@"DocumentInProgress.{MethodBase.GetCurrentMethod()?.Name} event=SCOPE_ENTRY");
-                    // Unlike the plain-ZIP path, the renaming works on a copy placed inside the
+                    // Unlike the plain-ZIP path, the renaming works on a copy placed next to the
                     // destination folder, so the job file in the watched folder keeps its original
-                    // entry names; the copy stays in that folder beside the extracted entries.
-                    string newTemporaryFileNameForDxso = Path.Combine(destinationDirectoryName, Path.GetFileName(sourceArchiveFileName));
+                    // entry names; the copy is deleted once extraction is over.
+                    string newTemporaryFileNameForDxso = destinationDirectoryName + "_" + Path.GetFileName(sourceArchiveFileName);
                     // Needed because the folder was just deleted and File.Copy does not create
                     // missing directories.
                     Directory.CreateDirectory(destinationDirectoryName);
                     File.Copy(sourceArchiveFileName, newTemporaryFileNameForDxso);
 
-                    List<ChunkInProgress> chunksInProgress = RenameZipEntriesAndCheckForDuplicates(newTemporaryFileNameForDxso, true);
-                    ExtractToDirectoryUsingCustomCodePage(newTemporaryFileNameForDxso, destinationDirectoryName);
-                    Logger.Details.Debug($@"DocumentInProgress.{MethodBase.GetCurrentMethod()?.Name} event=SCOPE_EXIT");
-                    // The list covers every entry of the archive, including names that the
-                    // caller's filtering may drop later.
-                    return chunksInProgress;     // Ausnahme
+                    try
+                    {
+                        List<ChunkInProgress> chunksInProgress = RenameZipEntriesAndCheckForDuplicates(newTemporaryFileNameForDxso, true);
+                        ExtractToDirectoryUsingCustomCodePage(newTemporaryFileNameForDxso, destinationDirectoryName);
+                        Logger.Details.Debug($@"DocumentInProgress.{MethodBase.GetCurrentMethod()?.Name} event=SCOPE_EXIT");
+                        // The list covers every entry of the archive, including names that the
+                        // caller's filtering may drop later.
+                        return chunksInProgress;     // Ausnahme
+                    }
+                    finally
+                    {
+                        if (File.Exists(newTemporaryFileNameForDxso))
+                        {
+                            File.Delete(newTemporaryFileNameForDxso);
+                        }
+                    }
                 }
                 catch(Exception exInner)
                 {
@@ -859,8 +869,8 @@ namespace PribeTix.Model
                     if (IsDmsNonStandardDxsoJob)
                     {
                         // The mapping index file is not uploaded
-                        ChunkInProgress indexHtmlChunk = nonRfc3986Chunks.Find(f => { return f.FileName == "_inhalt.html"; });
-                        // Find compares with == and exact case; when no chunk matches, Remove
+                        ChunkInProgress indexHtmlChunk = nonRfc3986Chunks.Find(f => { return string.Equals(f.FileName, "_inhalt.html", StringComparison.CurrentCultureIgnoreCase); });
+                        // Find ignores case, like the detection above; when no chunk matches, Remove
                         // receives null and returns false, which is what isRemoved shows in the
                         // log.
                         bool isRemoved = nonRfc3986Chunks.Remove(indexHtmlChunk);
@@ -924,8 +934,8 @@ namespace PribeTix.Model
                 // The perf log records the abort with the elapsed time and the exception message.
                 PerfLog.WritePerfLogEntry("ABORT_FROM Extract and rename files in job", this, null, stopwatch.Elapsed.ToString(), string.Empty, ex.Message);
 
-                // Removes everything extracted for the job before rethrowing, including any copy
-                // made for renaming; ChunksInProgress is left as it is.
+                // Removes everything extracted for the job before rethrowing; ChunksInProgress is
+                // left as it is.
                 if (!string.IsNullOrEmpty(TempPathOfChunks) && Directory.Exists(TempPathOfChunks))
                 {
                     Logger.Details.Debug($@"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=CALL_TO target=Directory.Delete dir={TempPathOfChunks}");
