@@ -206,12 +206,14 @@ namespace PribeTix.Model
             FolderStatistics.PendingDocumentsCount--;
             FolderStatistics.SucceededDocumentsCount++;
             FolderStatistics.TotalFinishedDocumentsCount++;
-            // When the last pending document is done, the chained assignment sets both batch
-            // totals to zero. The next batch then starts its percentage from a fresh denominator.
+            // When the last pending document is done, the pending and finished batch totals are
+            // set to zero. The next batch then starts its percentage from a fresh numerator and denominator.
             if (FolderStatistics.PendingDocumentsCount == 0)
             {
                 FolderStatistics.TotalPendingDocumentsCount =
                     FolderStatistics.TotalPendingDocumentsCountOfFilesInZip = 0;
+                FolderStatistics.TotalFinishedDocumentsCount = 0;
+                FolderStatistics.TotalFinishedDocumentsCountOfFilesInZip = 0;
             }
             UpdateViewModel();
         }
@@ -228,6 +230,8 @@ namespace PribeTix.Model
             {
                 FolderStatistics.TotalPendingDocumentsCount =
                     FolderStatistics.TotalPendingDocumentsCountOfFilesInZip = 0;
+                FolderStatistics.TotalFinishedDocumentsCount = 0;
+                FolderStatistics.TotalFinishedDocumentsCountOfFilesInZip = 0;
             }
             UpdateViewModel();
         }
@@ -253,6 +257,8 @@ namespace PribeTix.Model
             {
                 FolderStatistics.TotalPendingDocumentsCount =
                     FolderStatistics.TotalPendingDocumentsCountOfFilesInZip = 0;
+                FolderStatistics.TotalFinishedDocumentsCount = 0;
+                FolderStatistics.TotalFinishedDocumentsCountOfFilesInZip = 0;
             }
             UpdateViewModel();
         }
@@ -269,6 +275,8 @@ namespace PribeTix.Model
             {
                 FolderStatistics.TotalPendingDocumentsCount =
                     FolderStatistics.TotalPendingDocumentsCountOfFilesInZip = 0;
+                FolderStatistics.TotalFinishedDocumentsCount = 0;
+                FolderStatistics.TotalFinishedDocumentsCountOfFilesInZip = 0;
             }
             UpdateViewModel();
         }
@@ -284,6 +292,8 @@ namespace PribeTix.Model
             {
                 FolderStatistics.TotalPendingDocumentsCount =
                     FolderStatistics.TotalPendingDocumentsCountOfFilesInZip = 0;
+                FolderStatistics.TotalFinishedDocumentsCount = 0;
+                FolderStatistics.TotalFinishedDocumentsCountOfFilesInZip = 0;
             }
             UpdateViewModel();
         }
@@ -729,6 +739,7 @@ namespace PribeTix.Model
                 // A JSON null literal yields null here, so the next call throws, and the exception
                 // is logged and rethrown.
                 DocumentRepository documentRepository = JsonSerializer.Deserialize<DocumentRepository>(repoJson);
+                documentRepository.ClientFolders ??= new List<ClientFolder>();
                 RemoveInvalidDocTypes(documentRepository);
                 // Each removed folder is logged with its path and client Id; the Id is read
                 // null-safely because Client may be missing from the JSON.
