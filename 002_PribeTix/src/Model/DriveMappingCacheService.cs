@@ -242,7 +242,7 @@ namespace PribeTix.Model
                 // A root such as "Z:\" passes; a share root such as "\\srv\share" or a relative
                 // root does not.
                 var isLocalRoot = localPathRoot.EndsWith(":\\");
-                var localDirectoryExists = LocalDirectoryExistsByCache(localPathRoot);
+                var localDirectoryExists = isLocalRoot && LocalDirectoryExistsByCache(localPathRoot);
                 if (isLocalRoot && !localDirectoryExists && RemoteDirectoryExistsByCache(localPathRoot))
                 {
                     var driveItem = _lastWrittenCache.DriveMappings.FirstOrDefault(cdm => cdm.LocalName.Equals(localPathRoot.Substring(0, 2)));
