@@ -97,9 +97,15 @@ namespace PribeTix.Model
                         + $"_outgoingRequestItems.Count={_outgoingRequestItems.Count}");
                     // Records at least DeleteRequestsTimeSpanSecs old are dropped, so
                     // countRequests is the number of calls started within that window.
-                    var countRemoved = _outgoingRequestItems.RemoveAll(item => (DateTime.Now - item.EntryTime).TotalSeconds >= deleteRequestsTimeSpanSecs);
-                    var countRequests = _outgoingRequestItems.Count;
-                    var uploadSizePerMinute = _outgoingRequestItems.Sum(item => item.UploadSize);
+                    int countRemoved;
+                    List<OutgoingRequestItem> currentItems;
+                    lock (_outgoingRequestItems)
+                    {
+                        countRemoved = _outgoingRequestItems.RemoveAll(item => (DateTime.Now - item.EntryTime).TotalSeconds >= deleteRequestsTimeSpanSecs);
+                        currentItems = _outgoingRequestItems.ToList();
+                    }
+                    var countRequests = currentItems.Count;
+                    var uploadSizePerMinute = currentItems.Sum(item => item.UploadSize);
                     Logger.Details.Verbose($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=CHECKPOINT1" +
                         $"countRemoved={countRemoved} " +
                         $"countRequests={countRequests} " +
@@ -159,7 +165,10 @@ namespace PribeTix.Model
             {
                 EntryTime = DateTime.Now
             };
-            _outgoingRequestItems.Add(item);
+            lock (_outgoingRequestItems)
+            {
+                _outgoingRequestItems.Add(item);
+            }
             Logger.Details.Verbose($"{GetType().FullName}.{MethodBase.GetCurrentMethod()?.Name} event=METHOD_EXIT");
             return item;
         }
