@@ -129,9 +129,8 @@ namespace PribeTix.Model
 
                         if (!zip)
                         {
-                            // Takes the first full path that contains the bare name as a
-                            // substring.
-                            filePath = fullPatList.Find(x => x.Contains(file));
+                            // Takes the first full path whose file name equals the bare name.
+                            filePath = fullPatList.Find(x => string.Equals(Path.GetFileName(x), file, StringComparison.Ordinal));
                         }
                         else
                         {
