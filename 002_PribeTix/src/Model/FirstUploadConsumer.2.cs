@@ -146,7 +146,9 @@ namespace PribeTix.Model
                         // Test for end of Queue token (for producer signals last entry)
                         if (documentInProgress.DocumentState == DocumentInProgress.DocumentStateEnum.EndOfQueue)
                         {
-                            // This token ends only the routing loop.
+                            // This token ends the routing loop and is passed on to both endpoint queues.
+                            _firstUploadQueueDco.Enqueue(documentInProgress);
+                            _firstUploadQueueNpa.Enqueue(documentInProgress);
                             cont = false; // Breaks while loop
                         }
                         else
