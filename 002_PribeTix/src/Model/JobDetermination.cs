@@ -46,8 +46,9 @@ namespace PribeTix.Model
             {
                 // ZipArchive takes ownership of the FileStream and disposes it when the archive is
                 // disposed at the end of the using block.
+                using (var fileStream = File.Open(fileName,FileMode.Open,FileAccess.Read))
                 using (var archiveToEvaluate = new ZipArchive(
-                   File.Open(fileName,FileMode.Open,FileAccess.Read), ZipArchiveMode.Read))
+                   fileStream, ZipArchiveMode.Read))
                 {  
                     // Entry.Name is the last path segment, so an entry in a subfolder of the
                     // archive counts as well; the query is re-run for each Contains.
@@ -69,11 +70,15 @@ namespace PribeTix.Model
                             // Takes the first entry in archive order named document.xml or job.xml
                             // and reads it as text. Content consisting only of whitespace still
                             // counts as non-empty.
-                            string inhaltString =
+                            string inhaltString;
+                            using (var inhaltReader =
                                 new StreamReader(archiveToEvaluate.Entries.Where(x => 
                                         x.Name.Equals("document.xml",StringComparison.CurrentCultureIgnoreCase) 
                                         || x.Name.Equals("job.xml",StringComparison.CurrentCultureIgnoreCase)).ToArray()[0]
-                                    .Open()).ReadToEnd();
+                                    .Open()))
+                            {
+                                inhaltString = inhaltReader.ReadToEnd();
+                            }
                             if (!string.IsNullOrEmpty(inhaltString))
                             {
                                 containsJob = true;
