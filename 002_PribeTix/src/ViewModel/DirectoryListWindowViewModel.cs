@@ -700,7 +700,7 @@ namespace PribeTix.ViewModel
             }
             string downloadedVersionFile = Path.Combine(InstallFolder, "GALDAVIKNdv.txt");
             if (!File.Exists(downloadedVersionFile) ||
-                string.CompareOrdinal(File.ReadAllText(downloadedVersionFile).Trim(), NormalizedInstalledVersion) <= 0)
+                UpdateUtil.CompareNormalizedVersions(File.ReadAllText(downloadedVersionFile).Trim(), NormalizedInstalledVersion) <= 0)
             {
                 return;
             }

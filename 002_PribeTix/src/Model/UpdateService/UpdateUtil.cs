@@ -286,7 +286,7 @@ namespace PribeTix.Model.UpdateService
                         var normalizedLatestVersion = NormalizeLatestVersion(latestVersionInfo.Version);
                         Logger.Details.Debug($"UpdateUtil.{MethodBase.GetCurrentMethod()?.Name} event=CHECKPOINT normalizedInstalledVersion={normalizedInstalledVersion}");
                         Logger.Details.Debug($"UpdateUtil.{MethodBase.GetCurrentMethod()?.Name} event=CHECKPOINT normalizedLatestVersion={normalizedLatestVersion}");
-                        if (normalizedInstalledVersion.CompareTo(normalizedLatestVersion) < 0)
+                        if (CompareNormalizedVersions(normalizedInstalledVersion, normalizedLatestVersion) < 0)
                         {
                             isNewVersion = true;
                         }
@@ -305,6 +305,24 @@ namespace PribeTix.Model.UpdateService
                 Logger.Details.Debug($"UpdateUtil.{MethodBase.GetCurrentMethod()?.Name} event=METHOD_ABORT isNewVersion=false exception={ex}");
                 return false;
             }
+        }
+
+        public static int CompareNormalizedVersions(string a, string b)
+        {
+            string[] sa = a.Split('-');
+            string[] sb = b.Split('-');
+            for (int i = 0; i < Math.Min(sa.Length, sb.Length); i++)
+            {
+                if (!int.TryParse(sa[i], out int na) || !int.TryParse(sb[i], out int nb))
+                {
+                    return a.CompareTo(b);
+                }
+                if (na != nb)
+                {
+                    return na.CompareTo(nb);
+                }
+            }
+            return sa.Length.CompareTo(sb.Length);
         }
 
         public static bool IsFurtherRestrictedUpdateAvailable(LatestVersionInfo latestVersionInfo)
