@@ -68,6 +68,8 @@ public partial class DirectoryListWindowView : Window
                         IntPtr.Zero);
 
                     Close();
+                    Logger.Details.Debug(GetType().Name + "." + MethodBase.GetCurrentMethod()?.Name + " event=METHOD_EXIT");
+                    return;
                 }
             }
             else
@@ -102,6 +104,8 @@ public partial class DirectoryListWindowView : Window
                         IntPtr.Zero);
 
                     Close();
+                    Logger.Details.Debug(GetType().Name + "." + MethodBase.GetCurrentMethod()?.Name + " event=METHOD_EXIT");
+                    return;
                 }
             }
 
