@@ -335,6 +335,7 @@ namespace PribeTix.View
                         // therefore has to be added before this point.
                         NativeMethods.PostMessage((IntPtr)NativeMethods.HWND_BROADCAST, NativeMethods.WM_SHOWME, IntPtr.Zero, IntPtr.Zero);
                         Close();
+                        return;
                     }
                 }
                 else
@@ -360,11 +361,12 @@ namespace PribeTix.View
                     {
                         NativeMethods.PostMessage((IntPtr)NativeMethods.HWND_BROADCAST, NativeMethods.WM_SHOWME, IntPtr.Zero, IntPtr.Zero);
                         Close();
+                        return;
                     }
                 }
 
-                // Note that this code keeps running after Close() has been called for a duplicate
-                // instance, because neither single-instance branch returns.
+                // A duplicate instance has already returned after Close() in either
+                // single-instance branch, so the code below runs only for the first instance.
                 _viewModel.NotifyIcon.Text = PribeTix.Resources.DirectoryMonitoringNotifyIconText;
                 _viewModel.NotifyIcon.BalloonTipText = PribeTix.Resources.DirectoryMonitoringBaloonTooltipText;
                 _viewModel.NotifyIcon.BalloonTipTitle = PribeTix.Resources.DirectoryMonitoringBaloonTooltipTitle;
