@@ -637,7 +637,13 @@ namespace PribeTix.View
 
                 // Only the first selected sub-item's subfolder is sent; any further selected
                 // sub-items are ignored.
-                DocumentTypeSubfolder? documentTypeSubFolder = selectedDirectorySubItems.FirstOrDefault().DocumentTypeSubfolder;
+                if (selectedDirectorySubItems.Length == 0)
+                {
+                    Logger.Details.Information($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} selectedDirectorySubItems.Length == 0");
+                    Logger.Details.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=METHOD_EXIT");
+                    return;
+                }
+                DocumentTypeSubfolder? documentTypeSubFolder = selectedDirectorySubItems[0].DocumentTypeSubfolder;
                 _directoryListWindowViewModel.TryResetFolderStatistics();
                 _directoryListWindowViewModel.ResetErrorAlerts();
                 Guid commonUploadId = Guid.NewGuid();
