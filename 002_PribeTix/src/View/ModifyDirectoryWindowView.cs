@@ -311,7 +311,8 @@ namespace PribeTix.View
             // comparisons against stored paths match.
             if (ModifyDirFullPathTextBox.Text.EndsWith('\\'))
             {
-                _modifyDirectoryWindowViewModel.FullPath = _modifyDirectoryWindowViewModel.FullPath.TrimEnd('\\');
+                var trimmedPath = _modifyDirectoryWindowViewModel.FullPath.TrimEnd('\\');
+                _modifyDirectoryWindowViewModel.FullPath = trimmedPath.EndsWith(':') ? trimmedPath + '\\' : trimmedPath;
             }
 
             // The checks below use the text box content read after the view-model path has been

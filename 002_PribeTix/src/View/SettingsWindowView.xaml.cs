@@ -108,7 +108,8 @@ public partial class SettingsWindowView : Window
             // TrimEnd removes every trailing backslash, e.g. "C:\Up\\" becomes "C:\Up".
             if (MoveToFolderTb.Text.EndsWith('\\'))
             {
-                _settingsWindowViewModel.MoveAfterUploadDirectory =  _settingsWindowViewModel.MoveAfterUploadDirectory.TrimEnd('\\');
+                var trimmedDirectory = _settingsWindowViewModel.MoveAfterUploadDirectory.TrimEnd('\\');
+                _settingsWindowViewModel.MoveAfterUploadDirectory = trimmedDirectory.EndsWith(':') ? trimmedDirectory + '\\' : trimmedDirectory;
             }
             // An empty path, or one that names no existing directory, fails; no folder is created
             // here.
