@@ -22,6 +22,20 @@ namespace PribeTix.Tests
         }
 
         [Fact]
+        public void A_name_with_invalid_characters_renames_its_own_file_not_an_excluded_one_that_ends_the_same()
+        {
+            var paths = new[] { "~a#b.pdf", "a#b.pdf" }.Select(n => Path.Combine(_dir, n)).ToList();
+            paths.ForEach(f => File.WriteAllText(f, Path.GetFileName(f)));
+
+            Assert.Equal(new[] { "a_b.pdf" }, FilterUtils.RenameFilenameWithInvalidCharacters(paths, new() { "a#b.pdf" }, new DocumentTypeSubfolder()));
+            Assert.True(File.Exists(paths[0]));
+            // The code joins with a backslash; on Linux that is part of the name, beside the folder.
+            string renamed = _dir + @"\a_b.pdf";
+            Assert.Equal("a#b.pdf", File.ReadAllText(renamed));
+            File.Delete(renamed);
+        }
+
+        [Fact]
         public void Package_files_sort_by_write_time_or_keep_their_order()
         {
             var names = new[] { "c.pdf", "a.pdf", "b.pdf" };

@@ -114,8 +114,13 @@ namespace PribeTix.Tests
             viewModel.StartObservation();
             string file = Path.Combine(SubfolderPath(0), "beleg.pdf");
             File.WriteAllText(file, "beleg");
+            File.WriteAllText(Path.Combine(SubfolderPath(0), "beleg2.pdf"), "beleg2");
 
-            Wait(() => viewModel.DirectoryItems[0].UploadCountWithSuccess == 1 && !File.Exists(file));
+            Wait(() => viewModel.DirectoryItems[0].UploadCountWithSuccess == 2 && !File.Exists(file));
+            // A later batch starts its progress afresh.
+            File.WriteAllText(file, "beleg");
+            Wait(() => viewModel.DirectoryItems[0].UploadCountWithSuccess == 3 && !File.Exists(file));
+            Assert.InRange(viewModel.UploadProgressPerCent, 0, 100);
             viewModel.StopObservation();
         }
 

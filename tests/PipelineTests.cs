@@ -90,6 +90,13 @@ namespace PribeTix.Tests
             Assert.Equal(3, doc.ChunksInProgress.Count(c => c.ChunkState == ChunkInProgress.ChunkStateEnum.FileAttached));
             Assert.Contains("ERROR1", doc.FurtherDetails);
             Assert.False(File.Exists(doc.FullPath));
+
+            // An export job without document.xml: its index page is not uploaded, whatever its case.
+            p.Zip("export.zip", "index.xml", "_Inhalt.html", "job.xml", "a.pdf");
+            doc = p.Transfer(null, "export.zip")[0];
+            Assert.True(p.Wait(doc, DocumentStateEnum.JobProtocolEntriesError), $"{doc.DocumentState} {doc.FurtherDetails}");
+            Assert.True(doc.IsDmsNonStandardDxsoJob);
+            Assert.Equal(new[] { "a.pdf", "index.xml", "job.xml" }, doc.ChunksInProgress.Select(c => c.FileName).OrderBy(n => n));
         }
 
         [Fact]

@@ -89,6 +89,7 @@ namespace PribeTix.Tests
         [Theory]
         [InlineData("05-00-00-12")]
         [InlineData("05-00-01-00")]
+        [InlineData("05-00-00-100")]
         public void An_equal_or_older_version_downloads_nothing(string installedVersion)
         {
             _directoryService.CheckIfNewVersionExistsAndDownload(RepositoryOfConsultant(1001), installedVersion);
