@@ -128,7 +128,7 @@ namespace PribeTix.Model
         public bool OneChunkInTaskFailed { get; set; }
         public bool OneZipContentInTaskFailedRecoverable { get; set; }
 
-        // Issue-39: Duplikate Dateien und Chunks (ID) nach Upload fuer Protokoll speichern (RoundtripFile)
+        // Duplikate Dateien und Chunks (ID) nach Upload fuer Protokoll speichern (RoundtripFile)
         public List<string> DuplicateFileIds { get; set; }
 
         /// <summary>

@@ -397,7 +397,7 @@ namespace PribeTix.Model
                 {
                     documentInProgress.DocumentState = DocumentStateEnum.JobGetStatusSucceeded;
                     ProtocolEntry[] protocolEntries = _dcoUploadService.DxsoGetJobProtocolEntries(client, documentInProgress.DxsoJob) ?? new ProtocolEntry[0];
-                    // Issue-39: duplicates found by the server are kept for the protocol.
+                    // Duplicates found by the server are kept for the protocol.
                     documentInProgress.DuplicateFileIds.AddRange(protocolEntries.Where(p => p.Text?.Contains("#DCO01253") == true).Select(p => p.Filename));
                     documentInProgress.FurtherDetails = string.Join("; ", protocolEntries.Select(p => $"{p.Filename}: {p.Text}"));
                     finalState = status.Status == (int)DxsoJobStatusEnum.ProcessedSuccessfully
