@@ -367,8 +367,8 @@ public partial class DirectoryListWindowView : Window
         {
             Logger.Details.Debug(GetType().Name + "." + MethodBase.GetCurrentMethod()?.Name + " event=METHOD_ENTRY");
             var exitCode = Environment.ExitCode;
-            if (_directoryListWindowViewModel.ObservationStarted && exitCode != 77 &&
-                exitCode != 99)
+            if (_directoryListWindowViewModel.ObservationStarted && exitCode != (int)PribeTixExitCodes.ExitAndRestart &&
+                exitCode != (int)PribeTixExitCodes.ExitAndSetupAndRestart)
             {
                 // Shows an optional information dialog first. Confirming it with its check box
                 // ticked turns the dialog off for later closes, and WriteAppProps below saves that
@@ -633,7 +633,7 @@ public partial class DirectoryListWindowView : Window
                 updatePendingWindow.ShowDialog();
             }
 
-            Environment.ExitCode = 99; // Damit das Programm im Exit impliziet exited wird
+            Environment.ExitCode = (int)PribeTixExitCodes.ExitAndSetupAndRestart; // Damit das Programm im Exit impliziet exited wird
             Close();
 
             Logger.Details.Debug(GetType().Name + "." + MethodBase.GetCurrentMethod()?.Name + " event=METHOD_EXIT");
@@ -716,7 +716,7 @@ public partial class DirectoryListWindowView : Window
                 updatePendingWindow.ShowDialog();
             }
 
-            Environment.ExitCode = 99; // Damit das Programm im Exit impliziet exited wird
+            Environment.ExitCode = (int)PribeTixExitCodes.ExitAndSetupAndRestart; // Damit das Programm im Exit impliziet exited wird
             Close();
 
             Logger.Details.Debug(GetType().Name + "." + MethodBase.GetCurrentMethod()?.Name + " event=METHOD_EXIT");
@@ -779,7 +779,7 @@ public partial class DirectoryListWindowView : Window
                 updatePendingWindow.ShowDialog();
             }
 
-            Environment.ExitCode = 99; // Damit das Programm im Exit impliziet exited wird
+            Environment.ExitCode = (int)PribeTixExitCodes.ExitAndSetupAndRestart; // Damit das Programm im Exit impliziet exited wird
             Close();
 
             Logger.Details.Debug(GetType().Name + "." + MethodBase.GetCurrentMethod()?.Name + " event=METHOD_EXIT");
@@ -804,7 +804,7 @@ public partial class DirectoryListWindowView : Window
             _directoryListWindowViewModel.UpdatePopupWasAlreadyShown = true; // 5.0.0.11
             _directoryListWindowViewModel.ExpiryDateExceededUpdatePotentiallyAvailablePopupIsOpen = false;
             _directoryListWindowViewModel.ContainerIsShaded = false;
-            Environment.ExitCode = 0; // Damit das Programm im Exit impliziet exited wird
+            Environment.ExitCode = (int)PribeTixExitCodes.ExitOnly; // Damit das Programm im Exit impliziet exited wird
             Logger.Details.Debug(GetType().Name + "." + MethodBase.GetCurrentMethod()?.Name + " event=METHOD_EXIT");
             Close();
         }

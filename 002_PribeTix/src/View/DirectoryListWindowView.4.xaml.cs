@@ -100,7 +100,7 @@ namespace PribeTix.View
 
                 // Environment.ExitCode is set before Close, so the process reports 99 when it
                 // exits normally after this window closes.
-                Environment.ExitCode = 99;
+                Environment.ExitCode = (int)PribeTixExitCodes.ExitAndSetupAndRestart;
                 Close();
 
                 Logger.Details.Debug(GetType().Name + "." + MethodBase.GetCurrentMethod()?.Name + " event=METHOD_EXIT");

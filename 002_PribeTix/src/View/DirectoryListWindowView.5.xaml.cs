@@ -124,7 +124,7 @@ namespace PribeTix.View {
         // The code is set before Close because closing this window may end the application.
         // Environment.ExitCode is the value the process reports when it ends without an explicit
         // exit code, so it must already be in place at that moment.
-        Environment.ExitCode = 77;
+        Environment.ExitCode = (int)PribeTixExitCodes.ExitAndRestart;
         Close();
         Logger.Details.Debug($"{GetType().Name}.{System.Reflection.MethodBase.GetCurrentMethod()?.Name} event=METHOD_EXIT");
       } catch (Exception ex) {
