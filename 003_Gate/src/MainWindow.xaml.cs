@@ -40,9 +40,9 @@ namespace Gate
                 baseDir = Path.GetDirectoryName(System.Reflection.Assembly.GetAssembly(typeof(MainWindow))?.Location);
                 Logger.GateLog.Debug($@"{this.GetType().Name}.{System.Reflection.MethodBase.GetCurrentMethod()?.Name} baseDir ={baseDir}");
                 // prüfe installationType
-                bool[] ex = existsInstallations();
-                existsMachineInstallation =ex[0];
-                existsUserInstallation =ex[1];
+                bool[] installationsFound = existsInstallations();
+                existsMachineInstallation =installationsFound[0];
+                existsUserInstallation =installationsFound[1];
 
                 // initialisiere das Layout
                 InitializeComponent();

@@ -174,10 +174,10 @@ public class DeleteConsumerBase
             // The origin file is handled after the temp folders, so an exception during cleanup
             // leaves the origin in place and the whole document is retried. The path that is
             // deleted or moved is the one TryBuildToughPath returns, not FullPath itself.
-            string tempPathOfOriginFile = _driveMappingCacheService.TryBuildToughPath(documentInProgress.FullPath);
+            string originFilePath = _driveMappingCacheService.TryBuildToughPath(documentInProgress.FullPath);
             Logger.Details.Debug($"{GetType().Name}.{System.Reflection.MethodBase.GetCurrentMethod()?.Name} " +
                              $"event=CALL_TO target=File.Delete");
-            DeleteOrMoveFile(tempPathOfOriginFile, documentInProgress.Parent);
+            DeleteOrMoveFile(originFilePath, documentInProgress.Parent);
             Logger.Details.Debug($"{GetType().Name}.{System.Reflection.MethodBase.GetCurrentMethod()?.Name} " +
                              $"event=RETURN_FROM target=File.Delete");
             // These states are set only when every step above succeeded; after an exception they

@@ -190,8 +190,8 @@ namespace PribeTix.Model
                 string excludedFileNamesStartWithOneOf = _appSettings.ExcludedFileNamesStartWithOneOf;
                 // Both values are passed unchanged to both upload consumers. How they are used is
                 // decided inside the consumers.
-                int delayForDelete1In10 = 5;
-                int delayForDelete1In23 = 5;
+                int uploadRetryTimeSpanSecs = 5;
+                int uploadRetryLimit = 5;
                 _directoryListWindowViewModel = directoryListWindowViewModel;
 
                 #region create directories
@@ -256,11 +256,11 @@ namespace PribeTix.Model
                 _firstUploadConsumer = new FirstUploadConsumer(_dcoUploadService, _driveMappingCacheService, _appSettings, _settingsService,
                     _uploadFlowControllerService, _firstUploadQueue, _retryUploadQueue, _packageStorageDictionary, _uploadedDocumentsQueue,
                     _parallelUploadAvailable, _parallelUploadCurrentCount,
-                    _parallelUploadAvailableFilesInZips, _parallelUploadCurrentCountFilesInZips, delayForDelete1In10, delayForDelete1In23);
+                    _parallelUploadAvailableFilesInZips, _parallelUploadCurrentCountFilesInZips, uploadRetryTimeSpanSecs, uploadRetryLimit);
                 _retryUploadConsumer = new RetryUploadConsumer(_dcoUploadService, _driveMappingCacheService, _appSettings, _settingsService,
                     _uploadFlowControllerService, _firstUploadQueue, _retryUploadQueue, _packageStorageDictionary, _uploadedDocumentsQueue,
                     _parallelUploadAvailable, _parallelUploadCurrentCount,
-                    _parallelUploadAvailableFilesInZips, _parallelUploadCurrentCountFilesInZips, delayForDelete1In10, delayForDelete1In23);
+                    _parallelUploadAvailableFilesInZips, _parallelUploadCurrentCountFilesInZips, uploadRetryTimeSpanSecs, uploadRetryLimit);
                 // The transfer point only knows the entry queue, the package dictionary and the
                 // two filter strings from AppSettings.
                 _transferPoint = new TransferPoint(_firstUploadQueue, _packageStorageDictionary, jobDetection, excludedFileNamesStartWithOneOf);

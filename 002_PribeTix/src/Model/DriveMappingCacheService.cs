@@ -184,7 +184,7 @@ namespace PribeTix.Model
                         var localEndtime = DateTime.Now;
                         var remoteStarttime = DateTime.Now;
                         var remoteRootExists = withTimeLimit ? DirectoryExistsWithTimeLimit(TimeSpan.FromMilliseconds(executionLimitMsecs), remotePathRoot) : Directory.Exists(remotePathRoot);
-                        var remoteStarttimeendtime = DateTime.Now;
+                        var remoteEndtime = DateTime.Now;
                         var driveMapping = new DriveMapping()
                         {
                             LocalName = localName,
@@ -193,7 +193,7 @@ namespace PribeTix.Model
                             LocalRootExists = localRootExists,
                             RemoteRootExists = remoteRootExists,
                             LocalRootExistsDuration = localEndtime.Subtract(localStarttime),
-                            RemoteRootExistsDuration = remoteStarttimeendtime.Subtract(remoteStarttime)
+                            RemoteRootExistsDuration = remoteEndtime.Subtract(remoteStarttime)
                         };
                         currentCache.DriveMappings.Add(driveMapping);
                     }

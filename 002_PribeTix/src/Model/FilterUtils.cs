@@ -246,14 +246,14 @@ namespace PribeTix.Model
                 var badFileName = Path.GetFileName(originPath);
                 var pathDir = Path.GetDirectoryName(originPath);
 
-                var oldCC = Path.GetInvalidPathChars();
-                var newCC = notAllowedSignsPattern.ToCharArray();
+                var invalidPathChars = Path.GetInvalidPathChars();
+                var notAllowedSigns = notAllowedSignsPattern.ToCharArray();
 
                 // Characters that also appear in notAllowedSignsPattern are left for the
                 // underscore replacement; only the remaining invalid path characters are removed
                 // here.
-                var crickAdjustedIllegalPathChars = new string(oldCC.Except(newCC).ToArray());
-                Regex containsABadCharacter = new Regex(String.Format("[{0}]", Regex.Escape(crickAdjustedIllegalPathChars)));
+                var illegalPathCharsToRemove = new string(invalidPathChars.Except(notAllowedSigns).ToArray());
+                Regex containsABadCharacter = new Regex(String.Format("[{0}]", Regex.Escape(illegalPathCharsToRemove)));
 
                 var niceFileName = containsABadCharacter.Replace(badFileName, "");
                 if (!niceFileName.Equals(badFileName))

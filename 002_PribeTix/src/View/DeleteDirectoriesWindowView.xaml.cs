@@ -72,13 +72,13 @@ namespace PribeTix.View
                     selectedSubItems.Length + " " + PribeTix.Resources.Resources.DeleteWindowQuestionText_2 + " " +
                     "\"" + clientName + "\"" + PribeTix.Resources.Resources.DeleteWindowQuestionText_3;
                 List<string> existingDirectories = new();
-                foreach (DirectorySubItem selectedFile in selectedSubItems)
+                foreach (DirectorySubItem selectedSubItem in selectedSubItems)
                 {
-                    if (Directory.Exists(selectedFile.DocumentTypeSubfolder.FullPath))
+                    if (Directory.Exists(selectedSubItem.DocumentTypeSubfolder.FullPath))
                     {
-                        if (Directory.GetFileSystemEntries(selectedFile.DocumentTypeSubfolder.FullPath).Length > 0)
+                        if (Directory.GetFileSystemEntries(selectedSubItem.DocumentTypeSubfolder.FullPath).Length > 0)
                         {
-                            existingDirectories.Add(selectedFile.DocumentTypeSubfolder.DirectorySubItem.FolderName);
+                            existingDirectories.Add(selectedSubItem.DocumentTypeSubfolder.DirectorySubItem.FolderName);
                         }
                         // Re-evaluated after each existing subfolder. With two non-empty folders,
                         // the first pass shows the singular text and the second replaces it with
@@ -121,9 +121,9 @@ namespace PribeTix.View
                 textBlockQuestion.Text = PribeTix.Resources.Resources.DeleteDirectoriesWindowText_1 + " " +
                     "\"" + ShortenName(directoryName) + "\"" + PribeTix.Resources.Resources.DeleteDirectoriesWindowText_2;
                 List<string> existingDirectories = new();
-                foreach (DirectoryItem selectedFile in selectedDirectoryItems)
+                foreach (DirectoryItem selectedDirectoryItem in selectedDirectoryItems)
                 {
-                    foreach (Model.DocumentTypeSubfolder documentTypeSubfolder in selectedFile.ClientFolder.DocumentTypeSubfolders)
+                    foreach (Model.DocumentTypeSubfolder documentTypeSubfolder in selectedDirectoryItem.ClientFolder.DocumentTypeSubfolders)
                     {
                         if (Directory.Exists(documentTypeSubfolder.FullPath) && Directory.GetFileSystemEntries(documentTypeSubfolder.FullPath).Length > 0)
                         {
@@ -168,13 +168,13 @@ namespace PribeTix.View
                         Mouse.OverrideCursor = Cursors.Wait;
                     }
 
-                    foreach (DirectoryItem selectedFile in selectedDirectoryItems)
+                    foreach (DirectoryItem selectedDirectoryItem in selectedDirectoryItems)
                     {
-                        foreach (Model.DocumentTypeSubfolder documentTypeSubfolder in selectedFile.ClientFolder.DocumentTypeSubfolders)
+                        foreach (Model.DocumentTypeSubfolder documentTypeSubfolder in selectedDirectoryItem.ClientFolder.DocumentTypeSubfolders)
                         {
                             if (Directory.Exists(documentTypeSubfolder.FullPath) && Directory.GetFileSystemEntries(documentTypeSubfolder.FullPath).Length > 0)
                             {
-                                existingDirectories.Add(selectedFile.ClientFolder.Client.Name);
+                                existingDirectories.Add(selectedDirectoryItem.ClientFolder.Client.Name);
                                 // One non-empty subfolder is enough to list the client. The break
                                 // skips its remaining disk checks and adds each selected item at
                                 // most once.

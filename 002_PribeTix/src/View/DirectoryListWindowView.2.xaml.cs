@@ -268,10 +268,10 @@ namespace PribeTix.View
                 // grid it was opened on. The first selected cell gives the row item. An empty
                 // selection or an item of another type makes this throw, or makes the next line
                 // throw, and the catch below logs it and ignores it.
-                var fullPath =
+                var dirSubItem =
                     (((ContextMenu)((MenuItem)sender).Parent).PlacementTarget as DataGrid)!.SelectedCells[0].Item
                     as ViewModel.DirectorySubItem;
-                var path = fullPath!.DocumentTypeSubfolder.FullPath;
+                var path = dirSubItem!.DocumentTypeSubfolder.FullPath;
                 if (Directory.Exists(path))
                 {
                     // The path is wrapped in quotes so that Explorer receives a path with spaces
@@ -440,12 +440,12 @@ namespace PribeTix.View
                         formToggleLogWindow.Details = relatedDirectoryItem.Details;
                         // One tuple per sub-item. For example, a client with three document-type
                         // sub-items produces three histories, each labelled with its DocumentType.
-                        foreach (var subday in relatedDirectoryItem.Details)
+                        foreach (var directorySubItem in relatedDirectoryItem.Details)
                         {
                             var tuple = new Tuple<List<Model.DocumentStateTransition>, string>(
-                                subday.DocumentTypeSubfolder
+                                directorySubItem.DocumentTypeSubfolder
                                     .DocumentStateHistory,
-                                subday.DocumentType);
+                                directorySubItem.DocumentType);
                             documentStateHistory.Add(tuple);
                         }
                     }
@@ -540,9 +540,9 @@ namespace PribeTix.View
                         // repository list below.
                         var category = selectedSubItem
                             .DocumentTypeSubfolder.DocumentType.Name;
-                        var selectedSubFolder = selectedSubItem.DocumentTypeSubfolder.Parent;
+                        var clientFolder = selectedSubItem.DocumentTypeSubfolder.Parent;
                         Logger.Details.Debug(
-                            $"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=remove directorySubItem Client.Name={selectedSubFolder.Client.Name} Category={category}");
+                            $"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=remove directorySubItem Client.Name={clientFolder.Client.Name} Category={category}");
                         // The sub-item is removed from the Details list of the first selected
                         // item's client, not from the list of its own Parent.
                         selectedSubItems[0].DocumentTypeSubfolder.Parent.DirectoryItem.Details
@@ -554,7 +554,7 @@ namespace PribeTix.View
 
                         // RemoveAll drops every subfolder of this client folder that has the same
                         // document type name, not only the one entry behind the sub-item.
-                        selectedSubFolder.DocumentTypeSubfolders.RemoveAll(s =>
+                        clientFolder.DocumentTypeSubfolders.RemoveAll(s =>
                             s.DocumentType.Name == category);
                         if (deleteDirWindow.CheckBoxDeletePhysically.IsChecked == true)
                         {

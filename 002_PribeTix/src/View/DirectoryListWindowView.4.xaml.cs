@@ -571,8 +571,8 @@ namespace PribeTix.View
             }
 
             // A sender that is not a Control is ignored and keeps its normal wheel behaviour.
-            var eventArg = sender as Control;
-            if (eventArg == null)
+            var senderControl = sender as Control;
+            if (senderControl == null)
             {
                 return;
             }
@@ -581,12 +581,12 @@ namespace PribeTix.View
             // device, timestamp and delta, so the parent scrolls by the same amount. If Parent is
             // not a UIElement, the wheel step is consumed and nothing scrolls.
             e.Handled = true;
-            var eventArg2 = new MouseWheelEventArgs(e.MouseDevice, e.Timestamp, e.Delta)
+            var forwardedWheelEvent = new MouseWheelEventArgs(e.MouseDevice, e.Timestamp, e.Delta)
             {
                 RoutedEvent = UIElement.MouseWheelEvent,
-                Source = eventArg
+                Source = senderControl
             };
-            (eventArg.Parent as UIElement)?.RaiseEvent(eventArg2);
+            (senderControl.Parent as UIElement)?.RaiseEvent(forwardedWheelEvent);
         }
         
         private void Hyperlink_Click(object sender, RoutedEventArgs e)
@@ -596,7 +596,7 @@ namespace PribeTix.View
 
         /// <summary>
         /// Context-menu item on a nested sub-folder grid that opens the client's page in the
-        /// portal. The clicked MenuItem's Parent is the ContextMenu, despite the variable name, and
+        /// portal. The clicked MenuItem's Parent is the ContextMenu, and
         /// its PlacementTarget is the grid that opened the menu. The first selected cell's row
         /// supplies the sub-folder item. With no selected cell, SelectedCells[0] throws
         /// ArgumentOutOfRangeException, which is logged, and no browser opens.
@@ -608,16 +608,16 @@ namespace PribeTix.View
                 Logger.Details.Debug(GetType().Name + "." + MethodBase.GetCurrentMethod()?.Name + " event=METHOD_ENTRY");
 
                 var clickedMenuItem = (MenuItem) sender;
-                var dataGrid = (ContextMenu) clickedMenuItem.Parent;
-                var clickedElement = (DataGrid) dataGrid.PlacementTarget;
+                var contextMenu = (ContextMenu) clickedMenuItem.Parent;
+                var clickedElement = (DataGrid) contextMenu.PlacementTarget;
 
-                var docTypeSubFolder = (DirectorySubItem)clickedElement.SelectedCells[0].Item;
+                var directorySubItem = (DirectorySubItem)clickedElement.SelectedCells[0].Item;
 
                 // Both numbers come from the DirectoryItem reached through
                 // DocumentTypeSubfolder.Parent. For example, consultant 12345 and client 678
                 // produce the query beraterId=12345&mandantId=678.
-                var localClientNrString = docTypeSubFolder.DocumentTypeSubfolder.Parent.DirectoryItem.ClientNr.ToString();
-                var localConsultantNrString = docTypeSubFolder.DocumentTypeSubfolder.Parent.DirectoryItem.ConsultantNr.ToString();
+                var localClientNrString = directorySubItem.DocumentTypeSubfolder.Parent.DirectoryItem.ClientNr.ToString();
+                var localConsultantNrString = directorySubItem.DocumentTypeSubfolder.Parent.DirectoryItem.ConsultantNr.ToString();
                 var url = "https://webapps.vendor.example/duo-myportal-apphost/app/1114?beraterId=" +
                           localConsultantNrString + "&mandantId=" + localClientNrString;
                 Process.Start(new ProcessStartInfo

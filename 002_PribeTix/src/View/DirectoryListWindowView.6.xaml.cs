@@ -133,16 +133,16 @@ namespace PribeTix.View
                 // as currently arranged. Other columns return here without writing the METHOD_EXIT
                 // log line.
                 if (displayIndex != 1) return;
-                string document = selectedRow.DocumentTypeSubfolder.FullPath;
+                string folderPath = selectedRow.DocumentTypeSubfolder.FullPath;
                 // Directory.Exists returns false for a missing path, an inaccessible path or a
                 // null path. All of these take the popup branch instead of starting the explorer.
-                if (System.IO.Directory.Exists(document))
+                if (System.IO.Directory.Exists(folderPath))
                 {
                     System.Diagnostics.ProcessStartInfo ProcStartInfo = new System.Diagnostics.ProcessStartInfo();
                     // The path is wrapped in quotes so that explorer.exe receives it as one
                     // argument. For example, C:\Data\My Folder becomes "C:\Data\My Folder", which
                     // is not split at the space.
-                    ProcStartInfo.Arguments = "\"" + document + "\"";
+                    ProcStartInfo.Arguments = "\"" + folderPath + "\"";
                     ProcStartInfo.FileName = @"explorer.exe";
                     System.Diagnostics.Process.Start(ProcStartInfo);
                 }

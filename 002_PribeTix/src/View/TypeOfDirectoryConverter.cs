@@ -31,14 +31,14 @@ namespace PribeTix.View
             {
                 // Parsing the ToString() form means both an int and a numeric string such as "4"
                 // reach the label lookup.
-                return strOFLJobXmlDet(int.Parse(value.ToString()));
+                return GetDirectoryTypeLabel(int.Parse(value.ToString()));
             }
 
             return string.Empty;
         }
 
 
-        private static string strOFLJobXmlDet(int? mode)
+        private static string GetDirectoryTypeLabel(int? mode)
         {
             if (mode == JOBXML_RDS_DMS)
             {

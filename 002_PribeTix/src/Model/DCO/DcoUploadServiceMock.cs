@@ -403,7 +403,7 @@ public class DcoUploadServiceMock : IDcoUploadService
             // Opening the file for exclusive read/write and closing it at once throws when the
             // file is missing or locked by another process, so those failures surface before any
             // simulated network call or rate-limit entry.
-            using (var seadys = new FileStream(filePath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            using (var exclusiveAccessProbe = new FileStream(filePath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
             {
             }
 
