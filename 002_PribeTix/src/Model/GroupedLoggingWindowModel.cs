@@ -34,7 +34,7 @@ namespace PribeTix.Model
         /// <summary>
         /// Each tuple pairs a list of transitions with an optional text (Item2) that, when
         /// non-empty, appears in parentheses right after the document label. Lines are appended in
-        /// input order without sorting. Transitions whose state has no case below leave day and
+        /// input order without sorting. Transitions whose state has no case below leave stateLabel and
         /// line empty and are skipped.
         /// </summary>
         public void AddDocumentStateHistory(
@@ -53,15 +53,15 @@ namespace PribeTix.Model
                 {
                     foreach (var docStateTransForDoc in docListAndDetails.Item1)
                     {
-                        // day receives the category resource text and ends up in State, not a
+                        // stateLabel receives the category resource text and ends up in State, not a
                         // date; the calendar day is taken from DateTimeStamp when the item is
                         // built.
-                        string day = string.Empty;
+                        string stateLabel = string.Empty;
                         string line = string.Empty;
                         switch (docStateTransForDoc.DocumentState)
                         {
                             case DocumentStateTransition.DocumentStateEnum.UploadSucceeded:
-                                day = PribeTix.Resources.Resources.GroupedLoggingValueSuccessful;
+                                stateLabel = PribeTix.Resources.Resources.GroupedLoggingValueSuccessful;
                                 // Example: with Item2 = "abc" and label "a.pdf" the line reads
                                 // "Part1 a.pdf (abc) Part2"; with an empty or null Item2 the
                                 // parentheses are left out entirely.
@@ -80,7 +80,7 @@ namespace PribeTix.Model
                             // The failure cases add " - " and TransitionDetails at the end so the
                             // reason is visible; success and cancellation cases show no details.
                             case DocumentStateTransition.DocumentStateEnum.UploadFailedFatal:
-                                day = PribeTix.Resources.Resources.GroupedLoggingValueError;
+                                stateLabel = PribeTix.Resources.Resources.GroupedLoggingValueError;
                                 if (string.IsNullOrEmpty(docListAndDetails.Item2))
                                 {
                                     line =
@@ -96,7 +96,7 @@ namespace PribeTix.Model
                             // A partially failed upload uses the Zip wording but the same error
                             // category as a full failure.
                             case DocumentStateTransition.DocumentStateEnum.UploadFailedFatalPartially:
-                                day = PribeTix.Resources.Resources.GroupedLoggingValueError;
+                                stateLabel = PribeTix.Resources.Resources.GroupedLoggingValueError;
                                 if (string.IsNullOrEmpty(docListAndDetails.Item2))
                                 {
                                     line =
@@ -112,7 +112,7 @@ namespace PribeTix.Model
                             // All three cancellation states map to the hint category; only the
                             // wording differs between user cancel, logout and partial logout.
                             case DocumentStateTransition.DocumentStateEnum.UploadCanceledByUser:
-                                day = PribeTix.Resources.Resources.GroupedLoggingValueHint;
+                                stateLabel = PribeTix.Resources.Resources.GroupedLoggingValueHint;
                                 if (string.IsNullOrEmpty(docListAndDetails.Item2))
                                 {
                                     line =
@@ -126,7 +126,7 @@ namespace PribeTix.Model
                                 
                                 break;
                             case DocumentStateTransition.DocumentStateEnum.UploadCanceledByLogout:
-                                day = PribeTix.Resources.Resources.GroupedLoggingValueHint;
+                                stateLabel = PribeTix.Resources.Resources.GroupedLoggingValueHint;
                                 if (string.IsNullOrEmpty(docListAndDetails.Item2))
                                 {
                                     line =
@@ -140,7 +140,7 @@ namespace PribeTix.Model
                                 
                                 break;
                             case DocumentStateTransition.DocumentStateEnum.UploadCanceledPartiallyByLogout:
-                                day = PribeTix.Resources.Resources.GroupedLoggingValueHint;
+                                stateLabel = PribeTix.Resources.Resources.GroupedLoggingValueHint;
                                 if (string.IsNullOrEmpty(docListAndDetails.Item2))
                                 {
                                     line =
@@ -158,7 +158,7 @@ namespace PribeTix.Model
                             // ".zip", compared case-insensitively under the current culture:
                             // "Scan.ZIP" gets the zip text, "scan.pdf" the plain one.
                             case DocumentStateTransition.DocumentStateEnum.UploadSucceededButMoveOrDeleteFailed:
-                                day = PribeTix.Resources.Resources.GroupedLoggingValueError;
+                                stateLabel = PribeTix.Resources.Resources.GroupedLoggingValueError;
                                 if (string.IsNullOrEmpty(docListAndDetails.Item2))
                                 {
                                     if (docStateTransForDoc.DocumentLabel.EndsWith(".zip", StringComparison.CurrentCultureIgnoreCase))
@@ -191,7 +191,7 @@ namespace PribeTix.Model
 
                         // Guard for states without a case: both strings are still empty, so
                         // nothing is added.
-                        if (!string.IsNullOrEmpty(day) && !string.IsNullOrEmpty(line))
+                        if (!string.IsNullOrEmpty(stateLabel) && !string.IsNullOrEmpty(line))
                         {
                             // Day and Time are formatted with the current culture's short date and
                             // long time patterns; GroupedLoggingTime is appended as a suffix to
@@ -203,7 +203,7 @@ namespace PribeTix.Model
                                 Time =
                                     docStateTransForDoc.DateTimeStamp.ToLongTimeString()
                                     + PribeTix.Resources.Resources.GroupedLoggingTime,
-                                State = day
+                                State = stateLabel
                             };
 
                             groupableLoggingLines.Add(newModelItem);
@@ -306,7 +306,7 @@ namespace PribeTix.Model
                             int idxofState = rest.IndexOf(" state=");
                             int idxofDetails = rest.IndexOf(" details=");
 
-                            string day = string.Empty;
+                            string stateLabel = string.Empty;
                             string line = string.Empty;
                             uint clientNr = 0;
                             uint consultantNr = 0;
@@ -374,23 +374,23 @@ namespace PribeTix.Model
                                 }
 
                                 // Tokens are matched exactly and case-sensitively. An unknown
-                                // token is logged as an error and leaves day empty, so no line is
+                                // token is logged as an error and leaves stateLabel empty, so no line is
                                 // produced for it.
                                 switch (stateString)
                                 {
                                     case "FileDeletedOrMoved":
-                                        day = PribeTix.Resources.Resources.GroupedLoggingValueSuccessful;
+                                        stateLabel = PribeTix.Resources.Resources.GroupedLoggingValueSuccessful;
                                         line =
                                             $"{PribeTix.Resources.Resources.GroupedLoggingValueSuccessfulTextPart1} {file}{docTypeDisplayString} {PribeTix.Resources.Resources.GroupedLoggingValueSuccessfulTextPart2}";
                                         break;
                                     case "JobDeletedOrMoved":
-                                        day = PribeTix.Resources.Resources.GroupedLoggingValueSuccessful;
+                                        stateLabel = PribeTix.Resources.Resources.GroupedLoggingValueSuccessful;
                                         line =
                                             $"{PribeTix.Resources.Resources.GroupedLoggingValueJobDeletedOrMovedPart1} {file}{docTypeDisplayString} {PribeTix.Resources.Resources.GroupedLoggingValueJobDeletedOrMovedPart2}";
                                         break;
                                     case "UploadNotPossible":
                                     case "UploadFailed":
-                                        day = PribeTix.Resources.Resources.GroupedLoggingValueError;
+                                        stateLabel = PribeTix.Resources.Resources.GroupedLoggingValueError;
                                         // The markers are searched in the whole raw line,
                                         // including the details text. If several are present, the
                                         // later check overwrites the link, so #DCO01301 wins over
@@ -419,7 +419,7 @@ namespace PribeTix.Model
                                         break;
                                     case "JobCreationFailed":
                                     case "JobFinalizingFailedFatal":
-                                        day = PribeTix.Resources.Resources.GroupedLoggingValueError;
+                                        stateLabel = PribeTix.Resources.Resources.GroupedLoggingValueError;
                                         if (csvLine.Contains("#DCO01253"))
                                         {
                                             uri = new Uri(@"https://www.vendor.example/go/int_os_belegtransfer_duplikatspruefung");
@@ -446,52 +446,52 @@ namespace PribeTix.Model
                                         // consultant and client numbers; if the mandant field was
                                         // missing or malformed, both are 0 in the link.
                                         case "JobProtocolEntriesSuccess":
-                                            day = PribeTix.Resources.Resources.GroupedLoggingValueSuccessful;
+                                            stateLabel = PribeTix.Resources.Resources.GroupedLoggingValueSuccessful;
                                             uri = new Uri($@"https://webapps.vendor.example/ibwp/?BERATER={consultantNr}&MANDANT={clientNr}&ANWENDUNG=BEDI&BELEGE_STARTMID=89");
                                             uriRef = PribeTix.Resources.Resources.GroupedLoggingValueJobHyperlinkText;
                                             line =
                                                 $"{PribeTix.Resources.Resources.GroupedLoggingValueJobProtocolSuccessPart1} {file}{docTypeDisplayString} {PribeTix.Resources.Resources.GroupedLoggingValueJobProtocolSuccessPart2}";
                                             break;
                                         case "JobGetStatusFailed":
-                                            day = PribeTix.Resources.Resources.GroupedLoggingValueError;
+                                            stateLabel = PribeTix.Resources.Resources.GroupedLoggingValueError;
                                             uri = new Uri($@"https://webapps.vendor.example/ibwp/?BERATER={consultantNr}&MANDANT={clientNr}&ANWENDUNG=BEDI&BELEGE_STARTMID=89");
                                             uriRef = PribeTix.Resources.Resources.GroupedLoggingValueJobHyperlinkText;
                                             line =
                                                 $"{PribeTix.Resources.Resources.GroupedLoggingValueJobErrorGettingJobProtocolPart1} {file}{docTypeDisplayString} {PribeTix.Resources.Resources.GroupedLoggingValueJobErrorGettingJobProtocolPart2}";
                                             break;
                                         case "JobProtocolEntriesError":
-                                            day = PribeTix.Resources.Resources.GroupedLoggingValueError;
+                                            stateLabel = PribeTix.Resources.Resources.GroupedLoggingValueError;
                                             uri = new Uri($@"https://webapps.vendor.example/ibwp/?BERATER={consultantNr}&MANDANT={clientNr}&ANWENDUNG=BEDI&BELEGE_STARTMID=89");
                                             uriRef = PribeTix.Resources.Resources.GroupedLoggingValueJobHyperlinkText;
                                             line =
                                                 $"{PribeTix.Resources.Resources.GroupedLoggingValueJobProtocolErrorPart1} {file}{docTypeDisplayString} {PribeTix.Resources.Resources.GroupedLoggingValueJobProtocolErrorPart2}";
                                             break;
                                         case "JobTimeOut":
-                                            day = PribeTix.Resources.Resources.GroupedLoggingValueHint;
+                                            stateLabel = PribeTix.Resources.Resources.GroupedLoggingValueHint;
                                             uri = new Uri($@"https://webapps.vendor.example/ibwp/?BERATER={consultantNr}&MANDANT={clientNr}&ANWENDUNG=BEDI&BELEGE_STARTMID=89");
                                             uriRef = PribeTix.Resources.Resources.GroupedLoggingValueJobHyperlinkText;
                                             line =
                                                 $"{PribeTix.Resources.Resources.GroupedLoggingValueJobTimeOutPart1} {file}{docTypeDisplayString} {PribeTix.Resources.Resources.GroupedLoggingValueJobTimeOutPart2}";
                                             break;
                                         case "UploadCanceledByUser":
-                                        day = PribeTix.Resources.Resources.GroupedLoggingValueHint;
+                                        stateLabel = PribeTix.Resources.Resources.GroupedLoggingValueHint;
                                         line =
                                             $"{PribeTix.Resources.Resources.GroupedLoggingValueHintTextPart1} {file}{docTypeDisplayString} {PribeTix.Resources.Resources.GroupedLoggingValueHintTextPart2}";
                                         break;
                                     case "UploadCanceledByLogout":
-                                        day = PribeTix.Resources.Resources.GroupedLoggingValueHint;
+                                        stateLabel = PribeTix.Resources.Resources.GroupedLoggingValueHint;
                                         line =
                                             $"{PribeTix.Resources.Resources.GroupedLoggingValueHintCanceledByLogoutPart1} {file}{docTypeDisplayString} {PribeTix.Resources.Resources.GroupedLoggingValueHintCanceledByLogoutPart2}";
                                         break;
                                     case "UploadCanceledPartiallyByLogout":
-                                        day = PribeTix.Resources.Resources.GroupedLoggingValueHint;
+                                        stateLabel = PribeTix.Resources.Resources.GroupedLoggingValueHint;
                                         line =
                                             $"{PribeTix.Resources.Resources.GroupedLoggingValueHintPartiallyCanceledByLogoutPart1} {file}{docTypeDisplayString} {PribeTix.Resources.Resources.GroupedLoggingValueHintPartiallyCanceledByLogoutPart2}";
                                         break;
                                     // Only two markers are checked here; a #DCO01301 marker on a
                                     // partial failure gets no link.
                                     case "UploadFailedPartially":
-                                        day = PribeTix.Resources.Resources.GroupedLoggingValueError;
+                                        stateLabel = PribeTix.Resources.Resources.GroupedLoggingValueError;
                                         if (csvLine.Contains("#DCO01253"))
                                         {
                                             uri = new Uri(@"https://www.vendor.example/go/int_os_belegtransfer_duplikatspruefung");
@@ -510,7 +510,7 @@ namespace PribeTix.Model
                                     // The zip decision uses the parsed file field, compared
                                     // case-insensitively under the current culture.
                                     case "DeleteOrMoveFailed":
-                                        day = PribeTix.Resources.Resources.GroupedLoggingValueError;
+                                        stateLabel = PribeTix.Resources.Resources.GroupedLoggingValueError;
                                         if (file.EndsWith(".zip", StringComparison.CurrentCultureIgnoreCase))
                                         {
                                             line =
@@ -524,7 +524,7 @@ namespace PribeTix.Model
                                             $"{PribeTix.Resources.Resources.GroupedLoggingValueErrorTextDeleteOrMoveFailedPart1} {file}{docTypeDisplayString} {PribeTix.Resources.Resources.GroupedLoggingValueErrorTextDeleteOrMoveFailedPart2}";
                                         break;
                                     case "JobDeleteOrMoveFailed":
-                                        day = PribeTix.Resources.Resources.GroupedLoggingValueError;
+                                        stateLabel = PribeTix.Resources.Resources.GroupedLoggingValueError;
                                         line =
                                             $"{PribeTix.Resources.Resources.GroupedLoggingValueErrorTextDeleteOrMoveFailedJobPart1} {file}{docTypeDisplayString} {PribeTix.Resources.Resources.GroupedLoggingValueErrorTextDeleteOrMoveFailedJobPart2}";
                                         break;
@@ -533,7 +533,7 @@ namespace PribeTix.Model
                                     // Because details are used here, the generic ": details" step
                                     // below skips this state.
                                     case "filenameChanged":
-                                        day = PribeTix.Resources.Resources.GroupedLoggingValueHint;
+                                        stateLabel = PribeTix.Resources.Resources.GroupedLoggingValueHint;
                                         line =
                                             PribeTix.Resources.Resources.GroupedLoggingValueHintRenamedFilename
                                                 .Replace("%1%", rest.Substring(idxofDetails + " details=".Length) + docTypeDisplayString)
@@ -546,7 +546,7 @@ namespace PribeTix.Model
                                 }
                             }
                             // Appends ": " and the details to the sentence. If no state case
-                            // matched, line becomes non-empty here, but day is still empty, so the
+                            // matched, line becomes non-empty here, but stateLabel is still empty, so the
                             // guard below still drops the entry.
                             if (idxofDetails>=0 && stateString != "filenameChanged" ) {
                                 string detailString= rest.Substring(idxofDetails + " details=".Length);
@@ -592,7 +592,7 @@ namespace PribeTix.Model
 
                             // From latestInMemoryDate on, entries are held in memory and shown from the
                             // state history already.
-                            if (!string.IsNullOrEmpty(day) && !string.IsNullOrEmpty(line) && dateTime < latestInMemoryDate)
+                            if (!string.IsNullOrEmpty(stateLabel) && !string.IsNullOrEmpty(line) && dateTime < latestInMemoryDate)
                             {
                                 // Both numbers must match exactly; lines without a usable mandant
                                 // field carry 0 and 0.
@@ -609,7 +609,7 @@ namespace PribeTix.Model
                                         Line = line,
                                         Day = dateTime.ToShortDateString(),
                                         Time = dateTime.ToLongTimeString() + PribeTix.Resources.Resources.GroupedLoggingTime,
-                                        State = day,
+                                        State = stateLabel,
                                         HyperLinkProtocolOrDuplicate = uri,
                                         HyperLinkProtocolOrDuplicateText = uriRef,
                                         HyperLinksDuplicatesList = errorHyperlinks
@@ -627,7 +627,7 @@ namespace PribeTix.Model
                                         Line = line,
                                         Day = dateTime.ToShortDateString(),
                                         Time = dateTime.ToLongTimeString() + PribeTix.Resources.Resources.GroupedLoggingTime,
-                                        State = day,
+                                        State = stateLabel,
                                         HyperLinkProtocolOrDuplicate = uri,
                                         HyperLinkProtocolOrDuplicateText = uriRef,
                                         HyperLinksDuplicatesList = errorHyperlinks
