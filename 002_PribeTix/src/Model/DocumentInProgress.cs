@@ -39,8 +39,7 @@ namespace PribeTix.Model
         /// </summary>
         public DocumentInProgress(string fileName, bool isJob)
         {
-            Serilog.ILogger logger = Logger.Details;
-            logger.Debug($@"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=CTOR_ENTRY fileName={fileName} isJob={isJob}");
+            Logger.Details.Debug($@"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=CTOR_ENTRY fileName={fileName} isJob={isJob}");
 
             // Written to the field rather than the property, so the initial Undefined value
             // produces no state log entry and no parent callback.
@@ -208,8 +207,7 @@ namespace PribeTix.Model
                     // Written before the assignment below, so this State entry records the state
                     // being left, while the details entry that follows records both old and new.
                     Logger.State.Information($@"mandant={Parent?.Parent?.Client?.Id} category={Parent?.DocumentType?.Category} documentName={Parent?.DocumentType?.Name} file={FileName} state={_documentState.ToString()}");
-                    Serilog.ILogger logger1 = Logger.Details;
-                    logger1.Information($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} " +
+                    Logger.Details.Information($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} " +
                             $"event=METHOD_CHECKPOINT_DOCUMENT_STATE_CHANGED " +
                             $"client={Parent?.Parent?.Client?.Id} " +
                             $"documentType={Parent?.DocumentType?.Name} " +
@@ -491,8 +489,7 @@ namespace PribeTix.Model
             // default name decoding. Only if that also fails does an exception leave the method.
             try
             {
-                Serilog.ILogger logger = Logger.Details;
-                logger.Debug($@"DocumentInProgress.{MethodBase.GetCurrentMethod()?.Name} event=METHOD_ENTRY sourceArchiveFileName={sourceArchiveFileName} destinationDirectoryName={destinationDirectoryName} DecompressCodePage={DecompressCodePage}");
+                Logger.Details.Debug($@"DocumentInProgress.{MethodBase.GetCurrentMethod()?.Name} event=METHOD_ENTRY sourceArchiveFileName={sourceArchiveFileName} destinationDirectoryName={destinationDirectoryName} DecompressCodePage={DecompressCodePage}");
 
                 // The read-only flag is removed before extraction and is not restored afterwards,
                 // so the source file stays writable.
@@ -552,8 +549,7 @@ namespace PribeTix.Model
         {
             try
             {
-                Serilog.ILogger logger = Logger.Details;
-                logger.Debug($@"DocumentInProgress.{MethodBase.GetCurrentMethod()?.Name} event=METHOD_ENTRY sourceArchiveFileName={sourceArchiveFileName} destinationDirectoryName={destinationDirectoryName} DecompressCodePage={DecompressCodePage}");
+                Logger.Details.Debug($@"DocumentInProgress.{MethodBase.GetCurrentMethod()?.Name} event=METHOD_ENTRY sourceArchiveFileName={sourceArchiveFileName} destinationDirectoryName={destinationDirectoryName} DecompressCodePage={DecompressCodePage}");
 
                 ExtractToDirectoryUsingCustomCodePage(sourceArchiveFileName, destinationDirectoryName);
 
@@ -602,8 +598,7 @@ namespace PribeTix.Model
         {
             try
             {
-                Serilog.ILogger logger = Logger.Details;
-                logger.Debug($@"DocumentInProgress.{MethodBase.GetCurrentMethod()?.Name} event=METHOD_ENTRY sourceArchiveFileName={sourceArchiveFileName} destinationDirectoryName={destinationDirectoryName} DecompressCodePage={DecompressCodePage}");
+                Logger.Details.Debug($@"DocumentInProgress.{MethodBase.GetCurrentMethod()?.Name} event=METHOD_ENTRY sourceArchiveFileName={sourceArchiveFileName} destinationDirectoryName={destinationDirectoryName} DecompressCodePage={DecompressCodePage}");
 
                 FileAttributes file = File.GetAttributes(sourceArchiveFileName);
                 if ((file & FileAttributes.ReadOnly) == FileAttributes.ReadOnly)
@@ -694,8 +689,7 @@ namespace PribeTix.Model
                     string[] duplicates = CheckForDuplicates(entries.Select(e => e.Name).ToArray());
                     if (duplicates.Any())
                     {
-                        Serilog.ILogger logger = Logger.Details;
-                        logger.Debug($"{MethodBase.GetCurrentMethod()?.Name} event=duplicate-in-zip file={file} duplicates=[{string.Join(",", duplicates)}]");
+                        Logger.Details.Debug($"{MethodBase.GetCurrentMethod()?.Name} event=duplicate-in-zip file={file} duplicates=[{string.Join(",", duplicates)}]");
                         throw new InvalidOperationException(string.Format(Resources.ErrorTextDuplicateFilenameInZip, duplicates[0]));
                     }
 

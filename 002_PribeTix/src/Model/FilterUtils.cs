@@ -89,8 +89,7 @@ namespace PribeTix.Model
         /// </summary>
         public static string ReplaceInvalidCharactersInFilename(string filename)
         {
-            string validFilename = Regex.Replace(filename, notAllowedSignsPattern, replacedWithUnderline);
-            return validFilename;
+            return Regex.Replace(filename, notAllowedSignsPattern, replacedWithUnderline);
         }
 
         public static string ReplaceInvalidSignsInFilename(string filename)
@@ -99,8 +98,7 @@ namespace PribeTix.Model
             // #1.pdf" becomes "Größe _1.pdf".
             if (Regex.Match(filename, allowedSignsPattern).Success)
             {
-                string validFilename = Regex.Replace(filename, allowedSignsPattern, replacedWithUnderline);
-                return validFilename;
+                return Regex.Replace(filename, allowedSignsPattern, replacedWithUnderline);
             }
 
             return filename;

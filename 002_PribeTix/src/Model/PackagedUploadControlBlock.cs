@@ -37,13 +37,12 @@ namespace PribeTix.Model
         /// </summary>
         public object Clone()
         {
-            var clone =
+            return
                 new PackagedUploadControlBlock(IsFirstInPackage,
                     SequenceNumberInPackage, BtGuidOfPackage)
                 {
                     DcoGuidOfPackageOrNull = DcoGuidOfPackageOrNull
                 };
-            return clone;
         }
     }
 }

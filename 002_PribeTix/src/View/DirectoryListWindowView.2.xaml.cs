@@ -457,7 +457,7 @@ namespace PribeTix.View
                         _directoryListWindowViewModel.ShowProtocolItemsGrouped;
                     // Making this window the owner ties the modal log window to it. Shading is
                     // cleared only after ShowDialog returns.
-                    formToggleLogWindow.Owner = (Window)this;
+                    formToggleLogWindow.Owner = this;
                     formToggleLogWindow.ShowDialog();
                     _directoryListWindowViewModel.ContainerIsShaded = false;
                     Logger.Details.Debug(GetType().Name + "." + MethodBase.GetCurrentMethod()?.Name +

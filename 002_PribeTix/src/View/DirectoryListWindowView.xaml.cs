@@ -106,8 +106,7 @@ namespace PribeTix.View
                     // it.
                     if (e.Item2.Equals("token-timed-out") || e.Item2.Equals("invalid-token") || e.Item2.Equals("invalid-grant"))
                     {
-                        Serilog.ILogger logger = Logger.Details;
-                        logger.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=AutomaticLogout e.Item2={e.Item2}");
+                        Logger.Details.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=AutomaticLogout e.Item2={e.Item2}");
                         // Dispatcher.Invoke runs the restore synchronously on the window's own
                         // thread, so the handler works whichever thread raises the event.
                         Dispatcher.Invoke(() => {
@@ -512,8 +511,7 @@ namespace PribeTix.View
                 }
                 if (_directoryListWindowViewModel.UserIsLoggedIn)
                 {
-                    Serilog.ILogger logger = Logger.Details;
-                    logger.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=TurnOnAutomaticUploadOnLogin-->false UserIsLoggedIn={_directoryListWindowViewModel.UserIsLoggedIn}");
+                    Logger.Details.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=TurnOnAutomaticUploadOnLogin-->false UserIsLoggedIn={_directoryListWindowViewModel.UserIsLoggedIn}");
                     _directoryListWindowViewModel.TurnOnAutomaticUploadOnLogin = false;
                 }
                 WriteAppProps();

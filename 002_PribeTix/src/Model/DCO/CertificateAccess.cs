@@ -171,9 +171,7 @@ namespace PribeTix.Model.DCO
 
         private static bool CheckIfCommonNameIsNumeric(string subjectCommonName)
         {
-            bool subjectCommonNameIsNumeric = BigInteger.TryParse(subjectCommonName, out BigInteger zertifikatsnummer);
-
-            return subjectCommonNameIsNumeric;
+            return BigInteger.TryParse(subjectCommonName, out BigInteger zertifikatsnummer);
         }
     }
 }

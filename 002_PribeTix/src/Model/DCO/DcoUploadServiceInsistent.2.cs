@@ -392,7 +392,7 @@ public class DcoUploadServiceInsistent : IDcoUploadService
         int retryCount = 0;
         int retryCountLimit = _appSettings.RepoLoadRetryDelayLimit;
 
-        var bytesToUpload = (long)0;
+        long bytesToUpload = 0;
         Logger.Details.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=METHOD_ENTRY");
         while (!failed && !succeeded)
         {

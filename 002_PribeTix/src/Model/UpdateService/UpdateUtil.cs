@@ -269,8 +269,7 @@ namespace PribeTix.Model.UpdateService
 
         public static string NormalizeLatestVersion(string latestVersion)
         {
-            string normalized = String.Join("-", latestVersion.Split('-').Select(x => int.Parse(x).ToString("D2")));
-            return normalized;
+            return String.Join("-", latestVersion.Split('-').Select(x => int.Parse(x).ToString("D2")));
         }
 
         public static bool IsNewVersion(LatestVersionInfo latestVersionInfo, string normalizedInstalledVersion)
