@@ -56,16 +56,16 @@ namespace PribeTix.Model
                     // && binds tighter than ||: a document.xml entry alone is enough, otherwise
                     // index.xml, _inhalt.html and job.xml must all be present. Example: index.xml
                     // and job.xml without _inhalt.html and without document.xml gives false.
-                    bool containsInDexXml = entryNames.Contains("index.xml",StringComparer.CurrentCultureIgnoreCase) 
+                    bool containsJobMarkers = entryNames.Contains("index.xml",StringComparer.CurrentCultureIgnoreCase) 
                                             && entryNames.Contains("_inhalt.html",StringComparer.CurrentCultureIgnoreCase)
                                             && entryNames.Contains("job.xml",StringComparer.CurrentCultureIgnoreCase) 
                                             || entryNames.Contains("document.xml",StringComparer.CurrentCultureIgnoreCase);
                     if (IsFast(jobDetection))
                     {
-                        containsJob = containsInDexXml;
+                        containsJob = containsJobMarkers;
                     } else if (IsStrict(jobDetection))
                     {
-                        if (containsInDexXml)
+                        if (containsJobMarkers)
                         {
                             // Takes the first entry in archive order named document.xml or job.xml
                             // and reads it as text. Content consisting only of whitespace still
