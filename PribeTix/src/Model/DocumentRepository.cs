@@ -180,6 +180,20 @@ namespace PribeTix.Model
             }
         }
         /// <summary>
+        /// When the last pending document is done, the pending and finished batch totals are set
+        /// to zero. The next batch then starts its percentage from a fresh numerator and denominator.
+        /// </summary>
+        private void ResetBatchTotalsWhenNothingIsPending()
+        {
+            if (FolderStatistics.PendingDocumentsCount == 0)
+            {
+                FolderStatistics.TotalPendingDocumentsCount =
+                    FolderStatistics.TotalPendingDocumentsCountOfFilesInZip = 0;
+                FolderStatistics.TotalFinishedDocumentsCount = 0;
+                FolderStatistics.TotalFinishedDocumentsCountOfFilesInZip = 0;
+            }
+        }
+        /// <summary>
         /// Counts a run that found nothing to upload; no pending or finished count changes.
         /// </summary>
         public void NoDocumentsToUpload()
@@ -206,15 +220,7 @@ namespace PribeTix.Model
             FolderStatistics.PendingDocumentsCount--;
             FolderStatistics.SucceededDocumentsCount++;
             FolderStatistics.TotalFinishedDocumentsCount++;
-            // When the last pending document is done, the pending and finished batch totals are
-            // set to zero. The next batch then starts its percentage from a fresh numerator and denominator.
-            if (FolderStatistics.PendingDocumentsCount == 0)
-            {
-                FolderStatistics.TotalPendingDocumentsCount =
-                    FolderStatistics.TotalPendingDocumentsCountOfFilesInZip = 0;
-                FolderStatistics.TotalFinishedDocumentsCount = 0;
-                FolderStatistics.TotalFinishedDocumentsCountOfFilesInZip = 0;
-            }
+            ResetBatchTotalsWhenNothingIsPending();
             UpdateViewModel();
         }
         /// <summary>
@@ -226,13 +232,7 @@ namespace PribeTix.Model
             FolderStatistics.PendingDocumentsCount--;
             FolderStatistics.FatalFailedDocumentsCount++;
             FolderStatistics.TotalFinishedDocumentsCount++;
-            if (FolderStatistics.PendingDocumentsCount == 0)
-            {
-                FolderStatistics.TotalPendingDocumentsCount =
-                    FolderStatistics.TotalPendingDocumentsCountOfFilesInZip = 0;
-                FolderStatistics.TotalFinishedDocumentsCount = 0;
-                FolderStatistics.TotalFinishedDocumentsCountOfFilesInZip = 0;
-            }
+            ResetBatchTotalsWhenNothingIsPending();
             UpdateViewModel();
         }
         /// <summary>
@@ -253,13 +253,7 @@ namespace PribeTix.Model
             FolderStatistics.PendingDocumentsCount--;
             FolderStatistics.TotalFinishedDocumentsCount++;
             FolderStatistics.DocumentsWithWarningCount++;
-            if (FolderStatistics.PendingDocumentsCount == 0)
-            {
-                FolderStatistics.TotalPendingDocumentsCount =
-                    FolderStatistics.TotalPendingDocumentsCountOfFilesInZip = 0;
-                FolderStatistics.TotalFinishedDocumentsCount = 0;
-                FolderStatistics.TotalFinishedDocumentsCountOfFilesInZip = 0;
-            }
+            ResetBatchTotalsWhenNothingIsPending();
             UpdateViewModel();
         }
         /// <summary>
@@ -271,13 +265,7 @@ namespace PribeTix.Model
             FolderStatistics.PendingDocumentsCount--;
             FolderStatistics.TotalFinishedDocumentsCount++;
             FolderStatistics.DocumentsWithWarningCount++;
-            if (FolderStatistics.PendingDocumentsCount == 0)
-            {
-                FolderStatistics.TotalPendingDocumentsCount =
-                    FolderStatistics.TotalPendingDocumentsCountOfFilesInZip = 0;
-                FolderStatistics.TotalFinishedDocumentsCount = 0;
-                FolderStatistics.TotalFinishedDocumentsCountOfFilesInZip = 0;
-            }
+            ResetBatchTotalsWhenNothingIsPending();
             UpdateViewModel();
         }
         /// <summary>
@@ -288,13 +276,7 @@ namespace PribeTix.Model
             FolderStatistics.PendingDocumentsCount--;
             FolderStatistics.TotalFinishedDocumentsCount++;
             FolderStatistics.DocumentsWithWarningCount++;
-            if (FolderStatistics.PendingDocumentsCount == 0)
-            {
-                FolderStatistics.TotalPendingDocumentsCount =
-                    FolderStatistics.TotalPendingDocumentsCountOfFilesInZip = 0;
-                FolderStatistics.TotalFinishedDocumentsCount = 0;
-                FolderStatistics.TotalFinishedDocumentsCountOfFilesInZip = 0;
-            }
+            ResetBatchTotalsWhenNothingIsPending();
             UpdateViewModel();
         }
         /// <summary>
