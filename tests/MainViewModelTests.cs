@@ -118,8 +118,9 @@ namespace PribeTix.Tests
 
             Wait(() => viewModel.DirectoryItems[0].UploadCountWithSuccess == 2 && !File.Exists(file));
             // A later batch starts its progress afresh.
-            File.WriteAllText(file, "beleg");
-            Wait(() => viewModel.DirectoryItems[0].UploadCountWithSuccess == 3 && !File.Exists(file));
+            string later = Path.Combine(SubfolderPath(0), "beleg3.pdf");
+            File.WriteAllText(later, "beleg3");
+            Wait(() => viewModel.DirectoryItems[0].UploadCountWithSuccess == 3 && !File.Exists(later));
             Assert.InRange(viewModel.UploadProgressPerCent, 0, 100);
             viewModel.StopObservation();
         }
