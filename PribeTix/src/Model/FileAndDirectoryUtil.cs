@@ -1,5 +1,5 @@
 /*
- * Helper that makes sure a directory exists before it is used.
+ * Helper that makes sure a directory exists before it is used, and trims a chosen folder path.
  */
 using System;
 using System.IO;
@@ -37,6 +37,16 @@ namespace PribeTix.Model
 
             Logger.Details.Debug($"{nameof(FileAndDirectoryUtil)}.{MethodBase.GetCurrentMethod()?.Name} event=METHOD_EXIT exists={exists}");
             return exists;
+        }
+
+        /// <summary>
+        /// Removes trailing backslashes but keeps a drive root's own, so "C:\Up\\" gives "C:\Up"
+        /// and "C:\" stays "C:\" instead of the drive-relative "C:".
+        /// </summary>
+        public static string TrimTrailingBackslashes(string path)
+        {
+            var trimmedPath = path.TrimEnd('\\');
+            return trimmedPath.EndsWith(':') ? trimmedPath + '\\' : trimmedPath;
         }
     }
 }

@@ -311,8 +311,7 @@ namespace PribeTix.View
             // comparisons against stored paths match.
             if (ModifyDirFullPathTextBox.Text.EndsWith('\\'))
             {
-                var trimmedPath = _modifyDirectoryWindowViewModel.FullPath.TrimEnd('\\');
-                _modifyDirectoryWindowViewModel.FullPath = trimmedPath.EndsWith(':') ? trimmedPath + '\\' : trimmedPath;
+                _modifyDirectoryWindowViewModel.FullPath = FileAndDirectoryUtil.TrimTrailingBackslashes(_modifyDirectoryWindowViewModel.FullPath);
             }
 
             // The checks below use the text box content read after the view-model path has been

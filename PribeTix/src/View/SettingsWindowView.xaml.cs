@@ -12,6 +12,7 @@ using System.IO;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Forms;
+using PribeTix.Model;
 using PribeTix.ViewModel;
 using Application = System.Windows.Application;
 using MessageBox = System.Windows.MessageBox;
@@ -108,8 +109,7 @@ public partial class SettingsWindowView : Window
             // TrimEnd removes every trailing backslash, e.g. "C:\Up\\" becomes "C:\Up".
             if (MoveToFolderTb.Text.EndsWith('\\'))
             {
-                var trimmedDirectory = _settingsWindowViewModel.MoveAfterUploadDirectory.TrimEnd('\\');
-                _settingsWindowViewModel.MoveAfterUploadDirectory = trimmedDirectory.EndsWith(':') ? trimmedDirectory + '\\' : trimmedDirectory;
+                _settingsWindowViewModel.MoveAfterUploadDirectory = FileAndDirectoryUtil.TrimTrailingBackslashes(_settingsWindowViewModel.MoveAfterUploadDirectory);
             }
             // An empty path, or one that names no existing directory, fails; no folder is created
             // here.
