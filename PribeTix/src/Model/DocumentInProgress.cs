@@ -631,8 +631,8 @@ namespace PribeTix.Model
                     // destination folder, so the job file in the watched folder keeps its original
                     // entry names; the copy is deleted once extraction is over.
                     string newTemporaryFileNameForDxso = destinationDirectoryName + "_" + Path.GetFileName(sourceArchiveFileName);
-                    // Needed because the folder was just deleted and File.Copy does not create
-                    // missing directories.
+                    // The folder was just deleted; creating it again also makes sure its parent,
+                    // where the copy goes, exists, since File.Copy does not create directories.
                     Directory.CreateDirectory(destinationDirectoryName);
                     File.Copy(sourceArchiveFileName, newTemporaryFileNameForDxso);
 
