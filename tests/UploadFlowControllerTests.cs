@@ -33,5 +33,31 @@ namespace PribeTix.Tests
                 firstUploadQueue.Dequeue();
             Assert.True(SpinWait.SpinUntil(() => semaphore.CurrentCount == 1, 5000), "lowered to the base limit");
         }
+
+        [Fact]
+        public void Dynamic_controller_adds_no_threads_beyond_the_maximum_while_uploads_hold_them_all()
+        {
+            var controller = new DynamicUploadFlowControllerService(Options.Create(new AppSettings
+            {
+                ParallelUploadLimit = 1,
+                ParallelMaxUploadLimit = 3,
+                MinimumNumberOfWaitingUploadsForAdditionalThread = 2,
+                IntendedRequestCountPerMinute = 100,
+                DeleteRequestsTimeSpanSecs = 60,
+                UpdateRequestsTimeSpanMilliSecs = 10,
+            }));
+            var semaphore = new SemaphoreSlim(1, 3);
+            var firstUploadQueue = new BlockingQueue<DocumentInProgress>();
+            for (var i = 0; i < 3; i++)
+                firstUploadQueue.Enqueue(new DocumentInProgress($"f{i}.pdf", false));
+
+            controller.Initialize(semaphore, firstUploadQueue, new BlockingQueue<Tuple<DateTime, DocumentInProgress>>());
+
+            // Uploads that never finish take every free permit, as a sustained backlog does.
+            var runningUploads = 0;
+            while (runningUploads < 10 && semaphore.Wait(1000))
+                runningUploads++;
+            Assert.Equal(3, runningUploads);
+        }
     }
 }

@@ -34,6 +34,10 @@ namespace PribeTix.Model
         private SemaphoreSlim _parallelUploadAvailable;
         private BlockingQueue<DocumentInProgress> _firstUploadQueue;
         private BlockingQueue<Tuple<DateTime, DocumentInProgress>> _retryUploadQueue;
+        /// <summary>
+        /// Permits the loop has added above ParallelUploadLimit and not yet taken back.
+        /// </summary>
+        private int _addedPermits;
 
         public DynamicUploadFlowControllerService(IOptions<AppSettings> appSettings)
         {
@@ -68,8 +72,8 @@ namespace PribeTix.Model
 
         /// <summary>
         /// Each cycle sleeps for UpdateRequestsTimeSpanMilliSecs and then decides once. Example:
-        /// intended rate 60, 40 recent requests, queues 5 + 3 = 8 above dynamicLimit 5, 2 free
-        /// permits below max 4: one permit is released, giving 3. On a later cycle with only 2
+        /// intended rate 60, 40 recent requests, queues 5 + 3 = 8 above dynamicLimit 5, 2 permits
+        /// in all below max 4: one permit is released, giving 3. On a later cycle with only 2
         /// queued and base limit 2, one permit is taken back, giving 2.
         /// </summary>
         void UploadFlowControllerTask()
@@ -115,11 +119,12 @@ namespace PribeTix.Model
                     {
                         if (_firstUploadQueue.Count + _retryUploadQueue.Count > dynamicLimit)
                         {
-                            // CurrentCount is the number of free permits, so permits held by
-                            // running uploads are not counted against the maximum.
-                            if (_parallelUploadAvailable.CurrentCount < parallelMaxUploadLimit)
+                            // CurrentCount is the number of free permits only, so the maximum
+                            // is checked against all permits, those held by running uploads too.
+                            if (parallelUploadLimit + _addedPermits < parallelMaxUploadLimit)
                             {
                                 _parallelUploadAvailable.Release(1);
+                                _addedPermits++;
                                 Logger.Details.Verbose($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name}, Thread released: " +
                                     $"_parallelUploadAvailable.CurrentCount: {_parallelUploadAvailable.CurrentCount}, countRequests: {countRequests}");
                             }
@@ -129,6 +134,7 @@ namespace PribeTix.Model
                             // Taking one free permit withdraws a slot; since free permits exceed
                             // the limit, one is normally available and this does not block long.
                             _parallelUploadAvailable.Wait();
+                            _addedPermits--;
                             Logger.Details.Verbose($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name}, Thread removed: " +
                                 $"_parallelUploadAvailable.CurrentCount: {_parallelUploadAvailable.CurrentCount}, countRequests: {countRequests}");
                         }
@@ -138,6 +144,7 @@ namespace PribeTix.Model
                         // Same withdrawal as above, applied when the request rate has been reached
                         // regardless of backlog.
                         _parallelUploadAvailable.Wait();
+                        _addedPermits--;
                         Logger.Details.Verbose($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name}, Thread removed: " +
                             $"_parallelUploadAvailable.CurrentCount: {_parallelUploadAvailable.CurrentCount}, countRequests: {countRequests}");
                     }
