@@ -51,6 +51,17 @@ namespace PribeTix.Tests
         }
 
         [Fact]
+        public void A_search_before_the_client_list_is_loaded_keeps_the_list()
+        {
+            // The wizard's step as it stands when loading the clients failed: an empty list and no initial one.
+            var step = new CreateDirectoryThirdStepViewModel(false);
+
+            step.SearchString = "Muster";
+
+            Assert.NotNull(step.Model.CompanyItems);
+        }
+
+        [Fact]
         public void A_repointed_path_that_is_empty_an_archive_or_already_assigned_is_refused_a_good_one_is_saved()
         {
             var repository = new DocumentRepository(null, _dir, _dir, null, null);

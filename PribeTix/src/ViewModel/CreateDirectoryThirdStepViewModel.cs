@@ -147,9 +147,9 @@ namespace PribeTix.ViewModel
             {
                 Logger.Details.Debug(GetType().Name + "." + MethodBase.GetCurrentMethod()?.Name + " event=METHOD_ABORT behaviour=RETHROW");
                 Logger.Details.Error(e, "Rethrown Exception");
-                // After logging, null is returned, and the SearchString setter assigns it to
-                // Model.CompanyItems.
-                return null;
+                // After logging, the list shown so far is returned, so the SearchString setter
+                // keeps it and later searches still filter.
+                return Model.CompanyItems;
             }
         }
 
