@@ -386,6 +386,9 @@ namespace PribeTix.ViewModel
                     string[] fileNames = FilterUtils.FilterAcceptedFileNames(files, _appSettings.ExcludedFileNamesStartWithOneOf);
                     fileNames = FilterUtils.SortFileNames(fileNames, documentTypeSubfolder.Parent.RealPackageMode, documentTypeSubfolder.FullPath);
                     fileNames = FilterUtils.RenameFilenameWithInvalidCharacters(files.ToList(), fileNames.ToList(), documentTypeSubfolder);
+                    // A file deleted after its upload since the listing would be taken up again as
+                    // a new document, since its earlier one is then done; only files still there go.
+                    fileNames = fileNames.Where(f => File.Exists(_driveMappingCacheService.TryBuildToughPath(Path.Combine(documentTypeSubfolder.FullPath, f)))).ToArray();
                     _directoryService.TransferImmediate(documentTypeSubfolder, fileNames, packagedUploadControlBlock);
                     Logger.Details.Debug($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=METHOD_EXIT count={fileNames.Length}");
                 }
