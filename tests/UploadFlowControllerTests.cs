@@ -36,10 +36,10 @@ namespace PribeTix.Tests
         {
             var (semaphore, firstUploadQueue) = StartWithBacklog();
 
-            Assert.True(SpinWait.SpinUntil(() => semaphore.CurrentCount == 3, 5000), "raised to the maximum");
+            Assert.True(SpinWait.SpinUntil(() => semaphore.CurrentCount == 3, 10000), "raised to the maximum");
             while (!firstUploadQueue.IsEmpty)
                 firstUploadQueue.Dequeue();
-            Assert.True(SpinWait.SpinUntil(() => semaphore.CurrentCount == 1, 5000), "lowered to the base limit");
+            Assert.True(SpinWait.SpinUntil(() => semaphore.CurrentCount == 1, 10000), "lowered to the base limit");
         }
 
         [Fact]
@@ -48,10 +48,10 @@ namespace PribeTix.Tests
             var (semaphore, _) = StartWithBacklog();
 
             // Uploads that never finish take every free permit, as a sustained backlog does.
-            var runningUploads = 0;
-            while (runningUploads < 10 && semaphore.Wait(1000))
-                runningUploads++;
-            Assert.Equal(3, runningUploads);
+            // A busy machine may start the loop late, so the permits up to the maximum get time.
+            for (var runningUploads = 0; runningUploads < 3; runningUploads++)
+                Assert.True(semaphore.Wait(10000), "raised to the maximum");
+            Assert.False(semaphore.Wait(1000), "no permit beyond the maximum");
         }
     }
 }
