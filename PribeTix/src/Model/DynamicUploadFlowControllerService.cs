@@ -102,14 +102,14 @@ namespace PribeTix.Model
                     // Records at least DeleteRequestsTimeSpanSecs old are dropped, so
                     // countRequests is the number of calls started within that window.
                     int countRemoved;
-                    List<OutgoingRequestItem> currentItems;
+                    int countRequests;
+                    long uploadSizePerMinute;
                     lock (_outgoingRequestItems)
                     {
                         countRemoved = _outgoingRequestItems.RemoveAll(item => (DateTime.Now - item.EntryTime).TotalSeconds >= deleteRequestsTimeSpanSecs);
-                        currentItems = _outgoingRequestItems.ToList();
+                        countRequests = _outgoingRequestItems.Count;
+                        uploadSizePerMinute = _outgoingRequestItems.Sum(item => item.UploadSize);
                     }
-                    var countRequests = currentItems.Count;
-                    var uploadSizePerMinute = currentItems.Sum(item => item.UploadSize);
                     Logger.Details.Verbose($"{GetType().Name}.{MethodBase.GetCurrentMethod()?.Name} event=CHECKPOINT1" +
                         $"countRemoved={countRemoved} " +
                         $"countRequests={countRequests} " +
